@@ -6,6 +6,12 @@ using System.Collections.Generic;
 
 namespace FenlaLor
 {
+    internal class PriceHit
+    {
+        public string Cod, Bar, Name, Stock, RawStock, PD, PM, Loc;
+        public bool HasImg;
+    }
+
     // 价格查询：输入条码/货号/名称 回车, 显示 售价 + 库存 + 产品图片.
     internal class PriceQueryForm : Form
     {

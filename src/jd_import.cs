@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
 
-using ZcbPos;
 
 namespace FenlaLor
 {
