@@ -6,14 +6,15 @@ namespace FenlaLor;
 /// <summary>hiperpos_permiso 表访问辅助。</summary>
 static class HipPerm
 {
-    public const int COUNT = 20;
+    public const int COUNT = 22;
 
     // 数据库列名与对应的中文提示名。
     public static readonly string[] KEYS = {
         "PDA", "Mayoreo", "Descuento", "Devolucion", "CambioCantidad",
         "BorrarLinea", "VaciarCarrito", "EditarPrecio", "Ordenes", "Tarjeta",
         "DatosDia", "CierreCaja", "Admin", "VentaGlobal", "AdvAdmin",
-        "Transferencia", "Puntos", "Cliente", "Cupon", "BackupRestore"
+        "Transferencia", "Puntos", "Cliente", "Cupon", "BackupRestore",
+        "VerCosto", "VerVentas"
     };
     /// <summary>
     /// NAMES is parallel to KEYS by index, so both must keep the same order and COUNT entries.
@@ -22,7 +23,8 @@ static class HipPerm
         "PDA 使用", "按批发价开单", "打折", "退货退款", "改数量",
         "删除行", "清空购物车", "改价 / 产品编辑", "单据记录 F4", "刷卡机 F11",
         "今日数据 F12", "收银结账", "管理员模式", "Venta Global", "高级管理",
-        "转账支付", "积分抵扣", "会员管理", "代金券", "备份 / 恢复"
+        "转账支付", "积分抵扣", "会员管理", "代金券", "备份 / 恢复",
+        "查看成本", "查看销量"
     };
 
     /// <summary>数据库列名 → 中文（未知列返回空）。</summary>

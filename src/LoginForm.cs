@@ -138,8 +138,10 @@ namespace FenlaLor
             int mgrId; string mgrName;
             if (!AdminLoginForm.LoginAdmin(this, out mgrId, out mgrName)) return;
             var admin = new Cashier(mgrId, mgrName);
+            Program.AdminId = mgrId; Program.AdminName = mgrName;   // 审计 / FactGate / 销售数据权限 用的管理员身份
             Hide();
             using (var main = new AdminMenuForm(admin)) main.ShowDialog();
+            Program.AdminId = 0; Program.AdminName = "";
             BackToLogin();
         }
         void LoadCashiers()

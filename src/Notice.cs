@@ -283,7 +283,7 @@ internal class PrinterForm : Form
   {
     if (c == null || c.SelectedIndex < 0) return "";
     string s = Convert.ToString(c.SelectedItem);
-    return s == "跟通用" ? "" : s;
+    return s == Lang.Tr("跟通用") ? "" : s;
   }
 
   /// <summary>下拉选中 want 对应的那台; 没有就把它追加进去 (可能是别的电脑上才有的机器)。</summary>

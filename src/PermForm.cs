@@ -21,14 +21,16 @@ namespace FenlaLor
             "改数量","删除行","清空购物车","改价 / 产品编辑",
             "单据记录 F4","刷卡机 F11","今日数据 F12","收银结账",
             "管理员模式","Venta Global","高级管理","转账支付",
-            "积分抵扣","会员管理","代金券","备份 / 恢复"
+            "积分抵扣","会员管理","代金券","备份 / 恢复",
+            "查看成本","查看销量"
         };
         private static readonly string[] DESCS = {
             "手持机 / 手机查价","批发价开单","给顾客打折","退货退款",
             "免密码改数量","删除某一行","一键清空整单","F7 改价 / 改名称",
             "F4 单据 / 重打印","F11 刷卡机设置","F12 当天营业","结账 / 交班",
             "★ 等于全部放开","全球销售 / 合并开票","数据库维护 / 清库工具","收款窗「转账 Transfer.」",
-            "收款窗「积分抵扣 Puntos」","收款窗「代金券 Cupon」","新建会员 / 客户","整库备份 / 恢复"
+            "收款窗「积分抵扣 Puntos」","新建会员 / 客户","收款窗「代金券 Cupon」","整库备份 / 恢复",
+            "销售数据看进价","销售数据看历史销量"
         };
 
         private class Emp
@@ -37,7 +39,7 @@ namespace FenlaLor
             public string Name;
             public int Clase;
             public bool Exists;        // 表里是不是已有这个员工的行
-            public readonly int[] V = new int[20];
+            public readonly int[] V = new int[HipPerm.COUNT];
         }
 
         public PermForm(Cashier a)
@@ -96,7 +98,7 @@ namespace FenlaLor
             // ---- 右边: 权限开关 ----
             lblWho = new Label { Left = 330, Top = 76, Width = 850, Height = 26, Font = new Font("Microsoft YaHei", 11.5f, FontStyle.Bold), ForeColor = Color.FromArgb(47, 57, 73) };
             Controls.Add(lblWho);
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < HipPerm.COUNT; i++)
             {
                 var t = new PermToggle(TITLES[i], DESCS[i], false, 200);
                 // These positions are temporary, since LayoutAll recomputes them.
@@ -172,7 +174,7 @@ namespace FenlaLor
                 toggles[i].SetBounds(rx + r * (toggleW + rowGap), 108 + c * (btnH + vGap), toggleW, btnH);
             }
             int rows = cols > 0 ? (toggles.Count + cols - 1) / cols : 0;
-            // With 4 columns there are 5 rows, so quickTop = 108 + 5 * 58 + 10 = 408.
+            // With 4 columns there are 6 rows, so quickTop = 108 + 6 * 58 + 10 = 466.
             int quickTop = 108 + rows * (btnH + vGap) + 10;   // 快捷按钮这一行的 Top
             int px = rx;
             // The null checks allow for this running while the constructor is still creating the
@@ -198,11 +200,12 @@ namespace FenlaLor
                     "CONVERT(IFNULL(p.Tarjeta,-1),CHAR), CONVERT(IFNULL(p.DatosDia,-1),CHAR), CONVERT(IFNULL(p.CierreCaja,-1),CHAR), " +
                     "CONVERT(IFNULL(p.Admin,-1),CHAR), CONVERT(IFNULL(p.VentaGlobal,-1),CHAR), CONVERT(IFNULL(p.AdvAdmin,-1),CHAR), " +
                     "CONVERT(IFNULL(p.Transferencia,-1),CHAR), CONVERT(IFNULL(p.Puntos,-1),CHAR), CONVERT(IFNULL(p.Cliente,-1),CHAR), " +
-                    "CONVERT(IFNULL(p.Cupon,-1),CHAR), CONVERT(IFNULL(p.BackupRestore,-1),CHAR) " +
+                    "CONVERT(IFNULL(p.Cupon,-1),CHAR), CONVERT(IFNULL(p.BackupRestore,-1),CHAR), " +
+                    "CONVERT(IFNULL(p.VerCosto,-1),CHAR), CONVERT(IFNULL(p.VerVentas,-1),CHAR) " +
                     "FROM empleado e LEFT JOIN hiperpos_permiso p ON p.EmpleadoID=e.EmpleadoID " +
                     // 排除软删除 (Bloqueado=1) —— 删除员工只做标记, 必须在这里挡掉才看不到.
                     "WHERE e.Bloqueado=0 " +
-                    "ORDER BY e.ClaseID, e.EmpleadoID", 23);
+                    "ORDER BY e.ClaseID, e.EmpleadoID", 25);
                 emps.Clear();
                 // This flag keeps RowEnter from calling ShowEmp while the grid is being cleared
                 // and refilled and emps is only partly built.
@@ -219,22 +222,22 @@ namespace FenlaLor
                     e.Exists = Convert.ToInt32(r[3]) >= 0;
                     // IFNULL(x,-1): 没有这一行就是 -1, 按角色给默认值
                     e.V[0] = e.Exists ? Convert.ToInt32(r[3]) : 1;
-                    for (int i = 1; i < 20; i++)
+                    for (int i = 1; i < HipPerm.COUNT; i++)
                         e.V[i] = e.Exists ? Convert.ToInt32(r[3 + i]) : (e.Clase == 1 ? 1 : 0);
                     // Backup/restore is an exception to the class default: without a row it is on
                     // only for the master administrator, whatever the class.
                     e.V[19] = e.Exists ? Convert.ToInt32(r[22]) : (BackupDb.IsMaster(e.Id) ? 1 : 0);
-                    // The master administrator always shows all 20 on, overriding both stored and
+                    // The master administrator always shows all on, overriding both stored and
                     // default values.
-                    if (BackupDb.IsMaster(e.Id)) for (int i = 0; i < 20; i++) e.V[i] = 1;
+                    if (BackupDb.IsMaster(e.Id)) for (int i = 0; i < HipPerm.COUNT; i++) e.V[i] = 1;
                     emps.Add(e);
                 }
                 foreach (var e in emps)
                 {
-                    int n = 0; for (int i = 0; i < 20; i++) n += e.V[i];
+                    int n = 0; for (int i = 0; i < HipPerm.COUNT; i++) n += e.V[i];
                     // Grid rows are added in the same order as emps, so a grid row index doubles
                     // as an emps index here and in SaveAll.
-                    dgvEmp.Rows.Add(new object[] { System.Convert.ToString(e.Id), e.Name, n + " / " + 20 });
+                    dgvEmp.Rows.Add(new object[] { System.Convert.ToString(e.Id), e.Name, n + " / " + HipPerm.COUNT });
                 }
                 loading = false;
                 lblMsg.Text = "共 " + emps.Count + " 名员工 (未配置过的按角色给默认值)" + (isMaster ? "  — 您是主管理员: 恒有全部权限, 且可给任何员工开任何权限" : "  — 「数据库备份」仅主管理员可改");
@@ -314,16 +317,16 @@ namespace FenlaLor
             Stash();
             cur = i;
             var e = emps[i];
-            int n = 0; for (int k = 0; k < 20; k++) n += e.V[k];
+            int n = 0; for (int k = 0; k < HipPerm.COUNT; k++) n += e.V[k];
             // If the master lookup throws, the employee is treated as not being the master
             // administrator.
             bool master = false; try { master = BackupDb.IsMaster(e.Id); } catch { }
             bool isAdmEmp = (e.Clase == 1);
-            if (master) n = 20;
-            lblWho.Text = "当前员工:  " + e.Name + "    (ID " + e.Id + " · Clase " + e.Clase + " · 已开 " + n + " / " + 20 + " 项)"
+            if (master) n = HipPerm.COUNT;
+            lblWho.Text = "当前员工:  " + e.Name + "    (ID " + e.Id + " · Clase " + e.Clase + " · 已开 " + n + " / " + HipPerm.COUNT + " 项)"
                 + (master ? "    ★ 主管理员 — 恒有全部权限 (无需配置)" : (e.Exists ? "" : "    ★ 尚未配置, 显示的是按角色给的默认值"))
                 + (isAdmEmp && !isMaster ? "    ★ 管理员的行 — 只有初始管理员能改" : "");
-            for (int k = 0; k < 20; k++)
+            for (int k = 0; k < HipPerm.COUNT; k++)
             {
                 // A toggle is locked for the master administrator, whose rights are fixed. For a
                 // non-master editor it is also locked on any ClaseID 1 row and on the restricted
@@ -342,7 +345,7 @@ namespace FenlaLor
             // Does nothing when no employee has been shown yet, for example right after
             // construction.
             if (cur < 0 || cur >= emps.Count) return;
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < HipPerm.COUNT; i++)
                 if (!toggles[i].ReadOnlyCell) emps[cur].V[i] = toggles[i].Value ? 1 : 0;
         }
 
@@ -369,7 +372,7 @@ namespace FenlaLor
         }
         private void SetAll(bool v)
         {
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < HipPerm.COUNT; i++)
                 if (!toggles[i].ReadOnlyCell) toggles[i].Set(v);
         }
 
@@ -404,15 +407,15 @@ namespace FenlaLor
                 {
                     string cols = "EmpleadoID"; string marks = "?";
                     // Column order follows HipPerm.KEYS, so V[i] goes to KEYS[i]. With EmpleadoID
-                    // first there are 21 placeholders in all.
-                    for (int i = 0; i < 20; i++) { cols += ", " + HipPerm.KEYS[i]; marks += ",?"; }
+                    // first there are COUNT + 1 placeholders in all.
+                    for (int i = 0; i < HipPerm.COUNT; i++) { cols += ", " + HipPerm.KEYS[i]; marks += ",?"; }
                     foreach (var e in emps)
                     {
-                        var args = new object[21];
+                        var args = new object[HipPerm.COUNT + 1];
                         args[0] = e.Id;
-                        for (int i = 0; i < 20; i++) args[i + 1] = e.V[i];
+                        for (int i = 0; i < HipPerm.COUNT; i++) args[i + 1] = e.V[i];
                         // REPLACE rewrites the whole row for every listed employee, whether or not
-                        // it existed, so all 20 columns must carry real values.
+                        // it existed, so all columns must carry real values.
                         Db.Exec(conn, tx, "REPLACE INTO hiperpos_permiso (" + cols + ") VALUES (" + marks + ")", args);
                     }
                     // All employees are committed together. An exception before this point leaves
@@ -424,8 +427,8 @@ namespace FenlaLor
                     // Every listed employee now has a row, so the "not yet configured" note no
                     // longer applies.
                     emps[r].Exists = true;
-                    int n = 0; for (int k = 0; k < 20; k++) n += emps[r].V[k];
-                    dgvEmp.Rows[r].Cells[2].Value = n + " / " + 20;
+                    int n = 0; for (int k = 0; k < HipPerm.COUNT; k++) n += emps[r].V[k];
+                    dgvEmp.Rows[r].Cells[2].Value = n + " / " + HipPerm.COUNT;
                 }
                 lblMsg.ForeColor = Color.FromArgb(30, 126, 70);
                 lblMsg.Text = "已保存 " + emps.Count + " 名员工的权限";

@@ -32,6 +32,7 @@ namespace FenlaLor
         private Button btnPay, btnExport, btnPayFull, btnPayRound, btnExportSel, btnCancelDebt;
         private Label lblPayHint;
         private decimal _curOwe = 0;
+        private decimal _oldAmt = 0;        // 明细金额格编辑前的值（按它定位手工欠款行）
         private int ctxRow = -1;
 
         private List<string[]> _provs = new List<string[]>();
@@ -203,6 +204,7 @@ namespace FenlaLor
             gDetail = MkGrid("明细");
             gDetail.ReadOnly = false;
             // 明细金额改价：单击/回车即编辑，改完直接写回 albaranproveedor.Total / proveedor_fin.Monto
+            gDetail.CellBeginEdit += (s9, e9) => { if (e9.RowIndex >= 0) _oldAmt = Num(Convert.ToString(gDetail.Rows[e9.RowIndex].Cells[5].Value).Replace(",", "")); };
             gDetail.CellEndEdit += (s9, e9) => { if (e9.RowIndex < 0 || e9.ColumnIndex != 5) return; EditDetailAmount(e9.RowIndex); };
             gDetail.CellDoubleClick += (s6, e6) => { if (e6.RowIndex < 0) return; if (e6.ColumnIndex == 4) EditDetailNote(e6.RowIndex); else if (e6.ColumnIndex == 5) gDetail.BeginEdit(true); };
             // Both double-click handlers run. Double-clicking a purchase row's note or amount
@@ -568,6 +570,10 @@ namespace FenlaLor
               .Append(whereD).Append(whereP);
             sb.Append(" UNION ALL ");
             sb.Append("SELECT Fecha, EmpresaID, '退货' AS Tipo, CONVERT(DocumentoNo,CHAR) AS DocNo, COALESCE(Observacion,'') AS Nota, -Total AS Total, 0 AS Desc1, 0 AS Pagado, '' AS PayDate FROM devolucionproveedor WHERE Anulado = 0 ")
+              .Append(whereD).Append(whereP);
+            // 还款：与汇总同口径，只列未挂单号的 pago（挂单号的已计入进货单 PagoTotal）
+            sb.Append(" UNION ALL ");
+            sb.Append("SELECT Fecha, EmpresaID, '还款' AS Tipo, CONVERT(DocumentoNo,CHAR) AS DocNo, COALESCE(Nota,'') AS Nota, Monto AS Total, 0 AS Desc1, Monto AS Pagado, '' AS PayDate FROM proveedor_fin WHERE Tipo='pago' AND DocumentoNo=0 ")
               .Append(whereD).Append(whereP);
             sb.Append(") x LEFT JOIN proveedor p ON p.EmpresaID = x.EmpresaID ORDER BY x.Fecha DESC, x.DocNo DESC");
 
@@ -980,8 +986,7 @@ namespace FenlaLor
             if (string.IsNullOrEmpty(no) || no == "0")
             {
                 // 手工录入行：在 proveedor_fin 原地改
-                decimal tolOrig = v + 0.01m;
-                string cond = "EmpresaID=" + eid + " AND Tipo='compra' AND Abs(Monto-" + tolOrig.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")<0.05";
+                string cond = "EmpresaID=" + eid + " AND Tipo='compra' AND Abs(Monto-" + _oldAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")<0.01";
                 try
                 {
                     Db.Exec("UPDATE proveedor_fin SET Monto=" + v.ToString(System.Globalization.CultureInfo.InvariantCulture) + " WHERE " + cond + " LIMIT 1");

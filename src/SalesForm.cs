@@ -298,7 +298,7 @@ namespace FenlaLor
         private void GoBack()
         {
             if (level == 2) LoadProducts(curProv);
-            else if (level == 1) LoadProviders();
+            else if (level == 1) Load();
             else Close();
         }
     }
