@@ -41,7 +41,7 @@ namespace FenlaLor
             {
                 // Clearing first means a missing or unreadable file leaves an empty dictionary;
                 // errors are swallowed so startup continues with defaults.
-                Ini.Clear();
+                Ini.Clear(); ManualDsn = ""; ManualConn = "";   // 删掉的 conn/dsn 不再生效
                 if (!File.Exists(ConfigPath)) return;
                 foreach (string line in File.ReadAllLines(ConfigPath))
                 {

@@ -17,8 +17,8 @@ namespace FenlaLor;
 /// </summary>
 internal static class PosUpdate
 {
-    /// <summary>更新源（pos.json 及安装包）。</summary>
-    public const string BaseUrl = "https://updates.example/update/";
+    /// <summary>更新源（pos.json 及安装包）；ini update_url 可改，末尾带 /。</summary>
+    public static string BaseUrl { get { string u = (Db.IniGet("update_url") ?? "").Trim(); return u == "" ? "https://updates.example/update/" : u; } }
     /// <summary>
     /// Only manifests signed by the matching private key pass CheckAsync; changing this key rejects
     /// every manifest signed with the old one.
