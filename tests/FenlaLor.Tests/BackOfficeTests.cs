@@ -1,0 +1,291 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using FenlaLor;
+
+namespace FenlaLor.Tests
+{
+    /// <summary>The back office jobs (JOBS.md 1-7, 20, 22-32, 41) through the program's own classes.</summary>
+    public class BackOfficeTests
+    {
+        const string DB = "pos_i8";
+        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+
+        static T F<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
+        static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, Any).Invoke(o, a);
+        static string Stubs => Path.GetFullPath(Path.Combine(TestEnv.Dir, "../../../../../stubs"));
+
+        /// <summary>Runs <paramref name="act"/>; each modal window it opens is handed to <paramref name="onModal"/>
+        /// (message boxes are closed and their text collected).</summary>
+        static List<string> Modal(Action act, Action<Form> onModal = null)
+        {
+            var said = new List<string>();
+            var t = new Timer { Interval = 150 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!f.Modal || !f.Visible) continue;
+                    if (f.GetType().Name == "MessageBoxForm")
+                    {
+                        said.Add(string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)) + " " + f.Text);
+                        f.Close();
+                    }
+                    else onModal?.Invoke(f);
+                }
+            };
+            t.Start();
+            try { act(); } finally { t.Stop(); t.Dispose(); }
+            return said;
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+            int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
+        }
+
+        /// <summary>Starts a stand-in from stubs/ on a free port and waits until it answers.</summary>
+        static Process Stub(string folder, out int port, string args = "")
+        {
+            port = FreePort();
+            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, folder, "server.py") + "\" --port " + port + " " + args)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            for (int i = 0; i < 50; i++)
+            {
+                try { using (var c = new TcpClient("127.0.0.1", port)) return p; } catch { System.Threading.Thread.Sleep(100); }
+            }
+            return p;
+        }
+
+        [Fact]
+        public void Start_ConfigAndConnStrPrecedence()
+        {
+            TestEnv.UseDb(DB, false, "conn=Driver={MySQL ODBC 3.51 Driver};Server=10.9.9.9;Database=x", "dsn=otra");
+            Assert.Contains("Server=10.9.9.9", Db.ConnStr);
+            Assert.EndsWith(";charset=gb2312", Db.ConnStr);
+            TestEnv.UseDb(DB, false, "dsn=otra");
+            Assert.Equal("Dsn=otra;charset=gb2312", Db.ConnStr);
+            // once conn/dsn are gone from the ini, the db* keys apply again
+            TestEnv.UseDb(DB);
+            Assert.Contains("Server=127.0.0.1;Port=3307;Database=" + DB + ";Uid=zhaocai", Db.ConnStr);
+        }
+
+        [Fact]
+        public void Start_TrialGateCountsDaysFromTheOldestStart()
+        {
+            TestEnv.UseDb(DB);
+            string f = Path.Combine(TestEnv.Dir, "pos_trial.dat");
+            try
+            {
+                Assert.True(PosLicense.GateEnabled());
+                PosLicense.Clear();
+                Assert.False(PosLicense.Registered(out _, out _, out string err));
+                Assert.Equal("Sin registrar", err);
+                File.WriteAllText(f, DateTime.Today.AddDays(-10).ToString("yyyyMMdd"));
+                Assert.Equal(PosLicense.TrialDays - 10, PosLicense.TrialDaysLeft());
+                File.WriteAllText(f, DateTime.Today.AddDays(-45).ToString("yyyyMMdd"));
+                Assert.Equal(0, PosLicense.TrialDaysLeft());
+            }
+            finally { File.Delete(f); }
+        }
+
+        [Fact]
+        public void AdminLogin_SetsTheAdminIdentityWhileTheMenuIsOpen()
+        {
+            TestEnv.Installed(DB);
+            var lf = new LoginForm();
+            int seenId = -1; string seenName = null; string refused = null;
+            Modal(() => Call(lf, "EnterAdminMode"), f =>
+            {
+                if (f is AdminLoginForm al)
+                {
+                    F<TextBox>(al, "txtUser").Text = "admin";
+                    F<TextBox>(al, "txtPwd").Text = refused == null ? "mala" : "1234";
+                    Call(al, "DoLogin");
+                    if (refused == null) refused = F<Label>(al, "lblMsg").Text;
+                }
+                else if (f is AdminMenuForm m)
+                {
+                    seenId = Program.AdminId; seenName = Program.AdminName;
+                    foreach (var pg in new[] { "PermForm", "AuditForm", "StoreSetForm", "ServerForm", "NavSetForm", "CashierMachineForm", "PointsRuleForm" })
+                        Call(m, "ShowPage", pg, pg);
+                    m.Close();
+                }
+            });
+            Assert.Equal("账号或密码错误, 或该账号不是管理员", refused);
+            Assert.Equal(1, seenId);
+            Assert.Equal("admin", seenName);
+            Assert.Equal(0, Program.AdminId);
+        }
+
+        [Fact]
+        public void Employee_GrantedPermissionsOnly()
+        {
+            TestEnv.Installed(DB);
+            Db.Exec("DELETE FROM empleado WHERE Nombre='cajera8'");
+            var add = new AddEmpForm();
+            F<TextBox>(add, "tbName").Text = "cajera8";
+            F<TextBox>(add, "tbPwd1").Text = "888"; F<TextBox>(add, "tbPwd2").Text = "888";
+            Call(add, "DoSave");
+            Assert.True(add.Saved);
+            int id = add.NewId;
+
+            var pf = new PermForm(new Cashier(1, "admin"));
+            Call(pf, "LoadAll");
+            int row = -1;
+            var emps = (System.Collections.IList)pf.GetType().GetField("emps", Any).GetValue(pf);
+            for (int i = 0; i < emps.Count; i++) if ((int)emps[i].GetType().GetField("Id").GetValue(emps[i]) == id) row = i;
+            Call(pf, "ShowEmp", row);
+            Call(pf, "SetAll", false);
+            var toggles = F<List<PermToggle>>(pf, "toggles");
+            toggles[Array.IndexOf(HipPerm.KEYS, "VerCosto")].Set(true);
+            toggles[Array.IndexOf(HipPerm.KEYS, "Descuento")].Set(true);
+            Call(pf, "SaveAll");
+
+            Assert.True(HipPerm.Allowed(id, "VerCosto"));
+            Assert.True(HipPerm.Allowed(id, "Descuento"));
+            Assert.False(HipPerm.Allowed(id, "VerVentas"));
+            Assert.False(HipPerm.Allowed(id, "Devolucion"));
+            Assert.False(HipPerm.Allowed(id, "NoSuchKey"));
+            Assert.True(HipPerm.Allowed(1, "VerVentas"));       // the master admin holds all
+            Assert.Equal("添加员工", Db.Text("SELECT Tipo FROM hiperpos_audit WHERE Detalle LIKE 'ID " + id + ": cajera8%'"));
+        }
+
+        [Fact]
+        public void Audit_RowsShowWithTheAdmin()
+        {
+            TestEnv.Installed(DB);
+            Program.AdminId = 1; Program.AdminName = "admin";
+            try { Assert.True(AuditLog.Log("进入管理员模式", "prueba-i8")); }
+            finally { Program.AdminId = 0; Program.AdminName = ""; }
+            var af = new AuditForm();
+            F<TextBox>(af, "txtKey").Text = "prueba-i8";
+            Call(af, "Load5");
+            var dgv = F<DataGridView>(af, "dgv");
+            Assert.True(dgv.Rows.Count > 0);
+            Assert.Equal("进入管理员模式", dgv.Rows[0].Cells[2].Value);
+            Assert.Contains("admin", Convert.ToString(dgv.Rows[0].Cells[8].Value));
+        }
+
+        [Fact]
+        public void SupplierFinance_BillPaymentAndReturnShow()
+        {
+            TestEnv.Installed(DB);
+            foreach (var t in new[] { "albaranproveedor", "devolucionproveedor", "proveedor_fin" }) Db.Exec("DELETE FROM " + t + " WHERE EmpresaID=880");
+            Db.Exec("REPLACE INTO proveedor (EmpresaID, NombreCN, NombreES) VALUES (880, '测试供应商', 'Prov i8')");
+            Db.Exec("INSERT INTO albaranproveedor (DocumentoNo, EmpresaID, Fecha, Total, DescuentoTotal, PagoTotal, Anulado) VALUES (88001, 880, CURDATE(), 1000, 0, 0, 0)");
+            var pf = new ProvFinanceForm();
+            Call(pf, "SelectProviderById", "880");
+            var cbKind = F<ComboBox>(pf, "cbPayKind");
+            foreach (var (kind, amt) in new[] { (0, "300"), (2, "120"), (1, "500") })
+            {
+                cbKind.SelectedIndex = kind;
+                F<TextBox>(pf, "tbPayAmt").Text = amt;
+                Assert.Contains(Modal(() => Call(pf, "SavePayment")), s => s.Contains("已记录") || s.Contains("已录入"));
+            }
+            var g = F<DataGridView>(pf, "gDetail");
+            var kinds = g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[2].Value + " " + r.Cells[5].Value).ToList();
+            Assert.Contains("进货 1,000.00", kinds.Select(k => k.Replace("$", "")));
+            Assert.Contains(kinds, k => k.StartsWith("还款") && k.Contains("300"));
+            Assert.Contains(kinds, k => k.StartsWith("退货") && k.Contains("120"));
+            Assert.Equal(1000m + 500m - 300m - 120m, F<decimal>(pf, "_curOwe"));
+
+            // the manual debt's amount is edited in place (found by its old amount)
+            int ri = g.Rows.Cast<DataGridViewRow>().First(r => r.Cells[2].Value.Equals("进货") && Convert.ToString(r.Cells[3].Value) == "0").Index;
+            pf.GetType().GetField("_oldAmt", Any).SetValue(pf, 500m);
+            g.Rows[ri].Cells[5].Value = "450";
+            Call(pf, "EditDetailAmount", ri);
+            Assert.Equal("450.00", Db.Text("SELECT CONVERT(Monto,CHAR) FROM proveedor_fin WHERE EmpresaID=880 AND Tipo='compra'"));
+        }
+
+        [Fact]
+        public void Members_PointsAdjustAndLedger()
+        {
+            TestEnv.Installed(DB);
+            Mbr.EnsureTables();
+            var m = new Member { Name = "Cliente i8", Card = "", Puntos = 0 };
+            Assert.True(Mbr.Save(m, out string err) > 0, err);
+            var pa = new PointsAdjustForm(m, new Cashier(1, "admin"));
+            F<TextBox>(pa, "txtDelta").Text = "30";
+            Call(pa, "Do");
+            Assert.Equal(DialogResult.OK, pa.DialogResult);
+            F<RadioButton>(pa, "rbSub").Checked = true;
+            F<TextBox>(pa, "txtDelta").Text = "50";
+            Assert.Contains(Modal(() => Call(pa, "Do")), s => s.Contains("积分不足 (当前 30)"));
+            Assert.Equal(30, Mbr.Get(m.Id).Puntos);
+            var led = Mbr.Ledger(m.Id, 10);
+            Assert.Single(led);
+            Assert.Equal("admin", led[0][7]);
+        }
+
+        [Fact]
+        public void BranchPanel_ShowsTheStandInBranchFigures()
+        {
+            TestEnv.Installed(DB);
+            string tk = Path.Combine(TestEnv.Dir, "i8_tickets.csv");
+            string d0 = DateTime.Today.ToString("yyyy-MM-dd"), d1 = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
+            File.WriteAllLines(tk, new[] { "1," + d1 + ",Efectivo,1,10.50,1", "2," + d0 + ",Efectivo,2,20.00,1", "3," + d0 + ",Tarjeta,1,5.25,1" });
+            var api = Stub("xcm-branch", out int p1, "--tickets \"" + tk + "\"");
+            var old = Stub("xcm-branch", out int p2, "--key otra --user admin:1:1234 --tickets \"" + tk + "\"");
+            try
+            {
+                Db.Exec("DELETE FROM xcm_tiendas");
+                using (var c = Db.Open())
+                    Db.Exec(c, null, "INSERT INTO xcm_tiendas (nombre, ip, lan, username, password, orden) VALUES ('API', '', ?, '', '', 1), ('WEB', ?, '', 'admin', '1234', 2)",
+                        "127.0.0.1:" + p1, "127.0.0.1:" + p2);
+                var f = new XcmPanelForm();
+                Call(f, "Load");
+                var g = F<DataGridView>(f, "dgv");
+                Assert.Equal(2, g.Rows.Count);
+                foreach (DataGridViewRow r in g.Rows)
+                {
+                    Assert.Equal("1", r.Cells[1].Value);
+                    Assert.Equal("2", r.Cells[3].Value);
+                    Assert.Contains("25.25", Convert.ToString(r.Cells[4].Value));
+                }
+                Assert.Equal("✔ 局域网", g.Rows[0].Cells[5].Value);
+                Assert.Equal("✔ 网页", g.Rows[1].Cells[5].Value);
+            }
+            finally { api.Kill(); old.Kill(); File.Delete(tk); }
+        }
+
+        [Fact]
+        public void Licence_BadTokenRefusedAndServerRefuses()
+        {
+            var srv = Stub("licence", out int port);
+            try
+            {
+                TestEnv.UseDb(DB, false, "activ_url=http://127.0.0.1:" + port + "/ract.asp");
+                var lf = new LicenseForm("");
+                var code = F<TextBox>(lf, "tbCode"); var msg = F<Label>(lf, "lblMsg");
+                code.Text = "no-es-un-codigo";
+                Call(lf, "Activar");
+                Assert.Equal("Codigo rechazado: Formato de codigo invalido", msg.Text);
+                code.Text = "ZC1." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(PosLicense.MachineCode() + "|Cliente|")) + ".MAYCAQECAQE";
+                Call(lf, "Activar");
+                Assert.Equal("Codigo rechazado: Firma invalida", msg.Text);
+                Call(lf, "RemoteRegister");
+                Assert.Equal("本机授权已被撤销，请联系供应商。", msg.Text);
+                Assert.False(PosLicense.Registered(out _, out _, out _));
+            }
+            finally { srv.Kill(); }
+        }
+
+        [Fact]
+        public void Update_UnsignedManifestIsRefused()
+        {
+            var srv = Stub("update", out int port);
+            try
+            {
+                TestEnv.UseDb(DB, false, "update_url=http://127.0.0.1:" + port + "/update/");
+                Assert.Equal("http://127.0.0.1:" + port + "/update/", PosUpdate.BaseUrl);
+                var ex = Assert.ThrowsAny<Exception>(() => PosUpdate.CheckAsync().GetAwaiter().GetResult());
+                Assert.Equal("版本清单签名不对 (不是总店发布的)", ex.Message);
+            }
+            finally { srv.Kill(); }
+        }
+    }
+}
