@@ -367,6 +367,8 @@ namespace FenlaLor
         }
 
         // 数字解析: 去掉逗号后先按不变区域, 再按当前区域解析
+        public static decimal ParseDec(string s) { return ParseDec(s, 0m); }
+
         public static decimal ParseDec(string s, decimal def)
         {
             if (s == null) return def;

@@ -705,15 +705,8 @@ namespace FenlaLor
                     WindowStyle = ProcessWindowStyle.Hidden,
                     RedirectStandardOutput = true,
                 };
-                // 每个参数单独传, 引号由系统负责
-                psi.ArgumentList.Add("--cli");
-                psi.ArgumentList.Add("--src");
-                psi.ArgumentList.Add(doc);
-                psi.ArgumentList.Add("--extract-to");
-                psi.ArgumentList.Add(docDir);
-                psi.ArgumentList.Add("--dry");
-                psi.ArgumentList.Add("--log");
-                psi.ArgumentList.Add(logFile);
+                // 路径参数加引号传
+                psi.Arguments = "--cli --src \"" + doc + "\" --extract-to \"" + docDir + "\" --dry --log \"" + logFile + "\"";
                 using (var p = Process.Start(psi))
                 {
                     // 900000 ms is the 15-minute limit. The tool is started with --dry, so it only

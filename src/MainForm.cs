@@ -77,7 +77,7 @@ namespace FenlaLor
             Panel top = new Panel();
             top.Dock = DockStyle.Top;
             top.Height = 68;
-            top.BackColor = GarlelixTheme.Primary;
+            top.BackColor = ZcbTheme.Primary;
             Controls.Add(top);
 
             Label brand = new Label();
@@ -163,7 +163,7 @@ namespace FenlaLor
             lblCount = new Label();
             lblCount.Text = "0";
             lblCount.Font = new Font("Microsoft YaHei", 17, FontStyle.Bold);
-            lblCount.ForeColor = GarlelixTheme.Primary;
+            lblCount.ForeColor = ZcbTheme.Primary;
             lblCount.SetBounds(PAY_MARGIN, 86, 296, 30);
             lblCount.TextAlign = ContentAlignment.MiddleRight;
             right.Controls.Add(lblCount);
@@ -300,7 +300,7 @@ namespace FenlaLor
             btnKeyHandle.Text = "功\n能";
             btnKeyHandle.SetBounds(12, 8, 51, 84);
             btnKeyHandle.FlatStyle = FlatStyle.Flat;
-            btnKeyHandle.BackColor = GarlelixTheme.Primary;
+            btnKeyHandle.BackColor = ZcbTheme.Primary;
             btnKeyHandle.ForeColor = Color.White;
             btnKeyHandle.Font = new Font("Microsoft YaHei", 11, FontStyle.Bold);
             btnKeyHandle.Click += delegate
@@ -325,7 +325,7 @@ namespace FenlaLor
             lblLastDetail.SetBounds(110, 8, 700, 54);
             lblLastDetail.Anchor = AnchorStyles.Left | AnchorStyles.Top;
             lblLastDetail.Font = new Font("Microsoft YaHei", 10);
-            lblLastDetail.ForeColor = GarlelixTheme.Primary;
+            lblLastDetail.ForeColor = ZcbTheme.Primary;
             botBar.Controls.Add(lblLastDetail);
 
             btnAdminMode = new Button();
@@ -339,7 +339,7 @@ namespace FenlaLor
             btnFactura.Text = Lang.T("电子发票");
             btnFactura.Font = new Font("Microsoft YaHei", 10);
             btnFactura.FlatStyle = FlatStyle.Flat;
-            btnFactura.BackColor = GarlelixTheme.Primary;
+            btnFactura.BackColor = ZcbTheme.Primary;
             btnFactura.ForeColor = Color.White;
             btnFactura.SetBounds(1120, 100, 170, 30);
             btnFactura.Click += delegate { OpenFactura(); };

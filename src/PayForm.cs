@@ -52,7 +52,7 @@ namespace FenlaLor
             Controls.Add(boxes);
             lblPaid = Kv(boxes, 8, Lang.T("已收"), Color.FromArgb(30, 126, 70));
             lblRemain = Kv(boxes, 212, Lang.T("待收"), Color.FromArgb(211, 32, 32));
-            lblChg = Kv(boxes, 416, Lang.T("找零"), GarlelixTheme.Primary);
+            lblChg = Kv(boxes, 416, Lang.T("找零"), ZcbTheme.Primary);
 
             // 支付方式切换
             btnTabCash = new Button { Text = Lang.T("现金 Efectivo"), Bounds = new Rectangle(20, 120, 118, 40), FlatStyle = FlatStyle.Flat, Font = new Font("Microsoft YaHei", 11F, FontStyle.Bold) };

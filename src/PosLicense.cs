@@ -56,12 +56,13 @@ namespace FenlaLor
                 byte[] cuerpo = UnB64u(p[1]);
                 byte[] firma = UnB64u(p[2]);
 
-                using (ECDsa ec = ECDsa.Create())
+                // Mono 的 ECDsa 未实现: 用 BouncyCastle 验证 (P-256, SHA-256, P1363 格式签名)
                 {
-                    int rd;
-                    ec.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PUB), out rd);
+                    var ec = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+                    ec.Init(false, Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(Convert.FromBase64String(PUB)));
                     byte[] conv = DerToP1363(firma, 32);
-                    if (!ec.VerifyData(cuerpo, conv, HashAlgorithmName.SHA256)) { err = "Firma invalida"; return false; }
+                    ec.BlockUpdate(cuerpo, 0, cuerpo.Length);
+                    if (!ec.VerifySignature(conv)) { err = "Firma invalida"; return false; }
                 }
 
                 string[] c = Encoding.UTF8.GetString(cuerpo).Split('|');

@@ -163,7 +163,7 @@ internal static class PosUpdate
     /// <summary>显示进度并下载、校验、替换、重启。成功后不会返回。</summary>
     public static void Run(IWin32Window owner, Info info)
     {
-        string? exe = Environment.ProcessPath;
+        string? exe = System.Reflection.Assembly.GetEntryAssembly()?.Location;
         if (string.IsNullOrEmpty(exe))
             exe = Path.Combine(AppContext.BaseDirectory, "QuaneVio.exe");
         string dir = Path.GetDirectoryName(exe)!;
@@ -221,8 +221,8 @@ internal static class PosUpdate
                             {
                                 using var fs = File.OpenRead(dest);
                                 using var sha = SHA256.Create();
-                                string local = Convert.ToHexString(
-                                    await Task.Run(() => sha.ComputeHash(fs)));
+                                string local = BitConverter.ToString(
+                                    await Task.Run(() => sha.ComputeHash(fs))).Replace("-", "");
                                 if (string.Equals(local, fe.Sha256, StringComparison.OrdinalIgnoreCase))
                                     need = false;
                             }
@@ -231,7 +231,7 @@ internal static class PosUpdate
                                 // 先把整个文件下载到内存, 再一次性覆盖,
                                 // 避免下载中途程序占用文件导致写入失败。
                                 data = await hc.GetByteArrayAsync(BaseUrl + "files/" + fe.Path);
-                                string gotHash = Convert.ToHexString(SHA256.HashData(data));
+                                string gotHash = BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "");
                                 if (!string.Equals(gotHash, fe.Sha256, StringComparison.OrdinalIgnoreCase))
                                     throw new Exception(Lang.T("下载的文件校验不对, 没有更新 (请重试)"));
                                 try
@@ -286,7 +286,7 @@ internal static class PosUpdate
                 using (var fs = File.OpenRead(tmp))
                 using (var sha = SHA256.Create())
                 {
-                    got1 = Convert.ToHexString(await Task.Run(() => sha.ComputeHash(fs)));
+                    got1 = BitConverter.ToString(await Task.Run(() => sha.ComputeHash(fs))).Replace("-", "");
                 }
                 // Both the declared size and the hash must match, so a manifest without size or
                 // hash always fails here.
@@ -352,7 +352,7 @@ internal static class PosUpdate
     {
         string baseDir = Path.GetFullPath(dir);
         // The trailing separator stops a sibling such as "app2" from matching the root "app".
-        string root = baseDir.EndsWith(Path.DirectorySeparatorChar) ? baseDir : baseDir + Path.DirectorySeparatorChar;
+        string root = baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? baseDir : baseDir + Path.DirectorySeparatorChar;
         string dest = Path.GetFullPath(Path.Combine(baseDir, relPath.Replace('/', Path.DirectorySeparatorChar)));
         // Comparison is case-insensitive to match Windows paths; "..\x" or absolute paths resolve
         // outside and are rejected.
@@ -368,7 +368,7 @@ internal static class PosUpdate
     {
         try
         {
-            string? exe = Environment.ProcessPath;
+            string? exe = System.Reflection.Assembly.GetEntryAssembly()?.Location;
             if (string.IsNullOrEmpty(exe)) return;
             // 临时下载文件固定放在 exe 同目录
             string td = Path.Combine(Path.GetDirectoryName(exe)!, "QuaneVio.exe.download");

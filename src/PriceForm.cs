@@ -108,7 +108,7 @@ namespace FenlaLor
         void Sec(string text, ref int y)
         {
             y += 6;
-            var h = new Label { Text = "— " + text + " —", Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), ForeColor = GarlelixTheme.Primary, Left = 10, Top = y, Width = 700, Height = 22 };
+            var h = new Label { Text = "— " + text + " —", Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), ForeColor = ZcbTheme.Primary, Left = 10, Top = y, Width = 700, Height = 22 };
             editPanel.Controls.Add(h); y += 28;
         }
         // simple label+textbox row in editPanel

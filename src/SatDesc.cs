@@ -83,7 +83,7 @@ namespace FenlaLor
                     string b64 = b64Only.Substring(firstNl + 1, endHeader - firstNl - 1)
                                         .Replace("\r", "").Replace("\n", "");
                     RSA r = RSA.Create();
-                    r.ImportRSAPrivateKey(Convert.FromBase64String(b64), out int _);
+                    r.ImportParameters(Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(new Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters(Org.BouncyCastle.Asn1.Pkcs.RsaPrivateKeyStructure.GetInstance(Convert.FromBase64String(b64)))));
                     return r;
                 }
                 else
@@ -91,7 +91,7 @@ namespace FenlaLor
                     // Anything without a PEM header is treated as DER-encoded encrypted PKCS#8,
                     // opened with the password.
                     RSA r = RSA.Create();
-                    r.ImportEncryptedPkcs8PrivateKey(pwd.ToCharArray(), raw, out int _);
+                    r.ImportParameters(Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters((Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)Org.BouncyCastle.Security.PrivateKeyFactory.DecryptKey(pwd.ToCharArray(), raw)));
                     return r;
                 }
             }
@@ -162,7 +162,7 @@ namespace FenlaLor
                 int pad = sn.Length % 2;
                 byte[] bytes = new byte[(sn.Length + 1) / 2];
                 for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(sn.Substring(pad + i * 2, 2), 16);
-                BigInteger bi = new BigInteger(bytes, isUnsigned: true, isBigEndian: true);
+                BigInteger bi = new BigInteger(Enumerable.Reverse(bytes).Concat(new byte[] { 0 }).ToArray());
                 return bi.ToString(CultureInfo.InvariantCulture);
             }
             catch { return "0"; }

@@ -42,7 +42,7 @@ namespace FenlaLor
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             Controls.Add(root);
 
-            root.Controls.Add(new Label { Text = "库存管理   STOCK TOTAL", Font = new Font("Microsoft YaHei", 16, FontStyle.Bold), ForeColor = GarlelixTheme.Primary, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 0);
+            root.Controls.Add(new Label { Text = "库存管理   STOCK TOTAL", Font = new Font("Microsoft YaHei", 16, FontStyle.Bold), ForeColor = ZcbTheme.Primary, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 0);
 
             var bar = new Panel { Dock = DockStyle.Fill };
             root.Controls.Add(bar, 0, 1);
@@ -109,7 +109,7 @@ namespace FenlaLor
             g.Columns.Add("mayor", "批发价"); g.Columns[7].Width = 90;
             g.Columns.Add("vtas", "销量"); g.Columns[8].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             for (int i = 3; i <= 8; i++) g.Columns[i].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
-            g.Columns[0].DefaultCellStyle.ForeColor = GarlelixTheme.Primary;
+            g.Columns[0].DefaultCellStyle.ForeColor = ZcbTheme.Primary;
             g.Columns[0].DefaultCellStyle.Font = new Font("Microsoft YaHei", 11f, FontStyle.Bold);
             g.ColumnHeaderMouseClick += (s, e) =>
             {
