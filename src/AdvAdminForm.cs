@@ -491,7 +491,7 @@ namespace FenlaLor
             if (!Confirm("清除商品图片", "删除全部商品图片（" + n + " 张）？\n\n会先把图片表完整导出备份。")) return;
             try
             {
-                string f = Adv.Export("dibujo_all", "SELECT DibujoID, Dibujo FROM dibujo", 2);
+                string f = Adv.Export("dibujo_all", "SELECT DibujoID, HEX(Dibujo) FROM dibujo", 2);
                 // The link rows go first, then the images, then every product's DibujoID is reset
                 // to 0 so nothing points at a deleted image.
                 Db.Exec("DELETE FROM articulodibujo");     // 商品↔图片 关联
@@ -549,7 +549,7 @@ namespace FenlaLor
                     // lines are skipped without counting as failures.
                     if (i == 0 && ln.StartsWith("ArticuloID")) continue;   // 表头
                     if (ln.Trim() == "") continue;
-                    string[] f = ln.Split(',');
+                    string[] f = new Microsoft.VisualBasic.FileIO.TextFieldParser(new StringReader(ln)) { Delimiters = new[] { "," }, HasFieldsEnclosedInQuotes = true }.ReadFields();
                     // Fewer than 8 fields counts as a failure. Fields 1 and 2 (barcode, name) are
                     // never used.
                     if (f.Length < 8) { bad++; continue; }

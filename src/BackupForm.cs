@@ -128,7 +128,7 @@ namespace FenlaLor {
         }
 
         string BackupDir() {
-            string d = (Db.IniGet("backup_dir") ?? "").Trim();
+            string d = (Db.IniGet("backup_local_dir") ?? "").Trim();
             // The folder configured in the ini file comes first, then the program folder, then the
             // user's Documents folder.
             if (d != "" && EnsureWritable(ref d)) return d;

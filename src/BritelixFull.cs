@@ -233,7 +233,6 @@ public static class BritelixFull
                 startInfo.RedirectStandardError = true;
                 startInfo.StandardOutputEncoding = Encoding.UTF8;
                 startInfo.StandardErrorEncoding = Encoding.UTF8;
-                startInfo.StandardInputEncoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
                 using (Process process = new Process())
                 {
                     process.StartInfo = startInfo;
@@ -275,7 +274,8 @@ public static class BritelixFull
                     process.BeginErrorReadLine();
                     try
                     {
-                        process.StandardInput.Write(sqlBuf.ToString());
+                        byte[] sqlBytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(sqlBuf.ToString());
+                        process.StandardInput.BaseStream.Write(sqlBytes, 0, sqlBytes.Length);
                         process.StandardInput.Close();
                     }
                     catch (IOException)
