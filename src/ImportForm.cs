@@ -1049,20 +1049,20 @@ namespace FenlaLor
             decimal rm = MarginVal(), mm = MarginMayVal();   // 零售利润%, 批发利润%
             int round = cbRound == null ? 0 : Math.Max(0, cbRound.SelectedIndex);
             int changed = 0;
+            int cc = maps[7].SelectedIndex - 1, rc = maps[8].SelectedIndex - 1, mc = maps[9].SelectedIndex - 1;   // 进货价/零售价/批发价映射到的列
             for (int r = 1; r < data.Count; r++)
             {
                 string[] row = data[r];
-                // Rows shorter than 10 cells have nowhere to put both prices and are left
-                // unchanged.
-                if (row == null || row.Length <= 9) continue;
-                decimal cost = Util.ParseDec(row[7], 0m);   // 按 Excel 里的进货价算
+                // Rows too short for the mapped cost, retail and wholesale columns are left unchanged.
+                if (row == null || cc < 0 || row.Length <= Math.Max(cc, Math.Max(rc, mc))) continue;
+                decimal cost = Util.ParseDec(row[cc], 0m);   // 按 Excel 里的进货价算
                 // Rows with zero, blank or non-numeric cost keep their file prices.
                 if (cost <= 0) continue;
                 // This writes into data, so the file's prices are replaced. For example, cost 4.20
                 // with 100% margin and "进位到整数" gives 8.40, which rounds up to 9.
-                row[8] = RoundPrice(cost * (1 + rm / 100m), round).ToString("0.##", CultureInfo.InvariantCulture);
+                if (rc >= 0) row[rc] = RoundPrice(cost * (1 + rm / 100m), round).ToString("0.##", CultureInfo.InvariantCulture);
                          // 零售价 = 进货价 × (1 + 零售利润%)
-                row[9] = RoundPrice(cost * (1 + mm / 100m), round).ToString("0.##", CultureInfo.InvariantCulture);
+                if (mc >= 0) row[mc] = RoundPrice(cost * (1 + mm / 100m), round).ToString("0.##", CultureInfo.InvariantCulture);
                          // 批发价 = 进货价 × (1 + 批发利润%)
                 changed++;
             }
@@ -1529,7 +1529,7 @@ namespace FenlaLor
                     if (obs.Length > 200) obs = obs.Substring(0, 200);
                     // 单据表头
                     Db.Exec(c, t, "INSERT INTO albaranproveedor (DocumentoNo, EmpresaID, SucursalID, ReglaIVA, IVASerie, PrecioUsado, Total, CantidadTotal, LineaTotal, Fecha, FechaEntrada, TiempoUltimoActualizar, AlmacenID, OperadorID, Observacion) VALUES (?, ?, 0, 0, 1, 10, ?, ?, ?, ?, NOW(), NOW(), 1, ?, ?)",
-                        doc, ProvID(ProvVal()).ToString(CultureInfo.InvariantCulture), totalAmt.ToString(CultureInfo.InvariantCulture), totalQty.ToString(CultureInfo.InvariantCulture), okLines.Count.ToString(CultureInfo.InvariantCulture), fecha, Program.AdminId.ToString(CultureInfo.InvariantCulture), obs);
+                        doc, ProvID(ProvVal()).ToString(CultureInfo.InvariantCulture), totalAmt.ToString(CultureInfo.InvariantCulture), totalQty.ToString(CultureInfo.InvariantCulture), okLines.Count.ToString(CultureInfo.InvariantCulture), fecha, admin.Id.ToString(CultureInfo.InvariantCulture), obs);
                     int idx = 0;
                     foreach (string[] v in okLines)
                     {
@@ -1805,7 +1805,7 @@ namespace FenlaLor
                 {
                     if (i >= 7 ? old[i].Trim() != nv[i].Trim() : Dec(old[i]) != Dec(nv[i]))
                     {
-                        AuditLog.Price(c, tx, aid, names[i], old[i], nv[i], Program.AdminId, "", fuente);
+                        AuditLog.Price(c, tx, aid, names[i], old[i], nv[i], admin.Id, admin.Name, fuente);
                         changed++;
                         // The detail text is capped near 3000 characters, and once past the cap
                         // further lines are dropped silently.

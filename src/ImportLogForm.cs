@@ -48,7 +48,7 @@ namespace FenlaLor
             {
                 // The table is created on first open so the query below does not fail on a
                 // database with no import history yet.
-                Db.Exec("CREATE TABLE IF NOT EXISTS hiperpos_import (ID INT AUTO_INCREMENT PRIMARY KEY, FechaHora DATETIME, FileName VARCHAR(255), Added INT, Ids TEXT, Status VARCHAR(20))");
+                Db.Exec("CREATE TABLE IF NOT EXISTS hiperpos_import (ID INT AUTO_INCREMENT PRIMARY KEY, FechaHora DATETIME, FileName VARCHAR(255), Added INT, Ids TEXT, OldData TEXT, Status VARCHAR(20), DocNo VARCHAR(32) DEFAULT '')");
                 foreach (var r in Db.Rows("SELECT CONVERT(ID,CHAR(20)), CONVERT(FechaHora,CHAR(30)), FileName, "
                     + "CONVERT(Added,CHAR(20)), IFNULL(Status,''), IFNULL(DocNo,'') FROM hiperpos_import ORDER BY ID DESC LIMIT 100", 6))
                     dgv.Rows.Add(r[0], r[1], r[2], r[3], r[4], r[5]);
