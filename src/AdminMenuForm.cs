@@ -410,7 +410,7 @@ namespace FenlaLor
                     return new PermForm(admin);
                 case "DailyForm":
                     var dlg = new DailyForm();
-                    dlg.FormClosed += (s2, e2) => { };
+                    dlg.FormClosed += (s2, e2) => OpenDaily(dlg);
                     return dlg;
                 case "RealTimeForm":
                     return new RealTimeForm();
@@ -621,13 +621,14 @@ namespace FenlaLor
             }
         }
 
-        void OpenDaily()
+        void OpenDaily(DailyForm shown = null)
         {
             // The Cierre form is opened only after the daily dialog has closed with WantCierre
-            // set. Both dialogs are disposed when their using blocks end.
-            using (var dlg = new DailyForm())
+            // set (the page embedded in the menu passes its own, already closed). Both dialogs are
+            // disposed when their using blocks end.
+            using (var dlg = shown ?? new DailyForm())
             {
-                dlg.ShowDialog(this);
+                if (shown == null) dlg.ShowDialog(this);
                 if (dlg.WantCierre)
                 {
                     using (var f = new CierreMainForm(admin.Id, admin.Name))

@@ -1,0 +1,105 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.Windows.Forms;
+
+namespace FenlaLor
+{
+    // 代金券管理 (cupon): 发券、列表、作废。收银时 PayForm 按券号读取, 用过即标 Usado=1。
+    internal class CuponForm : Form
+    {
+        readonly Cashier admin;
+        TextBox tbImp, tbMin; DateTimePicker dtpCad; NumericUpDown nudN; DataGridView dgv; Label lblMsg;
+
+        public CuponForm(Cashier a)
+        {
+            admin = a;
+            Text = Lang.Tr("代金券管理");
+            ClientSize = new Size(1000, 660);
+            StartPosition = FormStartPosition.CenterParent;
+            Font = new Font("Microsoft YaHei", 10.5f);
+            Controls.Add(new Label { Text = Lang.Tr("代金券管理"), Left = 16, Top = 10, Width = 400, Height = 32, Font = new Font("Microsoft YaHei", 15f, FontStyle.Bold) });
+            Controls.Add(new Label { Text = Lang.Tr("面额"), Left = 16, Top = 58, Width = 50, Height = 22 });
+            tbImp = new TextBox { Left = 66, Top = 54, Width = 100 }; Controls.Add(tbImp);
+            Controls.Add(new Label { Text = Lang.Tr("最低消费"), Left = 180, Top = 58, Width = 80, Height = 22 });
+            tbMin = new TextBox { Left = 262, Top = 54, Width = 100, Text = "0" }; Controls.Add(tbMin);
+            Controls.Add(new Label { Text = Lang.Tr("有效期至"), Left = 376, Top = 58, Width = 80, Height = 22 });
+            // 不勾选 = 永不过期
+            dtpCad = new DateTimePicker { Left = 458, Top = 54, Width = 160, Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd", ShowCheckBox = true, Checked = false, Value = DateTime.Today.AddMonths(3) };
+            Controls.Add(dtpCad);
+            Controls.Add(new Label { Text = Lang.Tr("张数"), Left = 630, Top = 58, Width = 50, Height = 22 });
+            nudN = new NumericUpDown { Left = 682, Top = 54, Width = 70, Minimum = 1, Maximum = 500, Value = 1 }; Controls.Add(nudN);
+            var bIss = new Button { Text = Lang.Tr("发券"), Left = 770, Top = 50, Width = 100, Height = 34, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(30, 126, 70), ForeColor = Color.White };
+            bIss.Click += (s, e) => Issue(); Controls.Add(bIss);
+            dgv = new DataGridView { Left = 16, Top = 98, Width = 968, Height = 490, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, BackgroundColor = Color.White, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
+            foreach (var h in new[] { "券号", "面额", "最低消费", "有效期至", "状态", "使用时间" }) dgv.Columns.Add(h, Lang.Tr(h));
+            Controls.Add(dgv);
+            lblMsg = new Label { Left = 16, Top = 594, Width = 700, Height = 24, ForeColor = Color.FromArgb(91, 102, 118) };
+            Controls.Add(lblMsg);
+            var bVoid = new Button { Text = Lang.Tr("作废"), Left = 764, Top = 612, Width = 100, Height = 34, FlatStyle = FlatStyle.Flat };
+            bVoid.Click += (s, e) => VoidSel(); Controls.Add(bVoid);
+            var bRef = new Button { Text = Lang.Tr("刷新"), Left = 884, Top = 612, Width = 100, Height = 34, FlatStyle = FlatStyle.Flat };
+            bRef.Click += (s, e) => LoadList(); Controls.Add(bRef);
+            KeyPreview = true;
+            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
+            Shown += (s, e) => LoadList();
+            Fit.Enable(this);
+        }
+
+        void LoadList()
+        {
+            try
+            {
+                var rows = Db.Rows("SELECT CONVERT(DocumentoNo,CHAR), CONVERT(Importe,CHAR), CONVERT(MiniImporte,CHAR), IFNULL(DATE_FORMAT(FechaCaducada,'%Y-%m-%d'),''), CONVERT(Usado,CHAR), CONVERT(IFNULL(Bloqueado,0),CHAR), IFNULL(DATE_FORMAT(TiempoUsado,'%Y-%m-%d %H:%i'),'') FROM cupon ORDER BY DocumentoNo DESC LIMIT 1000", 7);
+                dgv.Rows.Clear();
+                foreach (var r in rows)
+                    dgv.Rows.Add(r[0], Util.Money(Util.ParseDec(r[1], 0)), Util.Money(Util.ParseDec(r[2], 0)), r[3],
+                        Lang.Tr(r[5] == "1" ? "已作废" : r[4] == "1" ? "已使用" : "未使用"), r[6]);
+                lblMsg.Text = Lang.Tr("共 ") + rows.Count + Lang.Tr(" 张");
+            }
+            catch (Exception ex) { lblMsg.Text = Lang.Tr("加载失败: ") + ex.Message; }
+        }
+
+        // 券号 = 现有最大券号 + 1 (首张 100001)
+        void Issue()
+        {
+            decimal imp = Util.ParseDec(tbImp.Text, 0), min = Util.ParseDec(tbMin.Text, 0);
+            if (imp <= 0) { lblMsg.Text = Lang.Tr("请填写面额"); return; }
+            try
+            {
+                string first = "", last = "";
+                using (var c = Db.Open())
+                {
+                    var tx = c.BeginTransaction();
+                    long no = Math.Max(100000, long.Parse("0" + Db.TxText(c, tx, "SELECT CONVERT(COALESCE(MAX(CAST(DocumentoNo AS UNSIGNED)),0),CHAR) FROM cupon")));
+                    for (int i = 0; i < (int)nudN.Value; i++)
+                    {
+                        no++;
+                        Db.Exec(c, tx, "INSERT INTO cupon (DocumentoNo, Importe, MiniImporte, Usado, Bloqueado, FechaCaducada) VALUES (?,?,?,0,0,?)",
+                            no.ToString(), imp.ToString(CultureInfo.InvariantCulture), min.ToString(CultureInfo.InvariantCulture), dtpCad.Checked ? (object)dtpCad.Value.ToString("yyyy-MM-dd") : null);
+                        if (first == "") first = no.ToString(); last = no.ToString();
+                    }
+                    tx.Commit();
+                }
+                AuditLog.Log("代金券", "发券 " + first + (last != first ? "-" + last : "") + " " + Util.Money(imp), admin.Id, admin.Name);
+                LoadList();
+                lblMsg.Text = Lang.Tr("已发券 ") + first + (last != first ? " - " + last : "");
+            }
+            catch (Exception ex) { lblMsg.Text = Lang.Tr("发券失败: ") + ex.Message; }
+        }
+
+        void VoidSel()
+        {
+            if (dgv.CurrentRow == null) return;
+            string no = Convert.ToString(dgv.CurrentRow.Cells[0].Value);
+            if (MessageBox.Show(this, Lang.Tr("确认作废代金券 ") + no + " ?", Lang.Tr("确认"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            try
+            {
+                using (var c = Db.Open()) Db.Exec(c, null, "UPDATE cupon SET Bloqueado=1 WHERE DocumentoNo=?", no);
+                AuditLog.Log("代金券", "作废 " + no, admin.Id, admin.Name);
+                LoadList();
+            }
+            catch (Exception ex) { lblMsg.Text = Lang.Tr("作废失败: ") + ex.Message; }
+        }
+    }
+}
