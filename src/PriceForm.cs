@@ -584,15 +584,13 @@ namespace FenlaLor
             if (bGenBar != null) bGenBar.Visible = true;
             lblMsg.Text = "新增模式：填写编码/条码/名称后点保存";
             lblMsg.ForeColor = Color.FromArgb(30, 126, 70);
-            txtKey.Focus();
+            tbCodeNew.Focus();
         }
         void Save()
         {
             if (isNew)
             {
-                // In new mode the code is taken from the search box, not from the code field in
-                // the editor. ClearForNew moves focus there for this reason.
-                string newId = txtKey.Text.Trim();
+                string newId = tbCodeNew.Text.Trim();
                 if (newId == "") { lblMsg.Text = "新增必须填编码"; lblMsg.ForeColor = Color.FromArgb(192, 57, 43); return; }
                 try
                 {
@@ -602,11 +600,11 @@ namespace FenlaLor
                         // The placeholder count must equal the length of the value array below: 32
                         // values for the columns that are not NOW(). Adding a column means adding
                         // one "?" and one value at the same position.
-                        Db.Exec(cn, tx, "INSERT INTO articulo (ArticuloID, CodigoBarra, NombreES, NombreCN, PrecioDetalle, PrecioCoste, PrecioMayor, PrecioFactura, PrecioSocio, PrecioInternet, CantidadPorUnidad, CantidadPorUnidad2, ClaseID, FechaPrecioCoste, Descuento, EmpresaID, MiniStock, MaxiStock, SitioEnAlmacen, SitioEnEstante, DescuentoCambioProhibido, Bloqueado, Descripcion, PrecioFabrica, PrecioFlete, MargenDetalle, MargenMayor, UnidadNombre, PrecioPaquete, CantidadPaquete, PrecioOferta, FechaCaducada, MayoreoQty, FechaModificado) VALUES (?,?,?,?,?,?,?,?,?,?,?,?,?,NOW(),?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,NOW())",
-                            new object[] { newId, tbBar.Text.Trim(), tbEs.Text.Trim(), tbCn.Text.Trim(), NDec(tbDetail.Text), NDec(tbCost.Text), NDec(tbMayor.Text), NDec(tbFactura.Text), NDec(tbSocio.Text), NDec(tbNet.Text), (tbMU.Text.Trim() == "" ? "1" : NDec(tbMU.Text)), (tbUC.Text.Trim() == "" ? "1" : NDec(tbUC.Text)), ClaseVal(), NDec(tbDesc.Text), (ProvVal() == "" ? "0" : ProvVal()), NDec(tbMini.Text), NDec(tbMaxi.Text), tbAlm.Text.Trim(), tbEstante.Text.Trim(), cbDescCambio.Checked ? -1 : 0, cbBloq.Checked ? -1 : 0, tbNota.Text.Trim(), NDec(tbFabrica.Text), NDec(tbFlete.Text), NDec(tbMargenDet.Text), NDec(tbMargenMay.Text), cboUnit.Text.Trim(), NDec(tbPaq.Text), NDec(tbCP.Text), NDec(tbOferta.Text), dtpOferta.Value.ToString("yyyy-MM-dd"), NDec(tbCaja.Text) });
-                        // A new product always starts with a stock row of 0 in warehouse 1, which
-                        // is the warehouse every stock query in this form reads.
-                        Db.Exec(cn, tx, "INSERT INTO stock (ArticuloID, AlmacenID, stock) VALUES (?,?,?)", new object[] { newId, "1", "0" });
+                        Db.Exec(cn, tx, "INSERT INTO articulo (ArticuloID, CodigoBarra, NombreES, NombreCN, PrecioDetalle, PrecioCoste, PrecioMayor, PrecioFactura, PrecioSocio, PrecioInternet, CantidadPorUnidad, UnidadCantidad, ClaseID, FechaPrecioCoste, Descuento, EmpresaID, MiniStock, MaxiStock, SitioEnAlmacen, SitioEnEstante, DescuentoCambioProhibido, Bloqueado, Descripcion, PrecioFabrica, PrecioFlete, MargenDetalle, MargenMayor, UnidadNombre, PrecioPaquete, CantidadPaquete, PrecioOferta, FechaCaducada, CantidadPorUnidad2, MayoreoQty, PrecioCaja, FechaModificado) VALUES (?,?,?,?,?,?,?,?,?,?,?,?,?,NOW(),?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,NOW())",
+                            new object[] { newId, tbBar.Text.Trim(), tbEs.Text.Trim(), tbCn.Text.Trim(), NDec(tbDetail.Text), NDec(tbCost.Text), NDec(tbMayor.Text), NDec(tbFactura.Text), NDec(tbSocio.Text), NDec(tbNet.Text), (tbMU.Text.Trim() == "" ? "1" : NDec(tbMU.Text)), (tbUC.Text.Trim() == "" ? "1" : NDec(tbUC.Text)), ClaseVal(), NDec(tbDesc.Text), (ProvVal() == "" ? "0" : ProvVal()), NDec(tbMini.Text), NDec(tbMaxi.Text), tbAlm.Text.Trim(), tbEstante.Text.Trim(), cbDescCambio.Checked ? -1 : 0, cbBloq.Checked ? -1 : 0, tbNota.Text.Trim(), NDec(tbFabrica.Text), NDec(tbFlete.Text), NDec(tbMargenDet.Text), NDec(tbMargenMay.Text), cboUnit.Text.Trim(), NDec(tbPaq.Text), NDec(tbCP.Text), NDec(tbOferta.Text), dtpOferta.Value.ToString("yyyy-MM-dd"), NDec(tbCaja.Text), NDec(tbMU.Text), NDec(tbBox.Text) });
+                        // A new product starts with a stock row in warehouse 1 holding the stock
+                        // field, which is the warehouse every stock query in this form reads.
+                        Db.Exec(cn, tx, "INSERT INTO stock (ArticuloID, AlmacenID, stock) VALUES (?,?,?)", new object[] { newId, "1", Util.ParseDec(tbMini.Text).ToString(CultureInfo.InvariantCulture) });
                         AuditLog.Price(cn, tx, newId, "商品管理新增", "-", "-", admin.Id, admin.Name, "manual");
                         // Audit and both inserts share one transaction. If any of them fails, the
                         // catch shows the error and nothing is committed.
