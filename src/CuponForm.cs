@@ -60,7 +60,7 @@ namespace FenlaLor
             catch (Exception ex) { lblMsg.Text = Lang.Tr("加载失败: ") + ex.Message; }
         }
 
-        // 券号 = 现有最大券号 + 1 (首张 100001)
+        // 券号 12 位 (收银台扫 12 位即按券号查): 年月 + 6 位流水, 如 202405000001
         void Issue()
         {
             decimal imp = Util.ParseDec(tbImp.Text, 0), min = Util.ParseDec(tbMin.Text, 0);
@@ -71,7 +71,8 @@ namespace FenlaLor
                 using (var c = Db.Open())
                 {
                     var tx = c.BeginTransaction();
-                    long no = Math.Max(100000, long.Parse("0" + Db.TxText(c, tx, "SELECT CONVERT(COALESCE(MAX(CAST(DocumentoNo AS UNSIGNED)),0),CHAR) FROM cupon")));
+                    string pfx = DateTime.Today.ToString("yyyyMM");
+                    long no = Math.Max(long.Parse(pfx + "000000"), long.Parse("0" + Db.TxText(c, tx, "SELECT CONVERT(COALESCE(MAX(CAST(DocumentoNo AS UNSIGNED)),0),CHAR) FROM cupon WHERE CONVERT(DocumentoNo,CHAR) LIKE '" + pfx + "%'")));
                     for (int i = 0; i < (int)nudN.Value; i++)
                     {
                         no++;
