@@ -76,7 +76,7 @@ namespace FenlaLor
                     for (int i = 0; i < (int)nudN.Value; i++)
                     {
                         no++;
-                        Db.Exec(c, tx, "INSERT INTO cupon (DocumentoNo, Importe, MiniImporte, Usado, Bloqueado, FechaCaducada) VALUES (?,?,?,0,0,?)",
+                        Db.Exec(c, tx, "INSERT INTO cupon (DocumentoNo, Fecha, Importe, MiniImporte, Usado, Bloqueado, FechaCaducada) VALUES (?,CURDATE(),?,?,0,0,?)",
                             no.ToString(), imp.ToString(CultureInfo.InvariantCulture), min.ToString(CultureInfo.InvariantCulture), dtpCad.Checked ? (object)dtpCad.Value.ToString("yyyy-MM-dd") : null);
                         if (first == "") first = no.ToString(); last = no.ToString();
                     }
