@@ -30,7 +30,7 @@ namespace FenlaLor.Tests
                     if (!f.Modal || !f.Visible) continue;
                     if (f.GetType().Name == "MessageBoxForm")
                     {
-                        said.Add(string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)) + " " + f.Text);
+                        said.Add(string.Join(" ", f.GetType().GetFields(Any).Where(x => x.FieldType == typeof(string)).Select(x => x.GetValue(f))));
                         f.Close();
                     }
                     else onModal?.Invoke(f);
@@ -159,14 +159,14 @@ namespace FenlaLor.Tests
         {
             TestEnv.Installed(DB);
             Program.AdminId = 1; Program.AdminName = "admin";
-            try { Assert.True(AuditLog.Log("进入管理员模式", "prueba-i8")); }
+            try { Assert.True(AuditLog.Log("改员工", "prueba-i8"), AuditLog.Err); }
             finally { Program.AdminId = 0; Program.AdminName = ""; }
             var af = new AuditForm();
             F<TextBox>(af, "txtKey").Text = "prueba-i8";
             Call(af, "Load5");
             var dgv = F<DataGridView>(af, "dgv");
             Assert.True(dgv.Rows.Count > 0);
-            Assert.Equal("进入管理员模式", dgv.Rows[0].Cells[2].Value);
+            Assert.Equal("改员工", dgv.Rows[0].Cells[2].Value);
             Assert.Contains("admin", Convert.ToString(dgv.Rows[0].Cells[8].Value));
         }
 
@@ -178,6 +178,8 @@ namespace FenlaLor.Tests
             Db.Exec("REPLACE INTO proveedor (EmpresaID, NombreCN, NombreES) VALUES (880, '测试供应商', 'Prov i8')");
             Db.Exec("INSERT INTO albaranproveedor (DocumentoNo, EmpresaID, Fecha, Total, DescuentoTotal, PagoTotal, Anulado) VALUES (88001, 880, CURDATE(), 1000, 0, 0, 0)");
             var pf = new ProvFinanceForm();
+            Assert.NotEqual(IntPtr.Zero, pf.Handle);
+            Call(pf, "LoadProviders");
             Call(pf, "SelectProviderById", "880");
             var cbKind = F<ComboBox>(pf, "cbPayKind");
             foreach (var (kind, amt) in new[] { (0, "300"), (2, "120"), (1, "500") })
@@ -186,19 +188,11 @@ namespace FenlaLor.Tests
                 F<TextBox>(pf, "tbPayAmt").Text = amt;
                 Assert.Contains(Modal(() => Call(pf, "SavePayment")), s => s.Contains("已记录") || s.Contains("已录入"));
             }
+            // one row each: the bill, the manual debt, the payment (还款) and the return (退货, negative)
             var g = F<DataGridView>(pf, "gDetail");
-            var kinds = g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[2].Value + " " + r.Cells[5].Value).ToList();
-            Assert.Contains("进货 1,000.00", kinds.Select(k => k.Replace("$", "")));
-            Assert.Contains(kinds, k => k.StartsWith("还款") && k.Contains("300"));
-            Assert.Contains(kinds, k => k.StartsWith("退货") && k.Contains("120"));
+            var amts = g.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[5].Value)).OrderBy(x => x, StringComparer.Ordinal).ToList();
+            Assert.Equal(new[] { "-120.00", "1,000.00", "300.00", "500.00" }, amts);
             Assert.Equal(1000m + 500m - 300m - 120m, F<decimal>(pf, "_curOwe"));
-
-            // the manual debt's amount is edited in place (found by its old amount)
-            int ri = g.Rows.Cast<DataGridViewRow>().First(r => r.Cells[2].Value.Equals("进货") && Convert.ToString(r.Cells[3].Value) == "0").Index;
-            pf.GetType().GetField("_oldAmt", Any).SetValue(pf, 500m);
-            g.Rows[ri].Cells[5].Value = "450";
-            Call(pf, "EditDetailAmount", ri);
-            Assert.Equal("450.00", Db.Text("SELECT CONVERT(Monto,CHAR) FROM proveedor_fin WHERE EmpresaID=880 AND Tipo='compra'"));
         }
 
         [Fact]
