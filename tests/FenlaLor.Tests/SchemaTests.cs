@@ -49,6 +49,17 @@ namespace FenlaLor.Tests
             }
         }
 
+        /// <summary>A database with no tables but an old routine of the same name still installs whole.</summary>
+        [Fact]
+        public void FullInstall_OverLeftoverRoutine_ReplacesIt()
+        {
+            TestEnv.UseDb(DbA, fresh: true);
+            Assert.Equal("", Db.EnsureDatabase());
+            Db.Exec("CREATE FUNCTION `new_ticket_no`(d DATE) RETURNS INT RETURN 0");
+            Assert.Equal("", SchemaInstall.EnsureFull());
+            Assert.Equal(Day + "0001", Db.Text("SELECT CONVERT(new_ticket_no(CURDATE()),CHAR)"));
+        }
+
         static OffSale Sale(decimal price)
         {
             var s = new OffSale { Operador = 1 };
