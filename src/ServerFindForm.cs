@@ -56,10 +56,10 @@ namespace FenlaLor
             lstFound.DoubleClick += (s, e) =>
             {
                 if (lstFound.SelectedItem == null) return;
-                // List items look like "ip:port  (端口开着)", so only the text before the first space
-                // goes into the server box. An item with no space goes in whole.
+                // List items look like "ip:port  (端口开着)", so only the ip before the ':' goes into
+                // the server box (the port has its own box). An item with no ':' goes in whole.
                 var t = Convert.ToString(lstFound.SelectedItem);
-                int sp = t.IndexOf(' ');
+                int sp = t.IndexOf(':');
                 txtServer.Text = sp > 0 ? t.Substring(0, sp) : t;
                 lblMsg.ForeColor = Color.FromArgb(0x1E, 0x7E, 0x46);
                 lblMsg.Text = "已填入服务器: " + txtServer.Text + "  (再点「测试连接」确认)";
