@@ -196,6 +196,43 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
+        public void SalesAndRealTime_ShowTheTicketAndBackStepsUp()
+        {
+            TestEnv.Installed(DB);
+            Db.Exec("DELETE FROM ticketarticulo WHERE DocumentoNo=8812130001");
+            Db.Exec("DELETE FROM ticket WHERE DocumentoNo=8812130001");
+            Db.Exec("REPLACE INTO proveedor (EmpresaID, NombreCN, NombreES) VALUES (882, '', 'Prov ventas i8')");
+            Db.Exec("REPLACE INTO articulo (ArticuloID, CodigoBarra, NombreES, PrecioDetalle, PrecioCoste, EmpresaID) VALUES ('I8V1', 'I8V1', 'Cafe i8', 25, 12, 882)");
+            Db.Exec("INSERT INTO ticket (DocumentoNo, Fecha, FechaEntrada, FormaDePago, Efectivo, Total, CantidadTotal, LineaTotal, OperadorID, Anulado) VALUES (8812130001, CURDATE(), NOW(), 'Efectivo', 50, 50, 2, 1, 1, 0)");
+            Db.Exec("INSERT INTO ticketarticulo (DocumentoNo, ArticuloID, NombreES, Precio, Cantidad, Descuento, OrdenNo) VALUES (8812130001, 'I8V1', 'Cafe i8', 25, 2, 0, 1)");
+            Assert.Contains(RtData.Tickets(DateTime.Today.ToString("yyyy-MM-dd"), out _), t => t.Doc == "8812130001");
+
+            var sf = new SalesForm();
+            Call(sf, "Load");
+            var g = F<DataGridView>(sf, "g");
+            var row = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[0].Value) == "Prov ventas i8");
+            Assert.Equal("2", Convert.ToString(row.Cells[2].Value));
+            Call(sf, "LoadProducts", "Prov ventas i8");
+            Assert.Equal("I8V1", g.Rows[0].Cells[0].Value);
+            Call(sf, "GoBack");                               // products -> suppliers, back button gone
+            Assert.Equal(0, F<int>(sf, "level"));
+            Assert.False(F<Button>(sf, "btnBack").Visible);
+        }
+
+        [Fact]
+        public void ServerSearch_FoundEntryFillsTheServerIp()
+        {
+            TestEnv.UseDb(DB);
+            var f = new ServerFindForm();
+            var lst = F<ListBox>(f, "lstFound");
+            lst.Items.Add("10.208.8.200:3307  (端口开着)");
+            lst.SelectedIndex = 0;
+            typeof(Control).GetMethod("OnDoubleClick", Any).Invoke(lst, new object[] { EventArgs.Empty });
+            Assert.Equal("10.208.8.200", F<TextBox>(f, "txtServer").Text);
+            Assert.Contains("Server=10.208.8.200;Port=3307;", (string)Call(f, "ConnOf"));
+        }
+
+        [Fact]
         public void Members_PointsAdjustAndLedger()
         {
             TestEnv.Installed(DB);
