@@ -2,9 +2,9 @@
 # Starts the update-server stand-in (unsigned pos.json manifest + files) on 127.0.0.1:18084 if not already
 # answering, and points the program at it: ini key update_url (PosUpdate.BaseUrl, login screen 检查更新).
 D=$(cd "$(dirname "$0")" && pwd); PORT=18084; INI="$1"
-if ! curl -s -o /dev/null "http://127.0.0.1:$PORT/"; then
+if ! (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null; then
   nohup python3 "$D/server.py" --port $PORT >"$D/update.log" 2>&1 &
-  for i in $(seq 20); do curl -s -o /dev/null "http://127.0.0.1:$PORT/" && break; sleep 0.2; done
+  for i in $(seq 20); do (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null && break; sleep 0.2; done
 fi
 if [ -n "$INI" ]; then
   touch "$INI"; [ -n "$(tail -c1 "$INI")" ] && echo >> "$INI"
