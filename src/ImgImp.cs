@@ -45,6 +45,7 @@ namespace FenlaLor
                 w = src.Width; h = src.Height;
                 if (w <= 0 || h <= 0) throw new Exception("空图片");
                 double k = Math.Min(1.0, (double)MaxSide / Math.Max(w, h));
+                if (k == 1.0 && src.RawFormat.Guid == ImageFormat.Jpeg.Guid) return ms.ToArray();   // 已是不大的 JPEG: 原样存, 再导入时 MD5 不变
                 w = Math.Max(1, (int)Math.Round(w * k)); h = Math.Max(1, (int)Math.Round(h * k));
                 using (var bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb))
                 {

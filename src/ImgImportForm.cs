@@ -222,7 +222,7 @@ namespace FenlaLor
                     // still offers them.
                     if (lx == ".xls" || lx == ".xlsx" || lx == ".xlsm")
                     { lblMsg.Text = "图片导入窗不再支持表格，请到「商品导入」里勾选图片列。"; return; }
-                    if (lx == ".rar" || lx == ".7z") { ExtractViaTool(p); return; }
+                    if (lx == ".rar" || lx == ".7z" || lx == ".pdf") { ExtractViaTool(p); return; }
                     // files.Contains compares path strings exactly, so the same file reached
                     // through a differently written path can be added twice.
                     if (ImgImp.IsImage(p) && !files.Contains(p)) files.Add(p);
