@@ -90,14 +90,14 @@ namespace FenlaLor.Tests
                 new[] { "条码", "货号", "西文名称", "中文名称", "进货数量", "进货价", "零售价", "图片" },
                 new[] { "7509000000011", "P001", "Jabon", "肥皂", "10", "5", "9", "" },
                 new[] { "7509000000028", "P002", "Cepillo", "牙刷", "5", "3", "6", "p002.png" },
-                new[] { "7509000000035", "P003", "Toalla", "毛巾", "2", "20", "35", "" } }, Pic(Color.Red, ImageFormat.Png), 1, 7);
+                new[] { "7509000000035", "P003", "Toalla", "拖鞋", "2", "20", "35", "" } }, Pic(Color.Red, ImageFormat.Png), 1, 7);
             using (var f = new ImportForm(Admin))
             {
                 SetF(f, "path", xlsx); Call(f, "LoadFile");
                 var maps = Get<ComboBox[]>(f, "maps");
                 Assert.Equal(6, maps[7].SelectedIndex);          // 进货价 -> F
                 Assert.Equal(7, maps[8].SelectedIndex);          // 零售价 -> G
-                maps[14].SelectedIndex = 8;                      // 图片 -> H
+                maps[14].SelectedIndex = 8;                        // 图片 -> H
                 Get<ComboBox>(f, "cboProv").SelectedIndex = 1;
                 Call(f, "ApplyPrices", true);                    // 100% margin: retail = 2 x cost
                 Assert.Equal("10", Get<List<string[]>>(f, "data")[1][6]);
