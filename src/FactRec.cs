@@ -23,7 +23,9 @@ namespace FenlaLor
 
         public static string Attr(string seg, string name)
         {
-            int p = seg.IndexOf(name + "=\"", StringComparison.OrdinalIgnoreCase);
+            // the name must start an attribute, so "Total" is not found inside "SubTotal"
+            int p = -1;
+            do p = seg.IndexOf(name + "=\"", p + 1, StringComparison.OrdinalIgnoreCase); while (p > 0 && !char.IsWhiteSpace(seg[p - 1]));
             if (p < 0) return "";
             p += name.Length + 2;
             int e = seg.IndexOf('"', p);

@@ -161,6 +161,7 @@ Los datos caen en la lista 'Solicitudes recibidas' del POS y el cajero factura.
     Button rec=new Button(); rec.Text="Facturas recibidas (proveedores)"; rec.SetBounds(20,766,360,38); rec.Font=new Font("Microsoft YaHei",10f); rec.BackColor=Color.FromArgb(30,126,70); rec.ForeColor=Color.White; rec.FlatStyle=FlatStyle.Flat;
     rec.Click+=delegate{ using(FacturaRecibidasForm rf=new FacturaRecibidasForm()) rf.ShowDialog(this); };
     Controls.Add(rec); rec.BringToFront();
+    Button vg=new Button(); vg.Text="Venta Global (reglas)"; vg.SetBounds(390,766,200,38); vg.Click+=delegate{ using(VentaGlobalConfigForm vf=new VentaGlobalConfigForm()) vf.ShowDialog(this); }; Controls.Add(vg); vg.BringToFront();
     // KeyPreview lets Esc close the window even when a child control has focus. SuppressKeyPress
     // stops the key from also reaching that control.
     ok.BringToFront(); cn.BringToFront(); lblStatus.BringToFront(); KeyPreview=true; KeyDown+=delegate(object s,KeyEventArgs e){ if(e.KeyCode==Keys.Escape){e.SuppressKeyPress=true;Close();} };

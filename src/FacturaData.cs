@@ -75,7 +75,7 @@ namespace FenlaLor
 
         // ---- XML/PDF del CFDI almacenado en la carpeta configurada
         //      + descarga desde el PAC si no esta en disco.
-        public static byte[] GetFile(string uuid, string kind)
+        public static byte[] GetFile(string uuid, string kind, string id = null)
         {
             try
             {
@@ -97,7 +97,7 @@ namespace FenlaLor
             catch { }
             // Any disk error falls through to the download, so the caller gets the same path
             // whether the file is absent or unreadable.
-            return FactPac.Download(uuid, kind);
+            return FactPac.Download(string.IsNullOrEmpty(id) ? uuid : id, kind);
         }
 
         /// <summary>

@@ -1154,8 +1154,8 @@ namespace FenlaLor {
                 Log("Descargando PDF/XML para enviar por correo ...", CINFO);
                 // A file that cannot be fetched is still sent along, and the log notes which
                 // attachments were missing.
-                byte[] pdf = FacturaData.GetFile(uuid, "pdf");
-                byte[] xml = FacturaData.GetFile(uuid, "xml");
+                byte[] pdf = FacturaData.GetFile(uuid, "pdf", fid);
+                byte[] xml = FacturaData.GetFile(uuid, "xml", fid);
                 decimal total = 0m;
                 decimal.TryParse(FacturaData.TicketTotal(doc), NumberStyles.Any, CultureInfo.InvariantCulture, out total);
                 double tasa = FactCfg.Tasa;
@@ -1189,9 +1189,9 @@ namespace FenlaLor {
         /// calling the PAC, so every attempt is left on record.
         /// </summary>
         private void Emitir(bool auto = false) {
-            string doc = tbDoc.Text.Trim();
-            // Falls back to the highlighted grid row when no ticket was typed or loaded.
-            if (doc == "") doc = CurDoc();
+            // The highlighted grid row comes first; the ticket last loaded (QR) is the fallback.
+            string doc = CurDoc();
+            if (doc == "") doc = tbDoc.Text.Trim();
             if (doc == "") {
                 Log("Seleccione o escriba el Ticket No.", CERR);
                 return;
@@ -1260,8 +1260,7 @@ namespace FenlaLor {
                         LoadTickets();
                         Log("CFDI emitido OK. UUID=" + uuid + "  (" + FactPac.LastStatus + ")", COK);
                         GuardarDefaults();
-                        // The PAC's internal Id is read but not used for the email, which fetches
-                        // the files by UUID.
+                        // The PAC's internal Id is the key the files are downloaded by.
                         string fid = FactPac.Pick(resp, "Id");
                         EnviarCorreo(fid, uuid, doc);
                         if (!auto) {
@@ -1362,8 +1361,8 @@ namespace FenlaLor {
                     Log("Cliente sin correo: no se envio.", CINFO);
                     return;
                 }
-                byte[] pdf = FacturaData.GetFile(uuid, "pdf");
-                byte[] xml = FacturaData.GetFile(uuid, "xml");
+                byte[] pdf = FacturaData.GetFile(uuid, "pdf", fid);
+                byte[] xml = FacturaData.GetFile(uuid, "xml", fid);
                 double tasa = FactCfg.Tasa;
                 decimal subtotal = Math.Round(monto / (decimal)(1d + tasa), 2);
                 decimal iva = monto - subtotal;

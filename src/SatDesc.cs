@@ -19,10 +19,10 @@ namespace FenlaLor
     /// </summary>
     internal static class SatDesc
     {
-        public const string U_AUTH = "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/Autenticacion/Autenticacion.svc";
-        public const string U_SOL  = "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/SolicitaDescargaService.svc";
-        public const string U_VER  = "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/VerificaSolicitudDescargaService.svc";
-        public const string U_DES  = "https://cfdidescargamasiva.clouda.sat.gob.mx/DescargaMasivaService.svc";
+        public static string U_AUTH => FactCfg.Get("fac_sat_url_auth", "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/Autenticacion/Autenticacion.svc");
+        public static string U_SOL => FactCfg.Get("fac_sat_url_sol", "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/SolicitaDescargaService.svc");
+        public static string U_VER => FactCfg.Get("fac_sat_url_ver", "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/VerificaSolicitudDescargaService.svc");
+        public static string U_DES => FactCfg.Get("fac_sat_url_des", "https://cfdidescargamasiva.clouda.sat.gob.mx/DescargaMasivaService.svc");
         public const string NS     = "http://DescargaMasivaTerceros.sat.gob.mx";
 
         const string WSU  = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
