@@ -167,7 +167,7 @@ namespace FenlaLor.Tests
                 g.CurrentCell = g.Rows[row()].Cells[0];
                 Answering(() => M(l, "Cancelar"));
             }
-            Assert.Equal("cancelada", Log(doc, "Status"));
+            Assert.Equal("cancelada", Db.Text("SELECT Status FROM hiposfactura_log WHERE UUID='" + uuid + "'"));
             string nc = Db.Text("SELECT UUID FROM hiposfactura_log WHERE Observacion='NC de " + uuid + "'");
             string pacXml = Encoding.UTF8.GetString(FactPac.Download(nc, "xml"));
             Assert.Contains("TipoDeComprobante=\"E\"", pacXml);
