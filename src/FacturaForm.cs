@@ -1189,7 +1189,7 @@ namespace FenlaLor {
         /// calling the PAC, so every attempt is left on record.
         /// </summary>
         private void Emitir(bool auto = false) {
-            // The highlighted grid row comes first; the ticket last loaded (QR) is the fallback.
+            // The highlighted grid row comes first; the ticket last picked or loaded by QR is the fallback.
             string doc = CurDoc();
             if (doc == "") doc = tbDoc.Text.Trim();
             if (doc == "") {
