@@ -3,7 +3,7 @@
 # Account pos / pos1234; stamped CFDIs kept in .data/pac (the SAT stand-in serves them too).
 ROOT=$(cd "$(dirname "$0")/../.." && pwd)
 PORT=18086
-if ! curl -s -o /dev/null "http://127.0.0.1:$PORT/rfc/XAXX010101000"; then
+if ! (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null; then
   mkdir -p "$ROOT/.data"
   nohup /usr/bin/python3 "$ROOT/stubs/pac/server.py" $PORT "$ROOT/.data/pac" pos pos1234 >"$ROOT/.data/pac.log" 2>&1 &
 fi

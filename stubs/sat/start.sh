@@ -4,7 +4,7 @@
 ROOT=$(cd "$(dirname "$0")/../.." && pwd)
 PORT=18087
 U=http://127.0.0.1:$PORT
-if ! curl -s -o /dev/null "$U/"; then
+if ! (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null; then
   mkdir -p "$ROOT/.data/pac"
   nohup /usr/bin/python3 "$ROOT/stubs/sat/server.py" $PORT "$ROOT/.data/pac" >"$ROOT/.data/sat.log" 2>&1 &
 fi

@@ -34,7 +34,7 @@ namespace FenlaLor.Tests
 
     public class FacturaTests : IClassFixture<FacturaStands>
     {
-        const string DB = "pos_i9", OURS = "ACO560518KW7";
+        const string DB = "pos_i9_fac", OURS = "ACO560518KW7";
         readonly FacturaStands st;
 
         public FacturaTests(FacturaStands s)
