@@ -4,7 +4,7 @@
 set -e
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 DATA=$ROOT/.data
-mkdir -p "$DATA"
+mkdir -p "$DATA" "$HOME/Desktop"   # several forms export to the desktop folder
 if [ ! -d "$DATA/mysql/mysql" ]; then
   mariadb-install-db --no-defaults --user=root --datadir="$DATA/mysql" --auth-root-authentication-method=normal >"$DATA/install-db.log" 2>&1
 fi
