@@ -4,9 +4,9 @@
 # and points the program at it: ini keys jd_api and jd_key (JdOrderApi.BaseUrl / Key in src/jd_import.cs).
 D=$(cd "$(dirname "$0")" && pwd); PORT=18088; INI="$1"; DATA="${JD_DATA:-$D/data}"; KEY=jd-local-key
 mkdir -p "$DATA/orders" "$DATA/photos"
-if ! curl -s -o /dev/null "http://127.0.0.1:$PORT/"; then
+if ! (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null; then
   nohup python3 "$D/server.py" --port $PORT --dir "$DATA" --key $KEY >"$D/jd.log" 2>&1 &
-  for i in $(seq 20); do curl -s -o /dev/null "http://127.0.0.1:$PORT/" && break; sleep 0.2; done
+  for i in $(seq 20); do (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null && break; sleep 0.2; done
 fi
 if [ -n "$INI" ]; then
   touch "$INI"; [ -n "$(tail -c1 "$INI")" ] && echo >> "$INI"
