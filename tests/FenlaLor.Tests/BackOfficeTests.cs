@@ -196,7 +196,7 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
-        public void SalesAndRealTime_ShowTheTicketAndBackStepsUp()
+        public void DailySalesAndRealTime_ShowTheTicketAndBackStepsUp()
         {
             TestEnv.Installed(DB);
             Db.Exec("DELETE FROM ticketarticulo WHERE DocumentoNo=8812130001");
@@ -206,6 +206,9 @@ namespace FenlaLor.Tests
             Db.Exec("INSERT INTO ticket (DocumentoNo, Fecha, FechaEntrada, FormaDePago, Efectivo, Total, CantidadTotal, LineaTotal, OperadorID, Anulado) VALUES (8812130001, CURDATE(), NOW(), 'Efectivo', 50, 50, 2, 1, 1, 0)");
             Db.Exec("INSERT INTO ticketarticulo (DocumentoNo, ArticuloID, NombreES, Precio, Cantidad, Descuento, OrdenNo) VALUES (8812130001, 'I8V1', 'Cafe i8', 25, 2, 0, 1)");
             Assert.Contains(RtData.Tickets(DateTime.Today.ToString("yyyy-MM-dd"), out _), t => t.Doc == "8812130001");
+            var day = Daily.Load();                            // daily takings (F12) and its CORTE DE CAJA
+            Assert.Contains(day.Rows, c => c.Name == "admin" && c.Total >= 50m);
+            Assert.Contains("CORTE DE CAJA", System.Text.Encoding.ASCII.GetString(Daily.BuildReceiptBytes(day)));
 
             var sf = new SalesForm();
             Call(sf, "Load");
