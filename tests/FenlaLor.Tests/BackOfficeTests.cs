@@ -171,6 +171,25 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
+        public void StoreSettings_NameCurrencyAndThemeSaved()
+        {
+            TestEnv.Installed(DB);
+            var sf = new StoreForm();
+            Call(sf, "Load6");
+            F<TextBox[]>(sf, "t")[0].Text = "Tienda i8";
+            F<ComboBox>(sf, "cbCur").Text = "MX$";
+            Call(sf, "Save");
+            Assert.Equal("Tienda i8", Store.Name());                  // receipt header
+            Assert.Equal("MX$", Util.CUR);                            // screens
+            var th = new ThemeForm();
+            F<RadioButton>(th, "r2").Checked = true;
+            Call(th, "Save");
+            Assert.Equal("2.0", ZcbTheme.TemaServer());
+            F<RadioButton>(th, "r3").Checked = true;
+            Call(th, "Save");
+        }
+
+        [Fact]
         public void SupplierFinance_BillPaymentAndReturnShow()
         {
             TestEnv.Installed(DB);
