@@ -190,6 +190,20 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
+        public void CashierMachine_FollowGeneralPrinterSavesEmptyInSpanish()
+        {
+            TestEnv.UseDb(DB, false, "ui_lang=es", "printer=PDF", "printer_menudeo=PDF");
+            var pf = new PrinterForm();
+            Call(pf, "Fill"); Call(pf, "Load5");
+            var r = F<ComboBox>(pf, "cboR");
+            Assert.Equal("Usar general", r.Items[0]);
+            r.SelectedIndex = 0;
+            Call(pf, "Save");
+            Assert.Equal("", Db.IniGet("printer_menudeo"));
+            Assert.Equal("PDF", Db.IniGet("printer"));
+        }
+
+        [Fact]
         public void SupplierFinance_BillPaymentAndReturnShow()
         {
             TestEnv.Installed(DB);
