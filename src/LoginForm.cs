@@ -69,12 +69,12 @@ namespace FenlaLor
                 // 连接服务器 / 离线收银
                 lnkNet = new LinkLabel { Text = Lang.T("连接服务器"), Font = new Font("Microsoft YaHei", 9f), LinkColor = ZcbTheme.Primary, ActiveLinkColor = Color.FromArgb(30, 126, 70), Bounds = new Rectangle(76, 466, 130, 20), TextAlign = ContentAlignment.MiddleLeft };
                 lnkNet.LinkClicked += (s, e) => { using (var f = new ServerFindForm()) f.ShowDialog(this); try { LoadCashiers(); } catch { } };
-                lnkOffline = new LinkLabel { Text = Lang.T("离线收银"), Font = new Font("Microsoft YaHei", 9f), LinkColor = Color.FromArgb(30, 126, 70), ActiveLinkColor = ZcbTheme.Primary, Bounds = new Rectangle(224, 466, 130, 20), TextAlign = ContentAlignment.MiddleRight };
+                lnkOffline = new LinkLabel { Text = Lang.T("离线收银"), Font = new Font("Microsoft YaHei", 9f), LinkColor = Color.FromArgb(30, 126, 70), ActiveLinkColor = ZcbTheme.Primary, Bounds = new Rectangle(224, 466, 130, 20), TextAlign = ContentAlignment.MiddleLeft };   // Mono 画不出右对齐的 LinkLabel
                 lnkOffline.LinkClicked += (s, e) => { using (var f = new OfflineForm()) f.ShowDialog(this); try { LoadCashiers(); } catch { } };
                 Controls.Add(lnkOffline);
                 Controls.Add(lnkNet);
                 var lblVer = new Label { Font = new Font("Microsoft YaHei", 8.5f), ForeColor = Color.Gray, Text = Lang.T("版本 ") + PosUpdate.Version, Bounds = new Rectangle(76, 492, 84, 20), TextAlign = ContentAlignment.MiddleLeft };
-                var lnkUpd = new LinkLabel { Font = new Font("Microsoft YaHei", 8.5f), Text = Lang.T("检查更新..."), LinkColor = Color.Gray, ActiveLinkColor = ZcbTheme.Primary, Bounds = new Rectangle(160, 492, 196, 20), TextAlign = ContentAlignment.MiddleRight };
+                var lnkUpd = new LinkLabel { Font = new Font("Microsoft YaHei", 8.5f), Text = Lang.T("检查更新..."), LinkColor = Color.Gray, ActiveLinkColor = ZcbTheme.Primary, Bounds = new Rectangle(160, 492, 196, 20), TextAlign = ContentAlignment.MiddleLeft };
                 PosUpdate.Info updInfo = null;
                 Action checkUpd = async () =>
                 {
