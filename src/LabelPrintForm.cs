@@ -587,6 +587,9 @@ namespace FenlaLor
                 // Runs once per printed page. It counts only the queue entries whose page is the
                 // one just drawn, so drawnItems reflects what actually reached paper. If the print
                 // dialog is cancelled, the handler never runs and nothing is logged.
+                // Mono's PostScript printing draws text in points while shapes follow the page
+                // unit; in points scaled to 1/100 inch both agree.
+                if (Type.GetType("Mono.Runtime") != null) { e.Graphics.PageUnit = GraphicsUnit.Point; e.Graphics.ScaleTransform(0.72f, 0.72f); }
                 LabelCore.DrawPage(e.Graphics, printSpec, printPlan, queue, curPage, pw, ph, true, false);
                 pagesDrawn++;
                 // 在纸上才算打印 — 打印框取消就不会有任何一条进 drawnItems

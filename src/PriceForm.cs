@@ -370,6 +370,8 @@ namespace FenlaLor
         {
             if (dgv.CurrentRow == null) return;
             string id = Convert.ToString(dgv.CurrentRow.Cells[0].Value);
+            // Mono selects a new row before its values are set: read it once they are.
+            if (id == "") { if (IsHandleCreated) BeginInvoke(new Action(ShowSel)); return; }
             // Re-selecting the same row does nothing, unless the form is in new mode. In that case
             // selecting any row leaves new mode and reloads the product.
             if (id == curAid && !isNew) return;
@@ -414,6 +416,7 @@ namespace FenlaLor
                 cbDescCambio.Checked = r[31] != "" && r[31] != "0";
                 cbBloq.Checked = r[32] != "" && r[32] != "0";
                 tbNota.Text = r[18];
+                tbAlm.Text = r[15]; tbEstante.Text = r[16];
                 LoadPic();
                 var stockCt = Db.Text("SELECT CONVERT(COALESCE((SELECT SUM(stock) FROM stock WHERE ArticuloID='" + Esc(id) + "' AND AlmacenID=1),0),CHAR)");
                 lblStock.Text = "库存: " + Store.QtyNum(Util.ParseDec(stockCt));
@@ -597,7 +600,7 @@ namespace FenlaLor
                     using (var cn = Db.Open())
                     {
                         var tx = cn.BeginTransaction();
-                        // The placeholder count must equal the length of the value array below: 32
+                        // The placeholder count must equal the length of the value array below: 34
                         // values for the columns that are not NOW(). Adding a column means adding
                         // one "?" and one value at the same position.
                         Db.Exec(cn, tx, "INSERT INTO articulo (ArticuloID, CodigoBarra, NombreES, NombreCN, PrecioDetalle, PrecioCoste, PrecioMayor, PrecioFactura, PrecioSocio, PrecioInternet, CantidadPorUnidad, UnidadCantidad, ClaseID, FechaPrecioCoste, Descuento, EmpresaID, MiniStock, MaxiStock, SitioEnAlmacen, SitioEnEstante, DescuentoCambioProhibido, Bloqueado, Descripcion, PrecioFabrica, PrecioFlete, MargenDetalle, MargenMayor, UnidadNombre, PrecioPaquete, CantidadPaquete, PrecioOferta, FechaCaducada, CantidadPorUnidad2, MayoreoQty, PrecioCaja, FechaModificado) VALUES (?,?,?,?,?,?,?,?,?,?,?,?,?,NOW(),?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,NOW())",

@@ -16,6 +16,9 @@ namespace FenlaLor.Tests
         static object Call(object o, string n, params object[] a) => o.GetType().GetMethod(n, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, a);
         static void Set(object o, string n, string v) => F<TextBox>(o, n).Text = v;
 
+        // shows the form and lets its Shown handler run
+        static void Shown(Form f) { bool done = false; f.Shown += (s, e) => done = true; f.Show(); for (int i = 0; i < 200 && !done; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } Application.DoEvents(); }
+
         static CajaRow2 CajaRow(CierreMainForm m)
         {
             Call(m, "LoadData");
@@ -72,6 +75,7 @@ namespace FenlaLor.Tests
                 Call(f, "LoadRows");
                 Call(f, "AddRow");
                 var dgv = F<DataGridView>(f, "dgv");
+                dgv.EndEdit();
                 var r = dgv.Rows.Cast<DataGridViewRow>().Single(x => Convert.ToString(x.Cells["EmpresaID"].Value) == "8");
                 r.Cells["NombreES"].Value = "Prov Nuevo"; r.Cells["NombreCN"].Value = "新供应商";
                 Call(f, "SaveRows");
@@ -105,27 +109,28 @@ namespace FenlaLor.Tests
             TestEnv.Installed(DB, true);
             using (var p = new PriceForm(Admin))
             {
-                p.Show(); Application.DoEvents();
+                Shown(p);
                 Call(p, "ClearForNew");
                 Set(p, "txtKey", "zzz");        // the search box no longer gives the code
                 Set(p, "tbCodeNew", "A100");
                 foreach (var kv in ProductBoxes) Set(p, kv.Split('=')[0], kv.Split('=')[1]);
                 F<ComboBox>(p, "cboUnit").Text = "Pieza";
                 Call(p, "Save");
-                Assert.Contains("A100", F<Label>(p, "lblMsg").Text);
+                Assert.False(F<bool>(p, "isNew"));
             }
-            Assert.Equal("30", Db.Text("SELECT CONVERT(SUM(stock)+0,CHAR) FROM stock WHERE ArticuloID='A100'"));
+            Assert.Equal(30m, Util.ParseDec(Db.Text("SELECT CONVERT(SUM(stock),CHAR) FROM stock WHERE ArticuloID='A100'"), 0));
             using (var p = new PriceForm(Admin))
             {
-                p.Show(); Application.DoEvents();
+                Shown(p);
                 Set(p, "txtKey", "A100"); Call(p, "Find"); Application.DoEvents();
-                Assert.Equal("A100", F<TextBox>(p, "tbCodeNew").Text);
+                Assert.Equal("A100", F<TextBox>(p, "tbCodeNew").Text); 
                 foreach (var kv in ProductBoxes) Assert.Equal(kv, kv.Split('=')[0] + "=" + F<TextBox>(p, kv.Split('=')[0]).Text);
                 Assert.Equal("Pieza", F<ComboBox>(p, "cboUnit").Text);
                 // editing keeps the columns where the SELECT reads them
                 Set(p, "tbDetail", "10.5"); Set(p, "tbMini", "28"); Call(p, "Save");
             }
-            Assert.Equal("10.5|24|6|12|28", Db.Text("SELECT CONCAT(PrecioDetalle+0,'|',CantidadPorUnidad2+0,'|',CantidadPorUnidad+0,'|',UnidadCantidad+0,'|',(SELECT SUM(stock)+0 FROM stock WHERE ArticuloID='A100')) FROM articulo WHERE ArticuloID='A100'"));
+            var back = Db.Rows("SELECT CONVERT(PrecioDetalle,CHAR), CONVERT(CantidadPorUnidad2,CHAR), CONVERT(CantidadPorUnidad,CHAR), CONVERT(UnidadCantidad,CHAR), (SELECT CONVERT(SUM(stock),CHAR) FROM stock WHERE ArticuloID='A100') FROM articulo WHERE ArticuloID='A100'", 5)[0];
+            Assert.Equal(new[] { 10.5m, 24m, 6m, 12m, 28m }, back.Select(v => Util.ParseDec(v, 0)));
         }
 
         [Fact]
@@ -137,8 +142,9 @@ namespace FenlaLor.Tests
             var t0 = DateTime.Now.AddSeconds(-2);
             using (var f = new LabelPrintForm(Admin))
             {
-                f.Show(); Application.DoEvents();
+                Shown(f);
                 F<CheckBox>(f, "chkNoDate").Checked = true;
+                F<ComboBox>(f, "cboTipo").SelectedIndex = 3;   // the Argentine label: name and price on lines of their own
                 Set(f, "txtKey", "LB");
                 Call(f, "LoadData");
                 Assert.Equal(2, F<DataGridView>(f, "dgv").Rows.Count);
