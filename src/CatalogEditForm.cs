@@ -22,20 +22,22 @@ namespace FenlaLor
             ClientSize = new Size(1000, 640);
             StartPosition = FormStartPosition.CenterParent;
             Font = new Font("Microsoft YaHei", 10.5f);
-            Controls.Add(new Label { Text = Lang.Tr(title), Left = 16, Top = 10, Width = 600, Height = 32, Font = new Font("Microsoft YaHei", 15f, FontStyle.Bold) });
-            dgv = new DataGridView { Left = 16, Top = 50, Width = 968, Height = 500, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, BackgroundColor = Color.White, SelectionMode = DataGridViewSelectionMode.CellSelect, MultiSelect = false };
+            dgv = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, BackgroundColor = Color.White, SelectionMode = DataGridViewSelectionMode.CellSelect, MultiSelect = false };
             dgv.CellValueChanged += (s, e) => { if (e.RowIndex >= 0) dirty.Add(dgv.Rows[e.RowIndex]); };
             Controls.Add(dgv);
-            lblMsg = new Label { Left = 16, Top = 556, Width = 968, Height = 24, ForeColor = Color.FromArgb(91, 102, 118) };
-            Controls.Add(lblMsg);
+            var pb = new Panel { Dock = DockStyle.Bottom, Height = 76 };
+            Controls.Add(pb);
+            Controls.Add(new Label { Text = Lang.Tr(title), Dock = DockStyle.Top, Height = 44, Padding = new Padding(10, 6, 0, 0), Font = new Font("Microsoft YaHei", 15f, FontStyle.Bold) });
+            lblMsg = new Label { Left = 16, Top = 4, Width = 960, Height = 26, ForeColor = Color.FromArgb(91, 102, 118) };
+            pb.Controls.Add(lblMsg);
             int x = 16;
             foreach (var bt in new[] { "新增", "保存", "删除", "刷新", "关闭" })
             {
-                var b = new Button { Text = Lang.Tr(bt), Left = x, Top = 588, Width = 110, Height = 36, FlatStyle = FlatStyle.Flat };
+                var b = new Button { Text = Lang.Tr(bt), Left = x, Top = 32, Width = 110, Height = 36, FlatStyle = FlatStyle.Flat };
                 string k = bt;
                 b.Click += (s, e) => { if (k == "新增") AddRow(); else if (k == "保存") SaveRows(); else if (k == "删除") DelRow(); else if (k == "刷新") LoadRows(); else Close(); };
                 if (k == "保存") { b.BackColor = Color.FromArgb(30, 126, 70); b.ForeColor = Color.White; }
-                Controls.Add(b); x += 120;
+                pb.Controls.Add(b); x += 120;
             }
             KeyPreview = true;
             KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
