@@ -13,7 +13,8 @@ namespace FenlaLor
     {
         readonly string table, keyCol;
         DataGridView dgv; Label lblMsg;
-        readonly HashSet<DataGridViewRow> dirty = new HashSet<DataGridViewRow>();
+        // 改过的格子: 行 -> 列号 (只写改过的列)
+        readonly Dictionary<DataGridViewRow, HashSet<int>> dirty = new Dictionary<DataGridViewRow, HashSet<int>>();
 
         public CatalogEditForm(string title, string table, string keyCol)
         {
@@ -23,7 +24,7 @@ namespace FenlaLor
             StartPosition = FormStartPosition.CenterParent;
             Font = new Font("Microsoft YaHei", 10.5f);
             dgv = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, BackgroundColor = Color.White, SelectionMode = DataGridViewSelectionMode.CellSelect, MultiSelect = false };
-            dgv.CellValueChanged += (s, e) => { if (e.RowIndex >= 0) dirty.Add(dgv.Rows[e.RowIndex]); };
+            dgv.CellValueChanged += (s, e) => { if (e.RowIndex < 0) return; var r = dgv.Rows[e.RowIndex]; if (!dirty.ContainsKey(r)) dirty[r] = new HashSet<int>(); dirty[r].Add(e.ColumnIndex); };
             Controls.Add(dgv);
             var pb = new Panel { Dock = DockStyle.Bottom, Height = 76 };
             Controls.Add(pb);
@@ -87,7 +88,7 @@ namespace FenlaLor
                 }
                 LoadRows();
                 foreach (DataGridViewRow r in dgv.Rows)
-                    if (Convert.ToString(r.Cells[keyCol].Value) == id && dgv.Columns.Count > 1) { dgv.CurrentCell = r.Cells[dgv.Columns[keyCol].Index == 0 ? 1 : 0]; dgv.BeginEdit(true); }
+                    if (Convert.ToString(r.Cells[keyCol].Value) == id && dgv.Columns.Count > 1) { dgv.Focus(); dgv.CurrentCell = r.Cells[dgv.Columns[keyCol].Index == 0 ? 1 : 0]; dgv.BeginEdit(true); }
                 lblMsg.Text = Lang.Tr("已新增 ") + id;
             }
             catch (Exception ex) { lblMsg.Text = Lang.Tr("新增失败: ") + ex.Message; }
@@ -101,18 +102,20 @@ namespace FenlaLor
             {
                 int n = 0;
                 using (var c = Db.Open())
-                    foreach (var r in dirty)
+                    foreach (var kv in dirty)
                     {
                         var sets = new List<string>(); var vals = new List<object>();
-                        foreach (DataGridViewColumn col in dgv.Columns)
+                        foreach (int ci in kv.Value)
                         {
+                            var col = dgv.Columns[ci];
                             if (col.Name == keyCol) continue;
-                            string v = Convert.ToString(r.Cells[col.Index].Value);
-                            // 非文本列留空的不写 (保持原值)
-                            if (v == "" && (Type)col.Tag != typeof(string)) continue;
-                            sets.Add("`" + col.Name + "`=?"); vals.Add(v);
+                            string v = Convert.ToString(kv.Key.Cells[ci].Value);
+                            sets.Add("`" + col.Name + "`=?");
+                            // 非文本列清空 = NULL
+                            vals.Add(v == "" && (Type)col.Tag != typeof(string) ? null : v);
                         }
-                        vals.Add(Convert.ToString(r.Cells[keyCol].Value));
+                        if (sets.Count == 0) continue;
+                        vals.Add(Convert.ToString(kv.Key.Cells[keyCol].Value));
                         n += Db.Exec(c, null, "UPDATE `" + table + "` SET " + string.Join(",", sets.ToArray()) + " WHERE `" + keyCol + "`=?", vals.ToArray());
                     }
                 dirty.Clear();

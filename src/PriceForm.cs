@@ -199,14 +199,14 @@ namespace FenlaLor
                 prevProv = pv;
             };
             var provAddBtn = new Button { Text = "+", Left = 242, Top = dy, Width = 28, Height = 26, FlatStyle = FlatStyle.Flat };
-            provAddBtn.Click += (s2, e2) => { using (var f = new CatalogEditForm("供应商管理", "proveedor", "EmpresaID")) f.ShowDialog(this); FillProv(); };
+            provAddBtn.Click += (s2, e2) => { string pv = ProvVal(); using (var f = new CatalogEditForm("供应商管理", "proveedor", "EmpresaID")) f.ShowDialog(this); FillProv(); SetProv(pv); };
             editPanel.Controls.Add(provAddBtn);
             FillProv();
             dy += 30;
             var l13 = new Label { Text = "类别", Left = 10, Top = dy + 4, Width = 62, Height = 22 }; editPanel.Controls.Add(l13);
             cboClase = new ComboBox { Left = 90, Top = dy, Width = 150, Height = 26, DropDownStyle = ComboBoxStyle.DropDownList }; editPanel.Controls.Add(cboClase);
             var claAddBtn = new Button { Text = "+", Left = 242, Top = dy, Width = 28, Height = 26, FlatStyle = FlatStyle.Flat };
-            claAddBtn.Click += (s2, e2) => { using (var f = new CategoryTreeForm()) f.ShowDialog(this); FillClase(); };
+            claAddBtn.Click += (s2, e2) => { var cv = cboClase.SelectedItem as ComboItem; using (var f = new CategoryTreeForm()) f.ShowDialog(this); FillClase(); if (cv != null) SetClase(cv.Val); };
             editPanel.Controls.Add(claAddBtn);
             FillClase();
             dy += 30;

@@ -79,6 +79,11 @@ namespace FenlaLor.Tests
                 var r = dgv.Rows.Cast<DataGridViewRow>().Single(x => Convert.ToString(x.Cells["EmpresaID"].Value) == "8");
                 r.Cells["NombreES"].Value = "Prov Nuevo"; r.Cells["NombreCN"].Value = "新供应商";
                 Call(f, "SaveRows");
+                // a second one: only the edited cells are written (TarjetaSocioID is unique and stays NULL)
+                Call(f, "AddRow"); dgv.EndEdit();
+                dgv.Rows.Cast<DataGridViewRow>().Single(x => Convert.ToString(x.Cells["EmpresaID"].Value) == "9").Cells["NombreES"].Value = "Prov Dos";
+                Call(f, "SaveRows");
+                Assert.Equal("Prov Nuevo|Prov Dos", Db.Text("SELECT GROUP_CONCAT(NombreES ORDER BY EmpresaID SEPARATOR '|') FROM proveedor WHERE EmpresaID>7"));
             }
             using (var f = new CategoryTreeForm())
             {
