@@ -199,14 +199,14 @@ namespace FenlaLor
                 prevProv = pv;
             };
             var provAddBtn = new Button { Text = "+", Left = 242, Top = dy, Width = 28, Height = 26, FlatStyle = FlatStyle.Flat };
-            provAddBtn.Click += (s2, e2) => { using (var f = new CatalogEditForm("供应商管理", "proveedor", "EmpresaID")) f.ShowDialog(this); FillProv(); };
+            provAddBtn.Click += (s2, e2) => { string pv = ProvVal(); using (var f = new CatalogEditForm("供应商管理", "proveedor", "EmpresaID")) f.ShowDialog(this); FillProv(); SetProv(pv); };
             editPanel.Controls.Add(provAddBtn);
             FillProv();
             dy += 30;
             var l13 = new Label { Text = "类别", Left = 10, Top = dy + 4, Width = 62, Height = 22 }; editPanel.Controls.Add(l13);
             cboClase = new ComboBox { Left = 90, Top = dy, Width = 150, Height = 26, DropDownStyle = ComboBoxStyle.DropDownList }; editPanel.Controls.Add(cboClase);
             var claAddBtn = new Button { Text = "+", Left = 242, Top = dy, Width = 28, Height = 26, FlatStyle = FlatStyle.Flat };
-            claAddBtn.Click += (s2, e2) => { using (var f = new CategoryTreeForm()) f.ShowDialog(this); FillClase(); };
+            claAddBtn.Click += (s2, e2) => { var cv = cboClase.SelectedItem as ComboItem; using (var f = new CategoryTreeForm()) f.ShowDialog(this); FillClase(); if (cv != null) SetClase(cv.Val); };
             editPanel.Controls.Add(claAddBtn);
             FillClase();
             dy += 30;
@@ -370,6 +370,8 @@ namespace FenlaLor
         {
             if (dgv.CurrentRow == null) return;
             string id = Convert.ToString(dgv.CurrentRow.Cells[0].Value);
+            // Mono selects a new row before its values are set: read it once they are.
+            if (id == "") { if (IsHandleCreated) BeginInvoke(new Action(ShowSel)); return; }
             // Re-selecting the same row does nothing, unless the form is in new mode. In that case
             // selecting any row leaves new mode and reloads the product.
             if (id == curAid && !isNew) return;
@@ -414,6 +416,7 @@ namespace FenlaLor
                 cbDescCambio.Checked = r[31] != "" && r[31] != "0";
                 cbBloq.Checked = r[32] != "" && r[32] != "0";
                 tbNota.Text = r[18];
+                tbAlm.Text = r[15]; tbEstante.Text = r[16];
                 LoadPic();
                 var stockCt = Db.Text("SELECT CONVERT(COALESCE((SELECT SUM(stock) FROM stock WHERE ArticuloID='" + Esc(id) + "' AND AlmacenID=1),0),CHAR)");
                 lblStock.Text = "库存: " + Store.QtyNum(Util.ParseDec(stockCt));
@@ -597,7 +600,7 @@ namespace FenlaLor
                     using (var cn = Db.Open())
                     {
                         var tx = cn.BeginTransaction();
-                        // The placeholder count must equal the length of the value array below: 32
+                        // The placeholder count must equal the length of the value array below: 34
                         // values for the columns that are not NOW(). Adding a column means adding
                         // one "?" and one value at the same position.
                         Db.Exec(cn, tx, "INSERT INTO articulo (ArticuloID, CodigoBarra, NombreES, NombreCN, PrecioDetalle, PrecioCoste, PrecioMayor, PrecioFactura, PrecioSocio, PrecioInternet, CantidadPorUnidad, UnidadCantidad, ClaseID, FechaPrecioCoste, Descuento, EmpresaID, MiniStock, MaxiStock, SitioEnAlmacen, SitioEnEstante, DescuentoCambioProhibido, Bloqueado, Descripcion, PrecioFabrica, PrecioFlete, MargenDetalle, MargenMayor, UnidadNombre, PrecioPaquete, CantidadPaquete, PrecioOferta, FechaCaducada, CantidadPorUnidad2, MayoreoQty, PrecioCaja, FechaModificado) VALUES (?,?,?,?,?,?,?,?,?,?,?,?,?,NOW(),?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,NOW())",
