@@ -596,8 +596,8 @@ namespace FenlaLor
                     // subtitle labels start at 72, to the right of the 48-pixel icon, and are at
                     // least 60 pixels wide.
                     if (child.Name == "eye") child.SetBounds(cardW - 44, 10, 32, 28);
-                    else if (child.Name == "val") child.SetBounds(72, 40, Math.Max(60, cardW - 92), 36);
-                    else if (child.Name == "sub") child.SetBounds(72, 76, Math.Max(60, cardW - 92), 18);
+                    else if (child.Name == "val") child.SetBounds(72, 38, Math.Max(60, cardW - 92), 42);   // 24pt 字行高 42, 低于行高 Mono 整行不画
+                    else if (child.Name == "sub") child.SetBounds(72, 80, Math.Max(60, cardW - 92), 18);
                 }
             }
 
