@@ -12,4 +12,4 @@ for s in stubs/*/start.sh; do [ -f "$s" ] && bash "$s" "$BIN/WukongPOS.ini"; don
 cd "$BIN"
 export MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then exec mono FenlaLor.exe "$@"; fi
-exec xvfb-run -a -s "-screen 0 1366x768x24" mono FenlaLor.exe "$@"
+exec xvfb-run -a -s "-screen 0 1600x900x24" mono FenlaLor.exe "$@"
