@@ -5,6 +5,9 @@ set -e
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 DATA=$ROOT/.data
 mkdir -p "$DATA" "$HOME/Desktop"   # several forms export to the desktop folder
+# ODBC length fix between Mono and the MariaDB driver (scripts/odbcfix); start.sh and test.sh set MONO_CONFIG
+gcc -shared -fPIC -O2 -o "$DATA/libodbcfix.so" "$ROOT/scripts/odbcfix/odbcfix.c" -Wl,--no-as-needed "$(ls /usr/lib/*/libodbc.so.2 | head -1)" -ldl
+sed "s|</configuration>|\t<dllmap dll=\"libodbc.so.2\" target=\"$DATA/libodbcfix.so\" os=\"!windows\"/>\n</configuration>|" /etc/mono/config > "$DATA/mono.config"
 if [ ! -d "$DATA/mysql/mysql" ]; then
   mariadb-install-db --no-defaults --user=root --datadir="$DATA/mysql" --auth-root-authentication-method=normal >"$DATA/install-db.log" 2>&1
 fi

@@ -10,6 +10,6 @@ BIN=$ROOT/src/bin/Debug/net48
 bash scripts/services.sh "$BIN/FenlaLor.exe"
 for s in stubs/*/start.sh; do [ -f "$s" ] && bash "$s" "$BIN/WukongPOS.ini"; done
 cd "$BIN"
-export MONO_IOMAP=all
+export MONO_IOMAP=all MONO_CONFIG=$ROOT/.data/mono.config
 if [ -n "$DISPLAY" ]; then exec mono FenlaLor.exe "$@"; fi
 exec xvfb-run -a -s "-screen 0 1600x900x24" mono FenlaLor.exe "$@"

@@ -5,7 +5,7 @@ ROOT=$(cd "$(dirname "$0")/.." && pwd)
 cd "$ROOT"
 bash scripts/install.sh
 bash scripts/services.sh
-export MONO_IOMAP=all
+export MONO_IOMAP=all MONO_CONFIG=$ROOT/.data/mono.config
 xvfb-run -a -s "-screen 0 1600x900x24" dotnet test tests/FenlaLor.Tests --nologo -v q 2>&1 | tee "$ROOT/.data/test.log"
 rc=${PIPESTATUS[0]}
 # the plain closing line: "tests: N passed, N failed"
