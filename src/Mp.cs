@@ -84,7 +84,7 @@ static class Mp
         try
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://api.mercadopago.com" + path);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create((Db.IniGet("mp_url") == "" ? "https://api.mercadopago.com" : Db.IniGet("mp_url")) + path);
             req.Method = method;
             req.Timeout = timeoutSec * 1000;
             req.ReadWriteTimeout = timeoutSec * 1000;

@@ -532,6 +532,13 @@ namespace FenlaLor
             return l;
         }
 
+        // COM by ProgId; without COM (Mono) the stand-in class carrying that ProgId (stubs/sapi)
+        private static Type ProgType(string id)
+        {
+            try { Type t = Type.GetTypeFromProgID(id); if (t != null) return t; } catch { }
+            return typeof(Voice).Assembly.GetTypes().FirstOrDefault(x => x.GetCustomAttribute<System.Runtime.InteropServices.ProgIdAttribute>()?.Value == id);
+        }
+
         // Windows
         private static object Engine()
         {
@@ -543,7 +550,7 @@ namespace FenlaLor
                 tried = true;
                 try
                 {
-                    Type t = Type.GetTypeFromProgID("SAPI.SpVoice");
+                    Type t = ProgType("SAPI.SpVoice");
                     if (t == null) return null;
                     object o = Activator.CreateInstance(t);
                     // A voice whose id holds ZH-CN or whose description holds CHINESE is chosen;
@@ -605,7 +612,7 @@ namespace FenlaLor
         {
             try
             {
-                Type t = Type.GetTypeFromProgID("SAPI.SpVoice");
+                Type t = ProgType("SAPI.SpVoice");
                 if (t == null) return new List<string[]>();
                 object o = Activator.CreateInstance(t);
                 List<string[]> r = Voices(t, o);
@@ -650,7 +657,7 @@ namespace FenlaLor
             string packDir = "";
             try
             {
-                Type t = Type.GetTypeFromProgID("SAPI.SpVoice");
+                Type t = ProgType("SAPI.SpVoice");
                 if (t == null) { err = "本机没有 SAPI 语音引擎 (SAPI.SpVoice 注册失败)"; return ""; }
                 object eng = Activator.CreateInstance(t);
 
@@ -681,7 +688,7 @@ namespace FenlaLor
                 if (outDir == "") { err = "拿不到程序目录"; return ""; }
                 if (!Directory.Exists(outDir)) Directory.CreateDirectory(outDir);
 
-                Type ft = Type.GetTypeFromProgID("SAPI.SpFileStream");
+                Type ft = ProgType("SAPI.SpFileStream");
                 if (ft == null) { err = "本机没有 SAPI.SpFileStream (无法写 WAV)"; return ""; }
 
                 int done = 0;
