@@ -2541,7 +2541,7 @@ namespace FenlaLor
                     // clamped to 0.
                     int.TryParse(Db.IniGet("paydone_autoclose_ms"), out closeMs);
                     if (closeMs < 0) closeMs = 0;
-                    using (PayDoneForm done = new PayDoneForm(total, cashIn, card, change, closeMs)) done.ShowDialog(this);
+                    using (PayDoneForm done = new PayDoneForm(total, cashIn, card, change, closeMs, docNo)) done.ShowDialog(this);
                 }
                 else
                 {

@@ -36,8 +36,9 @@ namespace FenlaLor
             }
         }
 
-        public PayDoneForm(decimal total, decimal received, decimal cardApplied, decimal change, int closeMs)
+        public PayDoneForm(decimal total, decimal received, decimal cardApplied, decimal change, int closeMs, string doc = "")
         {
+            Doc = doc;
             Text = Lang.T("收款完成"); StartPosition = FormStartPosition.CenterParent;
             BackColor = Color.FromArgb(244, 248, 252); ClientSize = new Size(980, 620);
             Font = new Font("Microsoft YaHei", 12f); MinimizeBox = false; MaximizeBox = false; FormBorderStyle = FormBorderStyle.FixedDialog;

@@ -148,7 +148,7 @@ namespace FenlaLor
             pnlCupon.Controls.Add(l3);
             txtCupon = new TextBox { Font = new Font("Microsoft YaHei", 18F), Bounds = new Rectangle(124, 4, 486, 42) };
             // Enter with a 12-character code and no '*' is treated as a voucher number: a valid
-            // one fills in the face value and is added at once; a rejected one shows why and stops
+            // one is added at once and marked used (TryApplyCupon); a rejected one shows why and stops
             // there.
             txtCupon.KeyDown += (s2, e) => {   // 12 位券号(不含*): 扫/打进来就自动查出金额, 不用手输
                 if (e.KeyCode != Keys.Enter) return;
@@ -156,7 +156,7 @@ namespace FenlaLor
                 string cc = (txtCupon.Text ?? "").Trim();
                 if (cc.Length == 12 && cc.Replace("*", "").Length == 12) {
                     decimal camt; string cerr;
-                    if (LookupCupon(cc, out camt, out cerr)) { txtCupon.Text = camt.ToString("0.##"); if (txtCuponNo != null) txtCuponNo.Text = cc; AddCupon(); return; }
+                    if (LookupCupon(cc, out camt, out cerr)) { TryApplyCupon(cc); txtCupon.Clear(); return; }
                     if (cerr != null) { MessageBox.Show(cerr, Lang.T("代金券"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 }
                 // Any other entry in the voucher box is a manual amount, or a confirm once the
