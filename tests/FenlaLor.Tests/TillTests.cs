@@ -1,0 +1,209 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+using FenlaLor;
+
+namespace FenlaLor.Tests
+{
+    /// <summary>The till (MainForm, PayForm, HoldForm's calls, OfflineForm) on database pos_i7, driving its own methods.</summary>
+    public class TillTests
+    {
+        const string DB = "pos_i7";
+        const BindingFlags ALL = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        static readonly string Prn = Path.Combine(TestEnv.Dir, "printer-out", "TILLPRN.prn");
+        static bool ready;
+
+        static MainForm Till(params string[] extra)
+        {
+            if (!ready) { TestEnv.Installed(DB, true); ready = true; }
+            TestEnv.UseDb(DB, false, new[] { "printer=TILLPRN", "paydone_autoclose_ms=0" }.Concat(extra).ToArray());
+            Db.Exec("REPLACE INTO empleado (EmpleadoID, Nombre, ClaseID) VALUES (7, 'caja7', 4)");
+            Db.Exec("DELETE FROM hiperpos_permiso WHERE EmpleadoID=7");
+            Db.Exec("INSERT INTO hiperpos_permiso (EmpleadoID, Descuento, Devolucion) VALUES (7, 1, 1)");
+            var mf = new MainForm(new Cashier(7, "caja7"), false);
+            Call(mf, "ClearAll", false);
+            return mf;
+        }
+
+        // a product of the run: code, price, stock 20
+        static string Prod(string name, decimal price)
+        {
+            string code = "77" + Math.Abs((name + DateTime.Now.Ticks).GetHashCode()).ToString().PadLeft(10, '0');
+            Db.Exec("INSERT INTO articulo (ArticuloID, CodigoBarra, NombreES, PrecioDetalle, PrecioMayor, CantidadPorUnidad) VALUES ('" + code.Substring(2) + "', '" + code + "', '" + name + "', " + price + ", " + price + ", 6)");
+            Db.Exec("INSERT INTO stock (AlmacenID, ArticuloID, stock) VALUES (1, '" + code.Substring(2) + "', 20)");
+            return code;
+        }
+
+        static object Call(object o, string name, params object[] a)
+        {
+            var m = o.GetType().GetMethods(ALL).First(x => x.Name == name && x.GetParameters().Length == a.Length);
+            try { return m.Invoke(o, a); } catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+        static T Get<T>(object o, string f) => (T)o.GetType().GetField(f, ALL).GetValue(o);
+        static void Key(Control c, Keys k) => typeof(Control).GetMethod("OnKeyDown", ALL).Invoke(c, new object[] { new KeyEventArgs(k) });
+        static void Scan(MainForm mf, string text) { var t = Get<TextBox>(mf, "txtScan"); t.Text = text; Call(mf, "txtScan_KeyDown", t, new KeyEventArgs(Keys.Return)); }
+        static string Q(string sql) => Db.Text(sql);
+
+        /// <summary>Runs <paramref name="run"/>; each modal window it opens is handed once to <paramref name="dlg"/>.</summary>
+        static List<Form> Modal(Action run, Action<Form> dlg)
+        {
+            var seen = new List<Form>();
+            var t = new Timer { Interval = 150 };
+            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f.Modal && !seen.Contains(f)) { seen.Add(f); dlg(f); } };
+            t.Start();
+            try { run(); } finally { t.Stop(); t.Dispose(); }
+            return seen;
+        }
+
+        // PgDn: pays in cash (and card through the terminal when card > 0), closes the PayDoneForm; returns the ticket number
+        static string Pay(MainForm mf, decimal cash, decimal card = 0)
+        {
+            PayDoneForm done = null;
+            Modal(() => Call(mf, "DoPay"), f =>
+            {
+                if (f is PayForm)
+                {
+                    Get<TextBox>(f, "txtCash").Text = cash.ToString();
+                    Call(f, "EnterOrConfirm");
+                    if (card == 0) { Call(f, "EnterOrConfirm"); return; }
+                    Get<TextBox>(f, "txtCardAmt").Text = card.ToString();
+                    Call(f, "CardViaMT");
+                }
+                else if (f is PayDoneForm) { done = (PayDoneForm)f; f.Close(); }
+                else f.Close();
+            });
+            Assert.NotNull(done);
+            Assert.Equal(Get<string>(mf, "lastDocNo"), done.Doc);
+            return done.Doc;
+        }
+
+        [Fact]
+        public void SaleOfThreeWithDiscountPaidCash()
+        {
+            var mf = Till();
+            string a = Prod("Arroz T1", 20m), b = Prod("Frijol T1", 15m), c = Prod("Aceite T1", 10m);
+            if (File.Exists(Prn)) File.Delete(Prn);
+            Scan(mf, a); Scan(mf, "2+"); Scan(mf, b); Scan(mf, c);
+            Call(mf, "ApplyDiscountAll", 10m);
+            Assert.Equal(54m, (decimal)Call(mf, "Total"));   // (20 + 2*15 + 10) * 0.9
+            string doc = Pay(mf, 100m);
+            Assert.Equal("Efectivo|54.0000|100.0000", Q("SELECT CONCAT(FormaDePago,'|',Total,'|',Efectivo) FROM ticket WHERE DocumentoNo=" + doc));
+            Assert.Equal("3|10.00", Q("SELECT CONCAT(COUNT(*),'|',MIN(Descuento)) FROM ticketarticulo WHERE DocumentoNo=" + doc));
+            Assert.Equal("Efectivo|54.0000", Q("SELECT CONCAT(FormaDePago,'|',Importe) FROM ticketcobro WHERE DocumentoNo=" + doc));
+            Assert.Equal("18.0000", Q("SELECT stock FROM stock WHERE ArticuloID='" + b.Substring(2) + "'"));
+            string receipt = Encoding.GetEncoding(936).GetString(File.ReadAllBytes(Prn));
+            Assert.Contains("Ticket : " + doc, receipt);
+            Assert.Contains("Frijol T1", receipt);
+            Assert.Contains("$54", receipt);
+            Assert.EndsWith("\x1B@\x1Bp\0\x19\xFA", receipt.Replace("\uFFFD", "\xFA"));   // then the drawer pulse
+        }
+
+        [Fact]
+        public void MixedCashAndCardThroughTerminal()
+        {
+            int port; var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            string root = Path.GetFullPath(Path.Combine(TestEnv.Dir, "../../../../.."));
+            var srv = Process.Start(new ProcessStartInfo("python3", root + "/stubs/mp/server.py --port " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                string dir = Path.Combine(TestEnv.Dir, "mp"); Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "MPPointBridge.ini"), "terminalid=STANDIN__POINT1\n");
+                File.WriteAllText(Path.Combine(dir, "MPPointBridge.dat"), Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("APP_USR-1"), null, DataProtectionScope.CurrentUser)));
+                var mf = Till("mp_url=http://127.0.0.1:" + port, "mp_dir=" + dir);
+                System.Threading.Thread.Sleep(500);
+                Scan(mf, Prod("Azucar T2", 50m));
+                string doc = Pay(mf, 20m, 30m);
+                Assert.Equal("Multi", Q("SELECT FormaDePago FROM ticket WHERE DocumentoNo=" + doc));
+                Assert.Equal("Efectivo 20.0000 ,Tarjeta 30.0000 MT", Q("SELECT GROUP_CONCAT(CONCAT(FormaDePago,' ',Importe,' ',Observacion) ORDER BY FormaDePago) FROM ticketcobro WHERE DocumentoNo=" + doc));
+            }
+            finally { srv.Kill(); }
+        }
+
+        [Fact]
+        public void ReturnPutsStockBack()
+        {
+            var mf = Till();
+            string a = Prod("Leche T3", 25m);
+            Scan(mf, "1-"); Scan(mf, a);
+            Assert.Equal(-25m, (decimal)Call(mf, "Total"));
+            string doc = Pay(mf, 25m);
+            Assert.Equal("-1.0000", Q("SELECT Cantidad FROM ticketarticulo WHERE DocumentoNo=" + doc));
+            Assert.Equal("21.0000", Q("SELECT stock FROM stock WHERE ArticuloID='" + a.Substring(2) + "'"));
+            Assert.Equal("1", Q("SELECT COUNT(*) FROM hiperpos_audit WHERE Tipo='退货' AND DocumentoNo=" + doc));
+        }
+
+        [Fact]
+        public void ParkedSaleRecalled()
+        {
+            var mf = Till();
+            Scan(mf, Prod("Pan T4", 12m)); Scan(mf, Prod("Sal T4", 8m));
+            Assert.True((bool)Call(mf, "ParkCurrent", "mesa 4"));
+            Assert.Empty(Get<List<Line>>(mf, "lines"));
+            HoldRec r = Hold.List().First(x => x.Memo == "mesa 4");
+            Call(mf, "RecallHold", r);
+            Assert.Equal(new[] { "Pan T4", "Sal T4" }, Get<List<Line>>(mf, "lines").Select(x => x.NomES));
+            Assert.DoesNotContain(Hold.List(), x => x.Id == r.Id);
+        }
+
+        [Fact]
+        public void VoucherAcceptedOnceThenRefused()
+        {
+            Till();
+            string no = (DateTime.Now.Ticks % 900000000000L + 100000000000L).ToString();
+            Db.Exec("INSERT INTO cupon (DocumentoNo, Fecha, Importe) VALUES (" + no + ", CURDATE(), 40)");
+            var pf = new PayForm(100m);
+            Get<TextBox>(pf, "txtCupon").Text = no; Key(Get<TextBox>(pf, "txtCupon"), Keys.Enter);
+            Assert.Equal(40m, pf.Pays.Single(p => p.Forma == "Cupon").Amount);
+            Assert.Equal("1", Q("SELECT Usado FROM cupon WHERE DocumentoNo=" + no));
+            var pf2 = new PayForm(100m);
+            var shown = Modal(() => { Get<TextBox>(pf2, "txtCupon").Text = no; Key(Get<TextBox>(pf2, "txtCupon"), Keys.Enter); }, f => f.Close());
+            Assert.Contains(shown, f => f.Controls.Cast<Control>().Any(c => c.Text.Contains("已使用")));
+            Assert.Empty(pf2.Pays);
+        }
+
+        [Fact]
+        public void MemberEarnsPoints()
+        {
+            var mf = Till();
+            string err, card = "M" + DateTime.Now.Ticks % 100000000;
+            long id = Mbr.Save(new Member { Card = card, Name = "Cliente T6" }, out err);
+            Assert.Equal("", err ?? "");
+            Get<TextBox>(mf, "txtScan").Text = card;
+            Call(mf, "OpenMemberFromScan");
+            Scan(mf, Prod("Cafe T6", 120m));
+            string doc = Pay(mf, 120m);
+            Assert.Equal("120", Q("SELECT Puntos FROM hiperpos_member WHERE MemberID=" + id));
+            Assert.Equal("120", Q("SELECT Puntos FROM hiperpos_member_log WHERE DocumentoNo='" + doc + "'"));
+        }
+
+        [Fact]
+        public void EmptyScanAndUnknownCodeRefused()
+        {
+            var mf = Till();
+            var shown = Modal(() => Scan(mf, "  "), f => f.Close());
+            Assert.Empty(shown);
+            shown = Modal(() => Scan(mf, "NOEXISTE99"), f => f.Close());
+            Assert.IsType<NoPriceForm>(shown.Single());
+            Assert.Empty(Get<List<Line>>(mf, "lines"));
+        }
+
+        [Fact]
+        public void OfflineSaleSyncsAsTicket()
+        {
+            Till();
+            string a = Prod("Huevo T8", 33m);
+            int np, ne;
+            Assert.Equal("", Offline.Refresh(out np, out ne) ?? "");
+            var of = new OfflineForm();
+            of.GetType().GetField("current", ALL).SetValue(of, Offline.Emps().First(e => e.Id == 7));
+            Call(of, "AddByCode", a);
+            Modal(() => Call(of, "DoPay"), f => { if (f is OffPayForm) Call(f, "Build", "33", "0"); else f.Close(); });
+            Assert.Equal(0, Offline.PendingCount());
+            Assert.Equal("33.0000", Q("SELECT t.Total FROM ticket t JOIN ticketarticulo a ON a.DocumentoNo=t.DocumentoNo WHERE a.ArticuloID='" + a.Substring(2) + "'"));
+        }
+    }
+}
