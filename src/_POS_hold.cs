@@ -128,10 +128,10 @@ namespace FenlaLor
         public static List<Line> Load(int id)
         {
             Ensure();
-            return Unpack(ReadLob("SELECT Lineas FROM hiperpos_hold WHERE HoldID=" + id.ToString()));
+            return Unpack(ReadLob("SELECT CAST(Lineas AS BINARY) FROM hiperpos_hold WHERE HoldID=" + id.ToString()));
         }
 
-        // 大文本走流读取, 免得超出驱动的长度上限
+        // 大文本走流读取, 免得超出驱动的长度上限 (取 BINARY: 原样的 UTF-8 字节, 不经连接字符集转换)
         static string ReadLob(string sql)
         {
             using (var cn = Db.Open())
