@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using FenlaLor;
@@ -19,7 +18,11 @@ namespace FenlaLor.Tests
 
         static MainForm Till(params string[] extra)
         {
-            if (!ready) { TestEnv.Installed(DB, true); ready = true; }
+            if (!ready)
+            {   // a fresh database: the once-per-process table makers run again on it
+                foreach (var t in new[] { typeof(Mbr), typeof(Hold) }) t.GetField(t == typeof(Mbr) ? "_ready" : "ready", ALL).SetValue(null, false);
+                TestEnv.Installed(DB, true); ready = true;
+            }
             TestEnv.UseDb(DB, false, new[] { "printer=TILLPRN", "paydone_autoclose_ms=0" }.Concat(extra).ToArray());
             Db.Exec("REPLACE INTO empleado (EmpleadoID, Nombre, ClaseID) VALUES (7, 'caja7', 4)");
             Db.Exec("DELETE FROM hiperpos_permiso WHERE EmpleadoID=7");
@@ -45,7 +48,12 @@ namespace FenlaLor.Tests
         }
         static T Get<T>(object o, string f) => (T)o.GetType().GetField(f, ALL).GetValue(o);
         static void Key(Control c, Keys k) => typeof(Control).GetMethod("OnKeyDown", ALL).Invoke(c, new object[] { new KeyEventArgs(k) });
-        static void Scan(MainForm mf, string text) { var t = Get<TextBox>(mf, "txtScan"); t.Text = text; Call(mf, "txtScan_KeyDown", t, new KeyEventArgs(Keys.Return)); }
+        // types into the scan box and presses the key; returns the windows that popped up (closed at once)
+        static List<Form> Scan(MainForm mf, string text, Keys k = Keys.Return)
+        {
+            var t = Get<TextBox>(mf, "txtScan"); t.Text = text;
+            return Modal(() => Call(mf, "txtScan_KeyDown", t, new KeyEventArgs(k)), f => f.Close());
+        }
         static string Q(string sql) => Db.Text(sql);
 
         /// <summary>Runs <paramref name="run"/>; each modal window it opens is handed once to <paramref name="dlg"/>.</summary>
@@ -87,7 +95,7 @@ namespace FenlaLor.Tests
             var mf = Till();
             string a = Prod("Arroz T1", 20m), b = Prod("Frijol T1", 15m), c = Prod("Aceite T1", 10m);
             if (File.Exists(Prn)) File.Delete(Prn);
-            Scan(mf, a); Scan(mf, "2+"); Scan(mf, b); Scan(mf, c);
+            Scan(mf, a); Scan(mf, "2", Keys.Add); Scan(mf, b); Scan(mf, c);
             Call(mf, "ApplyDiscountAll", 10m);
             Assert.Equal(54m, (decimal)Call(mf, "Total"));   // (20 + 2*15 + 10) * 0.9
             string doc = Pay(mf, 100m);
@@ -95,11 +103,12 @@ namespace FenlaLor.Tests
             Assert.Equal("3|10.00", Q("SELECT CONCAT(COUNT(*),'|',MIN(Descuento)) FROM ticketarticulo WHERE DocumentoNo=" + doc));
             Assert.Equal("Efectivo|54.0000", Q("SELECT CONCAT(FormaDePago,'|',Importe) FROM ticketcobro WHERE DocumentoNo=" + doc));
             Assert.Equal("18.0000", Q("SELECT stock FROM stock WHERE ArticuloID='" + b.Substring(2) + "'"));
-            string receipt = Encoding.GetEncoding(936).GetString(File.ReadAllBytes(Prn));
+            byte[] prn = File.ReadAllBytes(Prn);
+            string receipt = Encoding.GetEncoding(936).GetString(prn);
             Assert.Contains("Ticket : " + doc, receipt);
             Assert.Contains("Frijol T1", receipt);
             Assert.Contains("$54", receipt);
-            Assert.EndsWith("\x1B@\x1Bp\0\x19\xFA", receipt.Replace("\uFFFD", "\xFA"));   // then the drawer pulse
+            Assert.Equal(Drawer.BuildPulse(), prn.Skip(prn.Length - 7));   // then the drawer pulse
         }
 
         [Fact]
@@ -111,10 +120,12 @@ namespace FenlaLor.Tests
             try
             {
                 string dir = Path.Combine(TestEnv.Dir, "mp"); Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "MPPointBridge.ini"), "terminalid=STANDIN__POINT1\n");
-                File.WriteAllText(Path.Combine(dir, "MPPointBridge.dat"), Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("APP_USR-1"), null, DataProtectionScope.CurrentUser)));
                 var mf = Till("mp_url=http://127.0.0.1:" + port, "mp_dir=" + dir);
-                System.Threading.Thread.Sleep(500);
+                using (var cfg = new MpConfigForm())   // F11: terminal id and token saved as the cashier does
+                {
+                    Get<TextBox>(cfg, "tbTerm").Text = "STANDIN__POINT1"; Get<TextBox>(cfg, "tbTok").Text = "APP_USR-1";
+                    Call(cfg, "Save");
+                }
                 Scan(mf, Prod("Azucar T2", 50m));
                 string doc = Pay(mf, 20m, 30m);
                 Assert.Equal("Multi", Q("SELECT FormaDePago FROM ticket WHERE DocumentoNo=" + doc));
@@ -161,7 +172,7 @@ namespace FenlaLor.Tests
             Assert.Equal("1", Q("SELECT Usado FROM cupon WHERE DocumentoNo=" + no));
             var pf2 = new PayForm(100m);
             var shown = Modal(() => { Get<TextBox>(pf2, "txtCupon").Text = no; Key(Get<TextBox>(pf2, "txtCupon"), Keys.Enter); }, f => f.Close());
-            Assert.Contains(shown, f => f.Controls.Cast<Control>().Any(c => c.Text.Contains("已使用")));
+            Assert.Contains("已使用", (string)shown.Single().GetType().GetField("msgbox_text", ALL).GetValue(shown.Single()));   // Mono's MessageBox
             Assert.Empty(pf2.Pays);
         }
 
@@ -173,7 +184,7 @@ namespace FenlaLor.Tests
             long id = Mbr.Save(new Member { Card = card, Name = "Cliente T6" }, out err);
             Assert.Equal("", err ?? "");
             Get<TextBox>(mf, "txtScan").Text = card;
-            Call(mf, "OpenMemberFromScan");
+            Modal(() => Call(mf, "OpenMemberFromScan"), f => f.Close());
             Scan(mf, Prod("Cafe T6", 120m));
             string doc = Pay(mf, 120m);
             Assert.Equal("120", Q("SELECT Puntos FROM hiperpos_member WHERE MemberID=" + id));
@@ -184,10 +195,8 @@ namespace FenlaLor.Tests
         public void EmptyScanAndUnknownCodeRefused()
         {
             var mf = Till();
-            var shown = Modal(() => Scan(mf, "  "), f => f.Close());
-            Assert.Empty(shown);
-            shown = Modal(() => Scan(mf, "NOEXISTE99"), f => f.Close());
-            Assert.IsType<NoPriceForm>(shown.Single());
+            Assert.Empty(Scan(mf, "  "));
+            Assert.IsType<NoPriceForm>(Scan(mf, "NOEXISTE99").Single());
             Assert.Empty(Get<List<Line>>(mf, "lines"));
         }
 
