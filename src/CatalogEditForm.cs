@@ -13,7 +13,8 @@ namespace FenlaLor
     {
         readonly string table, keyCol;
         DataGridView dgv; Label lblMsg;
-        readonly HashSet<DataGridViewRow> dirty = new HashSet<DataGridViewRow>();
+        // 改过的格子: 行 -> 列号 (只写改过的列)
+        readonly Dictionary<DataGridViewRow, HashSet<int>> dirty = new Dictionary<DataGridViewRow, HashSet<int>>();
 
         public CatalogEditForm(string title, string table, string keyCol)
         {
@@ -22,20 +23,22 @@ namespace FenlaLor
             ClientSize = new Size(1000, 640);
             StartPosition = FormStartPosition.CenterParent;
             Font = new Font("Microsoft YaHei", 10.5f);
-            Controls.Add(new Label { Text = Lang.Tr(title), Left = 16, Top = 10, Width = 600, Height = 32, Font = new Font("Microsoft YaHei", 15f, FontStyle.Bold) });
-            dgv = new DataGridView { Left = 16, Top = 50, Width = 968, Height = 500, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, BackgroundColor = Color.White, SelectionMode = DataGridViewSelectionMode.CellSelect, MultiSelect = false };
-            dgv.CellValueChanged += (s, e) => { if (e.RowIndex >= 0) dirty.Add(dgv.Rows[e.RowIndex]); };
+            dgv = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, BackgroundColor = Color.White, SelectionMode = DataGridViewSelectionMode.CellSelect, MultiSelect = false };
+            dgv.CellValueChanged += (s, e) => { if (e.RowIndex < 0) return; var r = dgv.Rows[e.RowIndex]; if (!dirty.ContainsKey(r)) dirty[r] = new HashSet<int>(); dirty[r].Add(e.ColumnIndex); };
             Controls.Add(dgv);
-            lblMsg = new Label { Left = 16, Top = 556, Width = 968, Height = 24, ForeColor = Color.FromArgb(91, 102, 118) };
-            Controls.Add(lblMsg);
+            var pb = new Panel { Dock = DockStyle.Bottom, Height = 76 };
+            Controls.Add(pb);
+            Controls.Add(new Label { Text = Lang.Tr(title), Dock = DockStyle.Top, Height = 44, Padding = new Padding(10, 6, 0, 0), Font = new Font("Microsoft YaHei", 15f, FontStyle.Bold) });
+            lblMsg = new Label { Left = 16, Top = 4, Width = 960, Height = 26, ForeColor = Color.FromArgb(91, 102, 118) };
+            pb.Controls.Add(lblMsg);
             int x = 16;
             foreach (var bt in new[] { "新增", "保存", "删除", "刷新", "关闭" })
             {
-                var b = new Button { Text = Lang.Tr(bt), Left = x, Top = 588, Width = 110, Height = 36, FlatStyle = FlatStyle.Flat };
+                var b = new Button { Text = Lang.Tr(bt), Left = x, Top = 32, Width = 110, Height = 36, FlatStyle = FlatStyle.Flat };
                 string k = bt;
                 b.Click += (s, e) => { if (k == "新增") AddRow(); else if (k == "保存") SaveRows(); else if (k == "删除") DelRow(); else if (k == "刷新") LoadRows(); else Close(); };
                 if (k == "保存") { b.BackColor = Color.FromArgb(30, 126, 70); b.ForeColor = Color.White; }
-                Controls.Add(b); x += 120;
+                pb.Controls.Add(b); x += 120;
             }
             KeyPreview = true;
             KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
@@ -85,7 +88,7 @@ namespace FenlaLor
                 }
                 LoadRows();
                 foreach (DataGridViewRow r in dgv.Rows)
-                    if (Convert.ToString(r.Cells[keyCol].Value) == id && dgv.Columns.Count > 1) { dgv.CurrentCell = r.Cells[dgv.Columns[keyCol].Index == 0 ? 1 : 0]; dgv.BeginEdit(true); }
+                    if (Convert.ToString(r.Cells[keyCol].Value) == id && dgv.Columns.Count > 1) { dgv.Focus(); dgv.CurrentCell = r.Cells[dgv.Columns[keyCol].Index == 0 ? 1 : 0]; dgv.BeginEdit(true); }
                 lblMsg.Text = Lang.Tr("已新增 ") + id;
             }
             catch (Exception ex) { lblMsg.Text = Lang.Tr("新增失败: ") + ex.Message; }
@@ -99,18 +102,20 @@ namespace FenlaLor
             {
                 int n = 0;
                 using (var c = Db.Open())
-                    foreach (var r in dirty)
+                    foreach (var kv in dirty)
                     {
                         var sets = new List<string>(); var vals = new List<object>();
-                        foreach (DataGridViewColumn col in dgv.Columns)
+                        foreach (int ci in kv.Value)
                         {
+                            var col = dgv.Columns[ci];
                             if (col.Name == keyCol) continue;
-                            string v = Convert.ToString(r.Cells[col.Index].Value);
-                            // 非文本列留空的不写 (保持原值)
-                            if (v == "" && (Type)col.Tag != typeof(string)) continue;
-                            sets.Add("`" + col.Name + "`=?"); vals.Add(v);
+                            string v = Convert.ToString(kv.Key.Cells[ci].Value);
+                            sets.Add("`" + col.Name + "`=?");
+                            // 非文本列清空 = NULL
+                            vals.Add(v == "" && (Type)col.Tag != typeof(string) ? null : v);
                         }
-                        vals.Add(Convert.ToString(r.Cells[keyCol].Value));
+                        if (sets.Count == 0) continue;
+                        vals.Add(Convert.ToString(kv.Key.Cells[keyCol].Value));
                         n += Db.Exec(c, null, "UPDATE `" + table + "` SET " + string.Join(",", sets.ToArray()) + " WHERE `" + keyCol + "`=?", vals.ToArray());
                     }
                 dirty.Clear();
