@@ -64,7 +64,7 @@ namespace FenlaLor
             Controls.Add(hint);
             if (!string.IsNullOrEmpty(Doc))
             {
-                Button btnXls = new Button { Text = "导出 Excel", Bounds = new Rectangle(420, y + 30, 140, 36), Font = new Font("Microsoft YaHei", 11f, FontStyle.Bold), BackColor = Color.FromArgb(30, 126, 70), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+                Button btnXls = new Button { Text = "导出 Excel", TabStop = false, Bounds = new Rectangle(420, y + 30, 140, 36), Font = new Font("Microsoft YaHei", 11f, FontStyle.Bold), BackColor = Color.FromArgb(30, 126, 70), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
                 btnXls.Click += delegate { ExportLine(); };
                 Controls.Add(btnXls);
             }
