@@ -223,9 +223,16 @@ namespace FenlaLor.Tests
             }
             // one row each: the bill, the manual debt, the payment (还款) and the return (退货, negative)
             var g = F<DataGridView>(pf, "gDetail");
-            var amts = g.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[5].Value)).OrderBy(x => x, StringComparer.Ordinal).ToList();
-            Assert.Equal(new[] { "-120.00", "1,000.00", "300.00", "500.00" }, amts);
+            var rows = g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[2].Value + " " + r.Cells[5].Value).OrderBy(x => x, StringComparer.Ordinal).ToList();
+            Assert.Equal(new[] { "还款 300.00", "进货 1,000.00", "进货 500.00", "退货 -120.00" }, rows);
             Assert.Equal(1000m + 500m - 300m - 120m, F<decimal>(pf, "_curOwe"));
+
+            // the manual debt's amount is edited in place, found by the amount it had before the edit
+            var cell = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[5].Value) == "500.00").Cells[5];
+            pf.GetType().GetField("_oldAmt", Any).SetValue(pf, 500m);
+            cell.Value = "450";
+            Call(pf, "EditDetailAmount", cell.RowIndex);
+            Assert.Equal("450.0000", Db.Text("SELECT CONVERT(Monto,CHAR) FROM proveedor_fin WHERE EmpresaID=880 AND Tipo='compra'"));
         }
 
         [Fact]
@@ -241,7 +248,11 @@ namespace FenlaLor.Tests
             Assert.Contains(RtData.Tickets(DateTime.Today.ToString("yyyy-MM-dd"), out _), t => t.Doc == "8812130001");
             var day = Daily.Load();                            // daily takings (F12) and its CORTE DE CAJA
             Assert.Contains(day.Rows, c => c.Name == "admin" && c.Total >= 50m);
-            Assert.Contains("CORTE DE CAJA", System.Text.Encoding.ASCII.GetString(Daily.BuildReceiptBytes(day)));
+            string prn = Path.Combine(TestEnv.Dir, "printer-out", "I8DAILY.prn");     // the winspool stand-in's file
+            File.Delete(prn);
+            TestEnv.UseDb(DB, false, "printer=I8DAILY");
+            Assert.True(Daily.Print(day, out string perr), perr);
+            Assert.Contains("CORTE DE CAJA", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(prn)));
 
             var sf = new SalesForm();
             Call(sf, "Load");
