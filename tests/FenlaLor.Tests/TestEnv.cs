@@ -9,6 +9,7 @@ namespace FenlaLor.Tests
     /// <summary>Points the program's config (WukongPOS.ini beside the assembly) at a database of the test's own.</summary>
     internal static class TestEnv
     {
+        const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
         public static string Dir => AppDomain.CurrentDomain.BaseDirectory;
         public static string IniPath => Path.Combine(Dir, "WukongPOS.ini");
 
@@ -21,6 +22,9 @@ namespace FenlaLor.Tests
             File.WriteAllLines(IniPath, lines.ToArray(), Encoding.UTF8);
             Db.LoadConfig();
             HipTables.Ready = false;
+            // per-process "tables made" flags: a test switching databases makes them again
+            foreach (var f in new[] { typeof(Mbr).GetField("_ready", Flags), typeof(FactCfg).GetField("_tblReady", Flags), typeof(Db).Assembly.GetType("FenlaLor.Hold").GetField("ready", Flags) })
+                f.SetValue(null, false);
         }
 
         /// <summary>A database with the full schema and the start's own tables.</summary>
