@@ -41,11 +41,7 @@ namespace FenlaLor.Tests
             return said;
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
-        }
+        static int FreePort() => TestEnv.FreePort();
 
         /// <summary>Starts a stand-in from stubs/ on a free port and waits until it answers.</summary>
         static Process Stub(string folder, out int port, string args = "")

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using FenlaLor;
+using static FenlaLor.Tests.TestEnv;
 using UglyToad.PdfPig.Writer;
 
 namespace FenlaLor.Tests
@@ -17,26 +18,9 @@ namespace FenlaLor.Tests
     {
         const string DB = "pos_i5";
         static readonly Cashier Admin = new Cashier(7, "jefe");
-        const BindingFlags ALL = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-        static T Get<T>(object o, string f) => (T)o.GetType().GetField(f, ALL).GetValue(o);
         static void SetF(object o, string f, object v) => o.GetType().GetField(f, ALL).SetValue(o, v);
-        static object Call(object o, string name, params object[] a)
-        {
-            try { return o.GetType().GetMethod(name, ALL).Invoke(o, a); } catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-        static string Q(string sql) => Db.Text(sql);
 
-        /// <summary>Runs <paramref name="run"/>; each modal window it opens is handed once to <paramref name="dlg"/>.</summary>
-        static List<Form> Modal(Action run, Action<Form> dlg)
-        {
-            var seen = new List<Form>();
-            var t = new Timer { Interval = 150 };
-            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f.Modal && !seen.Contains(f)) { seen.Add(f); dlg(f); } };
-            t.Start();
-            try { run(); } finally { t.Stop(); t.Dispose(); }
-            return seen;
-        }
 
         static string TempDir()
         {
@@ -136,7 +120,6 @@ namespace FenlaLor.Tests
                 Assert.StartsWith("共 0 条", Get<Label>(lf, "lblMsg").Text);
         }
 
-        static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
         static string Root()
         {

@@ -1,4 +1,8 @@
 using System.Data.Odbc;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Text;
 using FenlaLor;
 
@@ -34,6 +38,27 @@ namespace FenlaLor.Tests
             Assert.Equal("", Db.EnsureDatabase());
             Assert.Equal("", SchemaInstall.EnsureFull());
             HipTables.Ensure();
+        }
+
+        public const BindingFlags ALL = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        public static T Get<T>(object o, string f) => (T)o.GetType().GetField(f, ALL).GetValue(o);
+        public static object Call(object o, string name, params object[] a)
+        {
+            var m = o.GetType().GetMethods(ALL).First(x => x.Name == name && x.GetParameters().Length == a.Length);
+            try { return m.Invoke(o, a); } catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+        public static string Q(string sql) => Db.Text(sql);
+        public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+
+        /// <summary>Runs <paramref name="run"/>; each modal window it opens is handed once to <paramref name="dlg"/>.</summary>
+        public static List<Form> Modal(Action run, Action<Form> dlg)
+        {
+            var seen = new List<Form>();
+            var t = new Timer { Interval = 150 };
+            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f.Modal && !seen.Contains(f)) { seen.Add(f); dlg(f); } };
+            t.Start();
+            try { run(); } finally { t.Stop(); t.Dispose(); }
+            return seen;
         }
 
         public static void Root(string sql)

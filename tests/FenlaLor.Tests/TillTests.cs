@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using FenlaLor;
+using static FenlaLor.Tests.TestEnv;
 
 namespace FenlaLor.Tests
 {
@@ -12,7 +13,6 @@ namespace FenlaLor.Tests
     public class TillTests
     {
         const string DB = "pos_i7";
-        const BindingFlags ALL = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         static readonly string Prn = Path.Combine(TestEnv.Dir, "printer-out", "TILLPRN.prn");
         static bool ready;
 
@@ -20,7 +20,6 @@ namespace FenlaLor.Tests
         {
             if (!ready)
             {   // a fresh database: the once-per-process table makers run again on it
-                foreach (var t in new[] { typeof(Mbr), typeof(Hold) }) t.GetField(t == typeof(Mbr) ? "_ready" : "ready", ALL).SetValue(null, false);
                 TestEnv.Installed(DB, true); ready = true;
             }
             TestEnv.UseDb(DB, false, new[] { "printer=TILLPRN", "paydone_autoclose_ms=0" }.Concat(extra).ToArray());
@@ -41,12 +40,6 @@ namespace FenlaLor.Tests
             return code;
         }
 
-        static object Call(object o, string name, params object[] a)
-        {
-            var m = o.GetType().GetMethods(ALL).First(x => x.Name == name && x.GetParameters().Length == a.Length);
-            try { return m.Invoke(o, a); } catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-        static T Get<T>(object o, string f) => (T)o.GetType().GetField(f, ALL).GetValue(o);
         static void Key(Control c, Keys k) => typeof(Control).GetMethod("OnKeyDown", ALL).Invoke(c, new object[] { new KeyEventArgs(k) });
         // types into the scan box and presses the key; returns the windows that popped up (closed at once)
         static List<Form> Scan(MainForm mf, string text, Keys k = Keys.Return)
@@ -54,18 +47,7 @@ namespace FenlaLor.Tests
             var t = Get<TextBox>(mf, "txtScan"); t.Text = text;
             return Modal(() => Call(mf, "txtScan_KeyDown", t, new KeyEventArgs(k)), f => f.Close());
         }
-        static string Q(string sql) => Db.Text(sql);
 
-        /// <summary>Runs <paramref name="run"/>; each modal window it opens is handed once to <paramref name="dlg"/>.</summary>
-        static List<Form> Modal(Action run, Action<Form> dlg)
-        {
-            var seen = new List<Form>();
-            var t = new Timer { Interval = 150 };
-            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f.Modal && !seen.Contains(f)) { seen.Add(f); dlg(f); } };
-            t.Start();
-            try { run(); } finally { t.Stop(); t.Dispose(); }
-            return seen;
-        }
 
         // PgDn: pays in cash (and card through the terminal when card > 0), closes the PayDoneForm; returns the ticket number
         static string Pay(MainForm mf, decimal cash, decimal card = 0)
