@@ -2,7 +2,7 @@
 # Installs the Debian packages the program, its build and its stand-ins need (idempotent).
 set -e
 PKGS="mono-complete mariadb-server mariadb-client odbc-mariadb unixodbc xvfb xauth xdotool fonts-noto-cjk fonts-droid-fallback fonts-symbola
- cups printer-driver-cups-pdf p7zip-full espeak-ng python3-aiosmtpd imagemagick poppler-utils gcc iproute2 openssl curl"
+ cups printer-driver-cups-pdf p7zip-full espeak-ng python3-aiosmtpd imagemagick poppler-utils gcc iproute2 openssl"
 missing=""
 for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
