@@ -279,8 +279,9 @@ namespace FenlaLor
                 L("Descargando PDF/XML y enviando a " + em + " ...", CINFO);
                 // Either download may return null. The mail is still sent, and the log line
                 // records which attachments were present.
-                byte[] pd = FacturaData.GetFile(det[8], "pdf", FactPac.Pick(det[9], "Id"));
-                byte[] xm = FacturaData.GetFile(det[8], "xml", FactPac.Pick(det[9], "Id"));
+                string pacId = FactPac.Pick(det[9], "Id");
+                byte[] pd = FacturaData.GetFile(det[8], "pdf", pacId);
+                byte[] xm = FacturaData.GetFile(det[8], "xml", pacId);
                 decimal tot; decimal.TryParse(det[10], System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out tot);
                 double tasa = FactCfg.Tasa;
