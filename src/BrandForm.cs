@@ -71,6 +71,7 @@ namespace FenlaLor
             Load += (s, e) => Refresh2();
             // Called after every control has been added, so it works on the finished layout.
             Fit.Enable(this);
+            btnSave.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;   // stays above lblMsg
         }
 
         /// <summary>

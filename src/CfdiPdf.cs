@@ -211,7 +211,7 @@ namespace FenlaLor
                 string ver = A(root, "Version"), fecha = A(root, "Fecha"), folio = (A(root, "Serie") + " " + A(root, "Folio")).Trim();
                 string tipo = A(root, "TipoDeComprobante"), moneda = A(root, "Moneda"), fpago = A(root, "FormaPago"), mpago = A(root, "MetodoPago"), lugar = A(root, "LugarExpedicion");
                 string sub = A(root, "SubTotal"), desc = A(root, "Descuento"), tot = A(root, "Total");
-                var em = Find(root, "Emisor"); var re = Find(root, "Receptor"); var tfd = Find(root, "TimbreFiscalDigital"); var imp = Find(root, "Impuestos");
+                var em = Find(root, "Emisor"); var re = Find(root, "Receptor"); var tfd = Find(root, "TimbreFiscalDigital"); var imp = root.ChildNodes.Cast<XmlNode>().FirstOrDefault(n => n.LocalName == "Impuestos");   // the Comprobante's own, not a Concepto's
                 string uuid = A(tfd, "UUID"), fechaTim = A(tfd, "FechaTimbrado"), prov = A(tfd, "RfcProvCertif");
                 string usoCfdi = A(re, "UsoCFDI"), regRec = A(re, "RegimenFiscalReceptor"), cpRec = A(re, "DomicilioFiscalReceptor");
                 decimal traslados = Dec(A(imp, "TotalImpuestosTrasladados")), retenidos = Dec(A(imp, "TotalImpuestosRetenidos"));

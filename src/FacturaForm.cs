@@ -183,8 +183,9 @@ namespace FenlaLor {
 
             // Panel derecho: datos del receptor y comprobante
             Panel pnlCliente = new Panel();
-            pnlCliente.SetBounds(640, 44, 570, 706);
+            pnlCliente.SetBounds(640, 44, 570, Math.Min(706, this.ClientSize.Height - 50));
             pnlCliente.BorderStyle = BorderStyle.FixedSingle;
+            pnlCliente.AutoScroll = true;   // EMITIR and the Bitacora below the fields stay reachable on a short screen
             this.Controls.Add(pnlCliente);
 
             Label lblDatos = new Label();
@@ -426,7 +427,6 @@ namespace FenlaLor {
             };
             pnlCliente.Controls.Add(btnCsd);
             y += 40;
-            y += 36;
 
             // The ticket box is never added to a panel. It only holds the ticket number that has
             // been chosen.
@@ -461,11 +461,11 @@ namespace FenlaLor {
             y += 24;
 
             rtbLog = new RichTextBox();
-            rtbLog.SetBounds(8, y, 560, 700 - y - 8);
+            rtbLog.SetBounds(8, y, 560, 160);
             rtbLog.ReadOnly = true;
             rtbLog.BackColor = Color.White;
             rtbLog.Font = new Font("Consolas", 9.5f);
-            rtbLog.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            rtbLog.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             pnlCliente.Controls.Add(rtbLog);
 
             lblMsg = new Label();
@@ -618,6 +618,7 @@ namespace FenlaLor {
                 tbTkBusca.Text = ticket;
                 LoadTickets();
                 tbDoc.Text = ticket;
+                LoadDoc();
                 tbNombre.Text = sol[2];
                 tbRfc.Text = sol[3];
                 FacturaData.SelectCat(cbUso, sol[4]);
@@ -631,6 +632,7 @@ namespace FenlaLor {
                 Log("AUTO: solicitud QR del ticket " + ticket + " recibida. Emitiendo factura...", COK);
                 Emitir(true);
             } finally {
+                tbDoc.Text = "";   // the next request, for another ticket, is not taken for the cashier's own
                 _qrBusy = false;
             }
         }
@@ -642,6 +644,7 @@ namespace FenlaLor {
                     tbTkBusca.Text = sel[1];
                     LoadTickets();
                     tbDoc.Text = sel[1];
+                    LoadDoc();
                     tbNombre.Text = sel[2];
                     tbRfc.Text = sel[3];
                     FacturaData.SelectCat(cbUso, sel[4]);
@@ -746,8 +749,7 @@ namespace FenlaLor {
                 tbDoc.Text = doc;
             }
             if (doc != "") {
-                ShowLines(doc);
-                Log("Ticket seleccionado: " + doc, CINFO);
+                LoadDoc();
             }
         }
 

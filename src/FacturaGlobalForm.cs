@@ -180,7 +180,6 @@ namespace FenlaLor
             g.AllowUserToAddRows = false;
             g.RowHeadersVisible = false;
             g.MultiSelect = false;
-            g.ReadOnly = true;
             g.AllowUserToResizeRows = false;
             g.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             g.RowTemplate.Height = 30;
@@ -189,7 +188,9 @@ namespace FenlaLor
             g.Columns.Add("tot", "Total"); g.Columns[2].Width = 120;
             g.Columns.Add("caj", "Cajero"); g.Columns[3].Width = 150;
             g.Columns.Add("st", "Factura"); g.Columns[4].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
-            g.Columns.Add("ck", "Incluir"); g.Columns[5].Width = 90;
+            g.Columns.Add(new DataGridViewCheckBoxColumn { Name = "ck", HeaderText = "Incluir", Width = 90 });
+            for (int i = 0; i < 5; i++) g.Columns[i].ReadOnly = true;   // only Incluir can be ticked and unticked
+            g.CurrentCellDirtyStateChanged += delegate { if (g.IsCurrentCellDirty) g.CommitEdit(DataGridViewDataErrorContexts.Commit); Sum(); };
             Controls.Add(g);
 
             y += 348;

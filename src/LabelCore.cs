@@ -401,6 +401,18 @@ public static class LabelCore
                 if(i>=st.Count||fonts[i]==null)continue;
                 var box=new System.Drawing.RectangleF(r.X+pad,y,w,line[i]);
                 fmt.Alignment=st[i].Align;
+                // A line that does not fit its box whole is drawn smaller, that line only, instead
+                // of being cut with an ellipsis.
+                var fi=fonts[i];
+                for(int fit,inBox,all;fi.Size>2f;)
+                {
+                    g.MeasureString(lines[i],fi,box.Size,fmt,out fit,out inBox);
+                    g.MeasureString(lines[i],fi,new System.Drawing.SizeF(w,100000f),fmt,out fit,out all);
+                    if(inBox>=all)break;
+                    var sm=new System.Drawing.Font(fi.FontFamily,fi.Size*0.92f,fi.Style,fi.Unit);
+                    if(fi!=fonts[i])fi.Dispose();
+                    fi=sm;
+                }
                 if(st[i].Banner)
                 {
                     using(var bb=new System.Drawing.SolidBrush(System.Drawing.Color.Black))
@@ -409,22 +421,23 @@ public static class LabelCore
                     }
                     using(var wb=new System.Drawing.SolidBrush(System.Drawing.Color.White))
                     {
-                        g.DrawString(lines[i],fonts[i],wb,box,fmt);
+                        g.DrawString(lines[i],fi,wb,box,fmt);
                     }
                 }
                 else
                 {
-                    g.DrawString(lines[i],fonts[i],System.Drawing.Brushes.Black,box,fmt);
+                    g.DrawString(lines[i],fi,System.Drawing.Brushes.Black,box,fmt);
                     if(st[i].Strike)
                     {
-                        var sz2=g.MeasureString(lines[i],fonts[i]);
+                        var sz2=g.MeasureString(lines[i],fi);
                         float tw=Math.Min(sz2.Width,w);
                         // The strike line is centred horizontally and capped at the usable width,
-                        // so text trimmed with an ellipsis is not struck past the box.
+                        // so it is not struck past the box.
                         float sx=box.X+(w-tw)/2,sy=box.Y+line[i]/2;
                         g.DrawLine(strike,sx,sy,sx+tw,sy);
                     }
                 }
+                if(fi!=fonts[i])fi.Dispose();
                 y+=line[i];
             }
         }

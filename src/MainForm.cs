@@ -665,6 +665,7 @@ namespace FenlaLor
             Program.AdminName = eName;
             AuditLog.Log("进入管理员模式", eName);              // 记"谁凭自己的账户进入管理员模式"
             adminModeName = eName;
+            BuildNavButtons(pnlNav);                            // nav_items saved in NavSetForm since the till opened
             LayoutAdminArea();
             Status(Lang.T("已进入管理员模式: ") + eName);
             txtScan.Focus();

@@ -77,9 +77,9 @@ static class Mp
     }
 
     /// <summary>调 Mercado Pago API: method=GET/POST/DELETE, path=/v1/orders... 返回响应文本 (超时/出错返回 {"ok":false,...})</summary>
-    public static string Api(string method, string path, string body, int timeoutSec, string idem)
+    public static string Api(string method, string path, string body, int timeoutSec, string idem, string token = null)
     {
-        string token = ReadToken();
+        if (string.IsNullOrEmpty(token)) token = ReadToken();
         if (token == "") return "{\"ok\":false,\"error\":\"未设置 Access Token\"}";
         try
         {
@@ -115,10 +115,10 @@ static class Mp
         }
     }
 
-    public static string ListTerminals() { return Api("GET", "/terminals/v1/list", null, 25, null); }
-    public static string Devices(string terminalId)
+    public static string ListTerminals(string token = null) { return Api("GET", "/terminals/v1/list", null, 25, null, token); }
+    public static string Devices(string terminalId, string token = null)
     {
-        return Api("GET", "/point/integration-api/devices?terminal_id=" + Uri.EscapeDataString(terminalId ?? ""), null, 20, null);
+        return Api("GET", "/point/integration-api/devices?terminal_id=" + Uri.EscapeDataString(terminalId ?? ""), null, 20, null, token);
     }
 
     static string Esc(string s) { return s == null ? "" : s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", " ").Replace("\n", " "); }

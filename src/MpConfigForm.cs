@@ -98,7 +98,7 @@ class MpConfigForm : Form
         if (tbTok.Text.Trim() == "" && ReadSavedToken() == "") { SetStatus("请先填写 Access Token", false); return; }
         try
         {
-            string resp = Mp.ListTerminals();
+            string resp = Mp.ListTerminals(tbTok.Text.Trim());   // the typed token, else the saved one
             _listed = resp;
             if (Mp.Json(resp, "error") != "" && resp.IndexOf("\"terminals\"") < 0) { SetStatus("令牌无效或网络错误:\r\n" + Mp.Json(resp, "error"), false); return; }
             string cur = tbTerm.Text.Trim();
@@ -109,7 +109,7 @@ class MpConfigForm : Form
             if (cur != "")
             {
                 // 再查一次设备是否在线 (能列出历史但不在线说明机器码没联网/已关机)
-                string d = Mp.Devices(cur);
+                string d = Mp.Devices(cur, tbTok.Text.Trim());
                 bool on = d.IndexOf("\"operating_mode\"") >= 0 || d.IndexOf("\"id\"") >= 0;
                 sb.AppendLine(); sb.AppendLine("当前机器码在线检查: " + (on ? "在线 ✓" : "未查到 (可能已关机/未联网)"));
             }

@@ -118,7 +118,7 @@ namespace FenlaLor
             // Loads the stored settings before any field is filled, so the boxes show the current
             // values.
             MbrCfg.Load();
-            Panel box = new Panel(); box.Dock = DockStyle.Top; box.Height = 430; box.BackColor = Color.White; Controls.Add(box);
+            Panel box = new Panel(); box.Dock = DockStyle.Top; box.Height = 560; box.BackColor = Color.White; Controls.Add(box);
             Label Tl = new Label(); Tl.Text = "积分制度 (Points)"; Tl.Font = new Font("Microsoft YaHei", 14f, FontStyle.Bold);
             Tl.SetBounds(18, 14, 500, 30); Tl.ForeColor = Color.FromArgb(30, 41, 59); box.Controls.Add(Tl);
             ckOn = new CheckBox(); ckOn.Text = "启用积分制度"; ckOn.SetBounds(18, 56, 240, 26);

@@ -84,7 +84,7 @@ namespace FenlaLor
             dgv.SelectionChanged += (s, e) => ShowSel();
             Controls.Add(dgv);
             // 编辑面板
-            editPanel = new Panel { Left = 16, Top = 278, Width = 1188, Height = 530, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, AutoScroll = true, BackColor = Color.FromArgb(247, 249, 252) };
+            editPanel = new Panel { Left = 16, Top = 278, Width = 1188, Height = 498, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, AutoScroll = true, BackColor = Color.FromArgb(247, 249, 252) };
             Controls.Add(editPanel);
             BuildEditor();
             lblMsg = new Label { Left = 16, Top = 780, Width = 1188, Height = 24, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, ForeColor = Color.FromArgb(91, 102, 118) };

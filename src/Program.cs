@@ -1975,7 +1975,7 @@ namespace FenlaLor
                             w.WriteLine(string.Join(",", cols));
                         }
                         w.WriteLine();
-                        w.WriteLine("日期,供应商,类型,单号,备注,进货金额,折扣,还款/已付");
+                        w.WriteLine(string.Join(",", gDetail.Columns.Cast<DataGridViewColumn>().Select(c => Csv(c.HeaderText))));
                         foreach (DataGridViewRow r in gDetail.Rows)
                         {
                             var cols = new System.Collections.Generic.List<string>();

@@ -245,7 +245,7 @@ namespace FenlaLor
                     "LEFT JOIN (SELECT ta.ArticuloID, SUM(ta.Cantidad) vtas, SUM(ta.Cantidad*ta.Precio*(1-ta.Descuento/100)) imp " +
                     "  FROM ticket t JOIN ticketarticulo ta ON ta.DocumentoNo=t.DocumentoNo " +
                     "  WHERE t.Fecha>='" + f1 + "' AND t.Fecha<='" + f2 + "' AND t.Anulado=0 GROUP BY ta.ArticuloID) v ON v.ArticuloID=a.ArticuloID " +
-                    "GROUP BY p.NombreCN, p.NombreES ORDER BY 4 DESC, 1 ASC", 5);
+                    "GROUP BY p.NombreCN, p.NombreES ORDER BY COALESCE(SUM(v.imp),0) DESC, 1 ASC", 5);
                 foreach (var r in rows)
                 {
                     var x = new ProvRow();
@@ -270,9 +270,9 @@ namespace FenlaLor
             var list = new List<ProdRow>(); err = "";
             string pe = Esc(prov);
             string f1 = SafeDate(fecha1), f2 = SafeDate(fecha2);
-            // Sort keys map to select-list positions: stock is column 3, imp is column 5, and any
-            // other value, including null, sorts by quantity sold in column 4.
-            string sq = sort == "stock" ? "3" : (sort == "imp" ? "5" : "4");
+            // Sort keys map to the numbers behind the text columns: stock, imp, and any other
+            // value, including null, sorts by quantity sold.
+            string sq = sort == "stock" ? "COALESCE(s.st,0)" : (sort == "imp" ? "COALESCE(v.imp,0)" : "COALESCE(v.vtas,0)");
             string dir = desc ? "DESC" : "ASC";
             // A LEFT JOIN leaves v.vtas NULL for articles with no sales in the range, so this
             // keeps only articles sold in the period.

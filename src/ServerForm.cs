@@ -35,6 +35,7 @@ internal class ServerForm : Form
         KeyPreview = true; KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
         Load += (s, e) => Load7();
         Fit.Enable(this);
+        txtConn.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;   // grows sideways only, above the buttons
     }
 
     private void Load7()

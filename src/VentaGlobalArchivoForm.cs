@@ -67,17 +67,18 @@ namespace FenlaLor
                 rows = VgData.Archivo(dpA.Value.ToString("yyyy-MM-dd"), dpB.Value.ToString("yyyy-MM-dd"), tbFolio.Text.Trim());
                 g.Rows.Clear();
                 decimal sum = 0, sumIva = 0;
+                var folios = new HashSet<string>();
                 foreach (var r in rows)
                 {
                     // The display adds "$" to amounts, while rows keeps raw strings for parsing
                     // and export.
                     g.Rows.Add(r[0], r[1], r[2], "$" + r[3], "$" + r[4], r[5], "$" + r[6], r[7]);
                     // An amount that fails to parse counts as 0 toward the totals instead of
-                    // aborting the load. If a grouped invoice appears once per ticket, its Total
-                    // and IVA add once per row.
+                    // aborting the load. The rows are one per ticket, so each invoice (folio)
+                    // adds its Total and IVA once.
                     decimal v, iv; decimal.TryParse(r[3], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v);
                     decimal.TryParse(r[4], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out iv);
-                    sum += v; sumIva += iv;
+                    if (folios.Add(r[1])) { sum += v; sumIva += iv; }
                 }
                 // Example: rows with Total 100.5 and 49.5 show "Monto total: $150".
                 lblSum.Text = "Registros: " + rows.Count + "   |   Monto total: $" + sum.ToString("0.##") + "   |   IVA total: $" + sumIva.ToString("0.##");

@@ -149,7 +149,7 @@ namespace FenlaLor.Tests
             {
                 Shown(f);
                 F<CheckBox>(f, "chkNoDate").Checked = true;
-                F<ComboBox>(f, "cboTipo").SelectedIndex = 3;   // the Argentine label: name and price on lines of their own
+                F<ComboBox>(f, "cboTipo").SelectedIndex = 0;   // 普通: "PRODUCTO: name" and "PRECIO: $ n", each wider than its box at the design's size
                 Set(f, "txtKey", "LB");
                 Call(f, "LoadData");
                 Assert.Equal(2, F<DataGridView>(f, "dgv").Rows.Count);

@@ -241,6 +241,10 @@ namespace FenlaLor.Tests
             Db.Exec("REPLACE INTO articulo (ArticuloID, CodigoBarra, NombreES, PrecioDetalle, PrecioCoste, EmpresaID) VALUES ('I8V1', 'I8V1', 'Cafe i8', 25, 12, 882)");
             Db.Exec("INSERT INTO ticket (DocumentoNo, Fecha, FechaEntrada, FormaDePago, Efectivo, Total, CantidadTotal, LineaTotal, OperadorID, Anulado) VALUES (8812130001, CURDATE(), NOW(), 'Efectivo', 50, 50, 2, 1, 1, 0)");
             Db.Exec("INSERT INTO ticketarticulo (DocumentoNo, ArticuloID, NombreES, Precio, Cantidad, Descuento, OrdenNo) VALUES (8812130001, 'I8V1', 'Cafe i8', 25, 2, 0, 1)");
+            // amounts and quantities that sort otherwise as text: 290.4 above 89.25, 10 above 2
+            Db.Exec("REPLACE INTO proveedor (EmpresaID, NombreCN, NombreES) VALUES (883, '', 'Prov chico i8')");
+            Db.Exec("REPLACE INTO articulo (ArticuloID, CodigoBarra, NombreES, PrecioDetalle, EmpresaID) VALUES ('I8V2', 'I8V2', 'Te i8', 24.04, 882), ('I8V3', 'I8V3', 'Miel i8', 89.25, 883)");
+            Db.Exec("INSERT INTO ticketarticulo (DocumentoNo, ArticuloID, NombreES, Precio, Cantidad, Descuento, OrdenNo) VALUES (8812130001, 'I8V2', 'Te i8', 24.04, 10, 0, 2), (8812130001, 'I8V3', 'Miel i8', 89.25, 1, 0, 3)");
             Assert.Contains(RtData.Tickets(DateTime.Today.ToString("yyyy-MM-dd"), out _), t => t.Doc == "8812130001");
             var day = Daily.Load();                            // daily takings (F12) and its CORTE DE CAJA
             Assert.Contains(day.Rows, c => c.Name == "admin" && c.Total >= 50m);
@@ -253,10 +257,11 @@ namespace FenlaLor.Tests
             var sf = new SalesForm();
             Call(sf, "Load");
             var g = F<DataGridView>(sf, "g");
-            var row = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[0].Value) == "Prov ventas i8");
-            Assert.Equal("2", Convert.ToString(row.Cells[2].Value));
+            var provs = g.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[0].Value)).ToList();
+            Assert.True(provs.IndexOf("Prov ventas i8") < provs.IndexOf("Prov chico i8"), string.Join(",", provs));
+            Assert.Equal("12", Convert.ToString(g.Rows[provs.IndexOf("Prov ventas i8")].Cells[2].Value));
             Call(sf, "LoadProducts", "Prov ventas i8");
-            Assert.Equal("I8V1", g.Rows[0].Cells[0].Value);
+            Assert.Equal(new object[] { "I8V2", "I8V1" }, g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value));
             Call(sf, "GoBack");                               // products -> suppliers, back button gone
             Assert.Equal(0, F<int>(sf, "level"));
             Assert.False(F<Button>(sf, "btnBack").Visible);

@@ -131,22 +131,25 @@ namespace FenlaLor.Tests
         [Fact]
         public void QrWebFormRequestIsInvoicedInAutoMode()
         {
-            long doc = Ticket(232m);
+            long doc = Ticket(232m), next = Ticket(116m);
             int port = FacturaStands.Free();
-            FactQrSrv.Start(port);
-            try
-            {
-                using (var wc = new WebClient())
-                {
-                    Assert.Contains("name='ticket' value='" + doc + "'", wc.DownloadString("http://127.0.0.1:" + port + "/factura?t=" + doc));
-                    wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                    wc.UploadString("http://127.0.0.1:" + port + "/factura", "ticket=" + doc + "&nombre=Ana+Lopez&rfc=LOAA800101AB1&cp=06000&regimen=612&uso=G03&email=ana%40correo.example&email2=");
-                }
-            }
-            finally { FactQrSrv.Stop(); }
             FactCfg.Set("fac_qr_auto", "1");
-            using (var f = new FacturaForm()) { f.Show(); Application.DoEvents(); M(f, "QrAutoTick"); }
-            Assert.Equal("emitida", Log(doc, "Status"));
+            FactQrSrv.Start(port);
+            using (var f = new FacturaForm())   // two customers, one after the other, while the window stays open
+                try
+                {
+                    f.Show(); Application.DoEvents();
+                    foreach (long t in new[] { doc, next })
+                        using (var wc = new WebClient())
+                        {
+                            Assert.Contains("name='ticket' value='" + t + "'", wc.DownloadString("http://127.0.0.1:" + port + "/factura?t=" + t));
+                            wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                            wc.UploadString("http://127.0.0.1:" + port + "/factura", "ticket=" + t + "&nombre=Ana+Lopez&rfc=LOAA800101AB1&cp=06000&regimen=612&uso=G03&email=ana%40correo.example&email2=");
+                            M(f, "QrAutoTick");
+                        }
+                }
+                finally { FactQrSrv.Stop(); }
+            foreach (long t in new[] { doc, next }) Assert.Equal("emitida", Log(t, "Status"));
             Assert.Equal("LOAA800101AB1", Log(doc, "RFC"));
             Assert.Equal("usado", Db.Text("SELECT Status FROM hiposfactura_qr WHERE Ticket='" + doc + "'"));
         }
@@ -202,6 +205,26 @@ namespace FenlaLor.Tests
             string xml = Encoding.UTF8.GetString(FactPac.Download(uuid, "xml"));
             Assert.Contains("<cfdi:InformacionGlobal Periodicidad=\"04\"", xml);
             Assert.Contains("Total=\"300.00\"", xml);
+            using (var ar = new VentaGlobalArchivoForm())   // the archive: one row a ticket, the invoice counted once
+            {
+                ((TextBox)F(ar, "tbFolio")).Text = uuid; M(ar, "Load");
+                Assert.StartsWith("Registros: 2   |   Monto total: $300   |", ((Label)F(ar, "lblSum")).Text);
+            }
+        }
+
+        [Fact]
+        public void TicketPickedInTheListIsStampedWithItsOwnPaymentForm()
+        {
+            long transfer = Ticket(58m), cash = Ticket(116m);
+            Db.Exec("UPDATE ticket SET FormaDePago='Transferencia' WHERE DocumentoNo=" + transfer);
+            using (var f = Factura(transfer, "pago@correo.example"))
+            {
+                M(f, "PickTicket"); M(f, "Emitir", true);
+                ((TextBox)F(f, "tbTkBusca")).Text = cash.ToString(); M(f, "LoadTickets"); Application.DoEvents();
+                M(f, "PickTicket"); M(f, "Emitir", true);
+            }
+            Assert.Equal("03", Log(transfer, "FormaPago"));
+            Assert.Contains("FormaPago=\"01\"", Encoding.UTF8.GetString(FactPac.Download(Log(cash, "UUID"), "xml")));
         }
 
         /// <summary>A supplier's invoice to us, stamped by the PAC stand-in.</summary>
@@ -229,6 +252,7 @@ namespace FenlaLor.Tests
             Assert.True(File.Exists(row[3]));
             string pdf = CfdiPdf.Generar(row[3], out string err);
             Assert.True(File.Exists(pdf), err);
+            using (var d = UglyToad.PdfPig.PdfDocument.Open(pdf)) Assert.Contains("IVA trasladado $160.00", string.Join(" ", d.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text)));
         }
 
         [Fact]

@@ -117,6 +117,27 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
+        public void FirstCardSetupListsTheTerminalWithTheTypedToken()
+        {
+            int port = FreePort();
+            string root = Path.GetFullPath(Path.Combine(TestEnv.Dir, "../../../../.."));
+            var srv = Process.Start(new ProcessStartInfo("python3", root + "/stubs/mp/server.py --port " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                Till("mp_url=http://127.0.0.1:" + port, "mp_dir=" + Path.Combine(TestEnv.Dir, "mp-" + Guid.NewGuid().ToString("N")));
+                using (var cfg = new MpConfigForm())   // F11 on a till with no token saved yet
+                {
+                    Get<TextBox>(cfg, "tbTok").Text = "APP_USR-NEW";
+                    for (int i = 0; i < 50 && Get<Label>(cfg, "lblStatus").Text.IndexOf("STANDIN__POINT1") < 0; i++) { Call(cfg, "TestToken"); System.Threading.Thread.Sleep(100); }
+                    Assert.Contains("1) STANDIN__POINT1", Get<Label>(cfg, "lblStatus").Text);
+                    Call(cfg, "FillTerminalId");
+                    Assert.Equal("STANDIN__POINT1", Get<TextBox>(cfg, "tbTerm").Text);
+                }
+            }
+            finally { srv.Kill(); }
+        }
+
+        [Fact]
         public void ReturnPutsStockBack()
         {
             var mf = Till();
