@@ -644,7 +644,6 @@ namespace FenlaLor {
                     tbTkBusca.Text = sel[1];
                     LoadTickets();
                     tbDoc.Text = sel[1];
-                    LoadDoc();
                     tbNombre.Text = sel[2];
                     tbRfc.Text = sel[3];
                     FacturaData.SelectCat(cbUso, sel[4]);
@@ -700,7 +699,7 @@ namespace FenlaLor {
                 lblTotal.Text = "Ticket: --";
                 return;
             }
-            ShowLines(doc);
+            LoadDoc(doc);   // the highlighted row is the one Emitir takes: its payment form goes with it
         }
 
         private void ShowLines(string d) {
@@ -749,12 +748,13 @@ namespace FenlaLor {
                 tbDoc.Text = doc;
             }
             if (doc != "") {
-                LoadDoc();
+                ShowLines(doc);
+                Log("Ticket seleccionado: " + doc, CINFO);
             }
         }
 
-        private void LoadDoc() {
-            string doc = tbDoc.Text.Trim();
+        private void LoadDoc(string doc = null) {
+            doc = doc ?? tbDoc.Text.Trim();
             if (doc == "") {
                 Log("Escriba o seleccione un ticket.", CWARN);
                 return;

@@ -213,15 +213,15 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
-        public void TicketPickedInTheListIsStampedWithItsOwnPaymentForm()
+        public void TicketFoundInTheListIsStampedWithItsOwnPaymentForm()
         {
             long transfer = Ticket(58m), cash = Ticket(116m);
             Db.Exec("UPDATE ticket SET FormaDePago='Transferencia' WHERE DocumentoNo=" + transfer);
             using (var f = Factura(transfer, "pago@correo.example"))
             {
-                M(f, "PickTicket"); M(f, "Emitir", true);
+                M(f, "Emitir", true);
                 ((TextBox)F(f, "tbTkBusca")).Text = cash.ToString(); M(f, "LoadTickets"); Application.DoEvents();
-                M(f, "PickTicket"); M(f, "Emitir", true);
+                M(f, "Emitir", true);
             }
             Assert.Equal("03", Log(transfer, "FormaPago"));
             Assert.Contains("FormaPago=\"01\"", Encoding.UTF8.GetString(FactPac.Download(Log(cash, "UUID"), "xml")));
