@@ -618,7 +618,6 @@ namespace FenlaLor {
                 tbTkBusca.Text = ticket;
                 LoadTickets();
                 tbDoc.Text = ticket;
-                LoadDoc();
                 tbNombre.Text = sol[2];
                 tbRfc.Text = sol[3];
                 FacturaData.SelectCat(cbUso, sol[4]);

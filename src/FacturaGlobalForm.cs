@@ -190,7 +190,8 @@ namespace FenlaLor
             g.Columns.Add("st", "Factura"); g.Columns[4].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             g.Columns.Add(new DataGridViewCheckBoxColumn { Name = "ck", HeaderText = "Incluir", Width = 90 });
             for (int i = 0; i < 5; i++) g.Columns[i].ReadOnly = true;   // only Incluir can be ticked and unticked
-            g.CurrentCellDirtyStateChanged += delegate { if (g.IsCurrentCellDirty) g.CommitEdit(DataGridViewDataErrorContexts.Commit); Sum(); };
+            g.CurrentCellDirtyStateChanged += delegate { if (g.IsCurrentCellDirty) g.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+            g.CellValueChanged += delegate { Sum(); };
             Controls.Add(g);
 
             y += 348;
@@ -236,6 +237,7 @@ namespace FenlaLor
                 BeginInvoke(new Action(Load));
             };
             Fit.Enable(this);
+            g.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;   // grows sideways only, above lblTot and lblMsg
         }
 
         // Ctrl+X x3: abre la ventana de limites de la Venta Global.
