@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using FenlaLor;
@@ -15,7 +12,6 @@ namespace FenlaLor.Tests
 
         static T F<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
         static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, Any).Invoke(o, a);
-        static string Stubs => Path.GetFullPath(Path.Combine(TestEnv.Dir, "../../../../../stubs"));
 
         /// <summary>Runs <paramref name="act"/>; each modal window it opens is handed to <paramref name="onModal"/>
         /// (message boxes are closed and their text collected).</summary>
@@ -39,21 +35,6 @@ namespace FenlaLor.Tests
             t.Start();
             try { act(); } finally { t.Stop(); t.Dispose(); }
             return said;
-        }
-
-        static int FreePort() => TestEnv.FreePort();
-
-        /// <summary>Starts a stand-in from stubs/ on a free port and waits until it answers.</summary>
-        static Process Stub(string folder, out int port, string args = "")
-        {
-            port = FreePort();
-            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, folder, "server.py") + "\" --port " + port + " " + args)
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            for (int i = 0; i < 50; i++)
-            {
-                try { using (var c = new TcpClient("127.0.0.1", port)) return p; } catch { System.Threading.Thread.Sleep(100); }
-            }
-            return p;
         }
 
         [Fact]
@@ -307,8 +288,8 @@ namespace FenlaLor.Tests
             string tk = Path.Combine(TestEnv.Dir, "i8_tickets.csv");
             string d0 = DateTime.Today.ToString("yyyy-MM-dd"), d1 = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
             File.WriteAllLines(tk, new[] { "1," + d1 + ",Efectivo,1,10.50,1", "2," + d0 + ",Efectivo,2,20.00,1", "3," + d0 + ",Tarjeta,1,5.25,1" });
-            var api = Stub("xcm-branch", out int p1, "--tickets \"" + tk + "\"");
-            var old = Stub("xcm-branch", out int p2, "--key otra --user admin:1:1234 --tickets \"" + tk + "\"");
+            var api = TestEnv.Stub("xcm-branch", out int p1, "--tickets \"" + tk + "\"");
+            var old = TestEnv.Stub("xcm-branch", out int p2, "--key otra --user admin:1:1234 --tickets \"" + tk + "\"");
             try
             {
                 Db.Exec("DELETE FROM xcm_tiendas");
@@ -334,7 +315,7 @@ namespace FenlaLor.Tests
         [Fact]
         public void Licence_BadTokenRefusedAndServerRefuses()
         {
-            var srv = Stub("licence", out int port);
+            var srv = TestEnv.Stub("licence", out int port);
             try
             {
                 TestEnv.UseDb(DB, false, "activ_url=http://127.0.0.1:" + port + "/ract.asp");
@@ -356,7 +337,7 @@ namespace FenlaLor.Tests
         [Fact]
         public void Update_UnsignedManifestIsRefused()
         {
-            var srv = Stub("update", out int port);
+            var srv = TestEnv.Stub("update", out int port);
             try
             {
                 TestEnv.UseDb(DB, false, "update_url=http://127.0.0.1:" + port + "/update/");

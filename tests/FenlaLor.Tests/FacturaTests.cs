@@ -27,7 +27,7 @@ namespace FenlaLor.Tests
                 for (int i = 0; i < 50; i++) { try { new TcpClient("127.0.0.1", p).Close(); break; } catch { System.Threading.Thread.Sleep(100); } }
         }
         void Run(string args) => procs.Add(Process.Start(new ProcessStartInfo("/usr/bin/python3", args) { UseShellExecute = false }));
-        public static int Free() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+        public static int Free() => TestEnv.FreePort();
         public void Dispose() { foreach (var p in procs) try { p.Kill(); } catch { } }
         public string[] Mails() => Directory.Exists(Path.Combine(Tmp, "mail/new")) ? Directory.GetFiles(Path.Combine(Tmp, "mail/new")).Select(File.ReadAllText).ToArray() : new string[0];
     }

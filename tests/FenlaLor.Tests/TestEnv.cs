@@ -50,6 +50,20 @@ namespace FenlaLor.Tests
         public static string Q(string sql) => Db.Text(sql);
         public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
+        /// <summary>Starts a stand-in from stubs/ on a free port and waits until it answers.</summary>
+        public static System.Diagnostics.Process Stub(string folder, out int port, string args = "")
+        {
+            port = FreePort();
+            string stubs = Path.GetFullPath(Path.Combine(Dir, "../../../../../stubs"));
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "\"" + Path.Combine(stubs, folder, "server.py") + "\" --port " + port + " " + args)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            for (int i = 0; i < 50; i++)
+            {
+                try { using (var c = new TcpClient("127.0.0.1", port)) return p; } catch { System.Threading.Thread.Sleep(100); }
+            }
+            return p;
+        }
+
         /// <summary>Runs <paramref name="run"/>; each modal window it opens is handed once to <paramref name="dlg"/>.</summary>
         public static List<Form> Modal(Action run, Action<Form> dlg)
         {

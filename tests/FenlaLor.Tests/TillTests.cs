@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -96,9 +93,7 @@ namespace FenlaLor.Tests
         [Fact]
         public void MixedCashAndCardThroughTerminal()
         {
-            int port; var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            string root = Path.GetFullPath(Path.Combine(TestEnv.Dir, "../../../../.."));
-            var srv = Process.Start(new ProcessStartInfo("python3", root + "/stubs/mp/server.py --port " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            var srv = Stub("mp", out int port);
             try
             {
                 string dir = Path.Combine(TestEnv.Dir, "mp"); Directory.CreateDirectory(dir);
@@ -119,16 +114,14 @@ namespace FenlaLor.Tests
         [Fact]
         public void FirstCardSetupListsTheTerminalWithTheTypedToken()
         {
-            int port = FreePort();
-            string root = Path.GetFullPath(Path.Combine(TestEnv.Dir, "../../../../.."));
-            var srv = Process.Start(new ProcessStartInfo("python3", root + "/stubs/mp/server.py --port " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            var srv = Stub("mp", out int port);
             try
             {
                 Till("mp_url=http://127.0.0.1:" + port, "mp_dir=" + Path.Combine(TestEnv.Dir, "mp-" + Guid.NewGuid().ToString("N")));
                 using (var cfg = new MpConfigForm())   // F11 on a till with no token saved yet
                 {
                     Get<TextBox>(cfg, "tbTok").Text = "APP_USR-NEW";
-                    for (int i = 0; i < 50 && Get<Label>(cfg, "lblStatus").Text.IndexOf("STANDIN__POINT1") < 0; i++) { Call(cfg, "TestToken"); System.Threading.Thread.Sleep(100); }
+                    Call(cfg, "TestToken");
                     Assert.Contains("1) STANDIN__POINT1", Get<Label>(cfg, "lblStatus").Text);
                     Call(cfg, "FillTerminalId");
                     Assert.Equal("STANDIN__POINT1", Get<TextBox>(cfg, "tbTerm").Text);
