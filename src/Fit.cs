@@ -81,6 +81,7 @@ namespace FenlaLor
                         try { var tm = new System.Windows.Forms.Timer { Interval = 350 }; tm.Tick += delegate { tm.Stop(); tm.Dispose(); ApplyScale(f); }; tm.Start(); } catch { }
                     };
                 }
+                else ApplyScale(f);                            // called again: scale the controls added since
             }
             catch { }
         }

@@ -242,11 +242,9 @@ namespace FenlaLor
           btnPrint.Click += delegate { DoPrint(); }; pBtn.Controls.Add(btnPrint);
           var bPv = new Button { Text = "预览" };
           bPv.SetBounds(158, 6, 76, 36);
-          bPv.Anchor = AnchorStyles.Top | AnchorStyles.Right;
           bPv.Click += delegate { DoPreview(); }; pBtn.Controls.Add(bPv);
           var bPg = new Button { Text = "翻页" };
           bPg.SetBounds(240, 6, 66, 36);
-          bPg.Anchor = AnchorStyles.Top | AnchorStyles.Right;
           bPg.Click += delegate { NextPreviewPage(); }; pBtn.Controls.Add(bPg);
           tR.Controls.Add(pBtn, 0, 7); tR.SetColumnSpan(pBtn, 2);
 

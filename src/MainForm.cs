@@ -666,6 +666,7 @@ namespace FenlaLor
             AuditLog.Log("进入管理员模式", eName);              // 记"谁凭自己的账户进入管理员模式"
             adminModeName = eName;
             BuildNavButtons(pnlNav);                            // nav_items saved in NavSetForm since the till opened
+            Fit.ScaleToFit(this, 1920, 1080);                   // the new buttons scale with the till
             LayoutAdminArea();
             Status(Lang.T("已进入管理员模式: ") + eName);
             txtScan.Focus();
