@@ -625,6 +625,7 @@ namespace FenlaLor
             if (botBar == null) return;
             bool show = isAdmin;
             FillKeyRow();
+            if (IsHandleCreated) Fit.ScaleToFit(this, 1920, 1080);   // the rebuilt key row and nav bar scale with the till, before the bar's height
             // Admin mode makes the bottom bar taller to show the navigation strip.
             botBar.Height = show ? 250 : 150;   // 管理员模式多出导航条
             if (pnlNav != null) pnlNav.Visible = show;
@@ -666,7 +667,6 @@ namespace FenlaLor
             AuditLog.Log("进入管理员模式", eName);              // 记"谁凭自己的账户进入管理员模式"
             adminModeName = eName;
             BuildNavButtons(pnlNav);                            // nav_items saved in NavSetForm since the till opened
-            Fit.ScaleToFit(this, 1920, 1080);                   // the new buttons scale with the till
             LayoutAdminArea();
             Status(Lang.T("已进入管理员模式: ") + eName);
             txtScan.Focus();
