@@ -100,7 +100,7 @@ namespace FenlaLor
             if (p1 != p2) { lblMsg.Text = "两次输的密码不一样"; return; }
             try
             {
-                if (Db.Exists("SELECT 1 FROM empleado WHERE Nombre='" + nm.Replace("'", "''") + "'"))
+                if (Db.Exists("SELECT 1 FROM empleado WHERE Nombre='" + nm.Replace("\\", "\\\\").Replace("'", "''") + "'"))
                 { lblMsg.Text = "这个账号已经有人用了"; return; }
                 string newId = Db.Text("SELECT CONVERT(IFNULL(MAX(EmpleadoID),0)+1,CHAR) FROM empleado");
                 if (newId == "") newId = "1";
@@ -109,7 +109,7 @@ namespace FenlaLor
                 string md5 = Util.Md5(p1);
                 if (Program.DryRun) { Program.DryRunInfo = "AddEmpForm (dry-run, 未写库): " + nm; Saved = true; NewName = nm; NewId = 0; Close(); return; }
                 Db.Exec("INSERT INTO empleado (EmpleadoID, Nombre, Contrasena, ClaseID) VALUES ("
-                    + newId + ",'" + nm.Replace("'", "''") + "','" + md5 + "'," + clase + ")");
+                    + newId + ",'" + nm.Replace("\\", "\\\\").Replace("'", "''") + "','" + md5 + "'," + clase + ")");
                 AuditRec a = new AuditRec();
                 a.Tipo = "添加员工"; a.Detalle = "ID " + newId + ": " + nm + " (Clase " + clase + ")";
                 a.EmpId = Program.AdminId; a.EmpName = ""; a.CajeroId = Program.AdminId; a.CajeroName = "";
@@ -235,12 +235,12 @@ namespace FenlaLor
             if ((nm == OldName) && !chgPwd) { lblMsg.Text = "没有任何修改"; return; }
             try
             {
-                if (nm != OldName && Db.Exists("SELECT 1 FROM empleado WHERE Nombre='" + nm.Replace("'", "''")
+                if (nm != OldName && Db.Exists("SELECT 1 FROM empleado WHERE Nombre='" + nm.Replace("\\", "\\\\").Replace("'", "''")
                         + "' AND EmpleadoID<>" + empId))
                 { lblMsg.Text = "这个账号已经有人用了"; return; }
                 string md5 = chgPwd ? Util.Md5(p1) : "";
                 if (Program.DryRun) { Program.DryRunInfo = "EmpEditForm.Save (dry-run, 未写库): ID " + empId + " " + OldName + " -> " + nm + (chgPwd ? " (密码也改)" : ""); Saved = true; NewName = nm; Close(); return; }
-                string sql = "UPDATE empleado SET Nombre='" + nm.Replace("'", "''") + "'";
+                string sql = "UPDATE empleado SET Nombre='" + nm.Replace("\\", "\\\\").Replace("'", "''") + "'";
                 if (chgPwd) sql += ", Contrasena='" + md5 + "'";
                 sql += " WHERE EmpleadoID=" + empId;
                 Db.Exec(sql);
