@@ -332,6 +332,14 @@ namespace FenlaLor
             }
         }
 
+        void ClearContent()
+        {
+            var old = new List<Control>();
+            foreach (Control c in pnlContent.Controls) old.Add(c);
+            pnlContent.Controls.Clear();
+            foreach (var c in old) if (c is Form) c.Dispose();
+        }
+
         void ShowPage(string page, string title)
         {
             string perm = PagePerm(page);
@@ -341,7 +349,7 @@ namespace FenlaLor
             if (perm.Length > 0 && admin != null && !HipPerm.Allowed(admin.Id, perm))
             {
                 lblPageTitle.Text = title;
-                pnlContent.Controls.Clear();
+                ClearContent();
                 var lblNo = new Label();
                 lblNo.Text = "无权限: 需要「" + HipPerm.NameOf(perm) + "」权限\r\n请让初始管理员在「员工管理」里开通。";
                 lblNo.Font = new Font("Microsoft YaHei", 13f);
@@ -352,7 +360,7 @@ namespace FenlaLor
                 return;
             }
             lblPageTitle.Text = title;
-            pnlContent.Controls.Clear();
+            ClearContent();
 
             var frm = CreateForm(page);
             if (frm != null)
@@ -454,7 +462,7 @@ namespace FenlaLor
         void ShowDashboard()
         {
             lblPageTitle.Text = "首页";
-            pnlContent.Controls.Clear();
+            ClearContent();
             // The card and tile lists are cleared together with the content panel, so
             // LayoutDashboard only ever positions controls from the current dashboard.
             _dashCards.Clear();
