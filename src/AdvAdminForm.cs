@@ -539,7 +539,9 @@ namespace FenlaLor
             try
             {
                 string cur = Adv.Export("before_restore",
-                    "SELECT ArticuloID, PrecioDetalle, PrecioMayor, PrecioOferta, Descuento FROM articulo", 5);
+                    "SELECT a.ArticuloID, a.CodigoBarra, a.NombreES, a.PrecioDetalle, a.PrecioMayor, " +
+                    "a.PrecioOferta, a.Descuento, IFNULL(s.stock,0) " +
+                    "FROM articulo a LEFT JOIN stock s ON s.ArticuloID=a.ArticuloID", 8);
                 int ok = 0, bad = 0;
                 string[] lines = File.ReadAllLines(file, System.Text.Encoding.UTF8);
                 for (int i = 0; i < lines.Length; i++)
@@ -691,7 +693,7 @@ namespace FenlaLor
                 grid.Columns.Add("url", Lang.T("网站地址")); grid.Columns[2].Width = 300;
                 grid.Columns.Add("us", Lang.T("账号")); grid.Columns[3].Width = 110;
                 grid.Columns.Add("pw", Lang.T("密码")); grid.Columns[4].Width = 110;
-                grid.Columns.Add("ac", Lang.T("启用")); grid.Columns[5].Width = 60;
+                grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "ac", HeaderText = Lang.T("启用") }); grid.Columns[5].Width = 60;
                 grid.Columns.Add("or", Lang.T("排序")); grid.Columns[6].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
 
                 var bar = new Panel { Dock = DockStyle.Bottom, Height = 54 };
@@ -837,7 +839,8 @@ namespace FenlaLor
 
                 // The stored text may be missing or out of range. It is clamped to 0–100 because
                 // setting NumericUpDown.Value outside Minimum/Maximum throws.
-                decimal cur; if (!decimal.TryParse(SharedCfg.Get("disc_base"), out cur)) cur = 0m;
+                decimal cur; if (!decimal.TryParse(SharedCfg.Get("disc_base"), System.Globalization.NumberStyles.Number,
+                    System.Globalization.CultureInfo.InvariantCulture, out cur)) cur = 0m;
                 if (cur < 0) cur = 0; if (cur > 100) cur = 100;
                 num.Value = cur;
                 string df = SharedCfg.Get("disc_from"); string dt = SharedCfg.Get("disc_to");
