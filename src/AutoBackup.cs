@@ -197,8 +197,8 @@ namespace FenlaLor
             // forwards to the caller's log. This allows null, as in the CLI path.
             StringBuilder sb = new StringBuilder(); log = delegate (string s) { sb.AppendLine(s); if (userLog != null) userLog(s); };
             BackupDb bd = BackupDb.Parse();
-            if (!bd.Ok) { log("✘ 连接串里缺 Server/Database/User, 无法备份。"); return false; }
-            if (MysqlTools.Dump() == "") { log("✘ 找不到 mysqldump.exe。"); return false; }
+            if (!bd.Ok) { log("✘ 连接串里缺 Server/Database/User, 无法备份。"); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false; }
+            if (MysqlTools.Dump() == "") { log("✘ 找不到 mysqldump.exe。"); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false; }
 
             string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             // Example: for a database named pos at 2024-03-05 14:30:00, the name is
@@ -212,7 +212,7 @@ namespace FenlaLor
             if (code != 0 || !File.Exists(tmpSql))
             {
                 log("✘ 导出失败 (exit=" + code + ") " + err);
-                MysqlTools.TryDelete(tmpSql); return false;
+                MysqlTools.TryDelete(tmpSql); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false;
             }
             // Verification is best effort. If it throws, the run goes on and reports 0 tables.
             int tables = 0; bool fk = false; try { MysqlTools.VerifyDump(tmpSql, out tables, out fk); } catch { }
@@ -221,7 +221,7 @@ namespace FenlaLor
 
             string tmpGz = Path.Combine(Path.GetTempPath(), "obsaren_auto_" + stamp + ".sql.gz");
             try { Gzip(tmpSql, tmpGz); }
-            catch (Exception e) { log("✘ 压缩失败: " + e.Message); MysqlTools.TryDelete(tmpSql); return false; }
+            catch (Exception e) { log("✘ 压缩失败: " + e.Message); MysqlTools.TryDelete(tmpSql); MysqlTools.TryDelete(tmpGz); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false; }
             // The raw .sql is deleted as soon as the .gz exists, so only the compressed copy stays
             // in the temp folder.
             MysqlTools.TryDelete(tmpSql);
