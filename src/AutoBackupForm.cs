@@ -426,9 +426,10 @@ namespace FenlaLor
                 {
                     string s = "@echo off\r\necho Installing auto-backup task...\r\nschtasks " + args +
                                "\r\necho.\r\necho Done. Press any key.\r\npause\r\n";
-                    // The script is written as ASCII, so any non-ASCII character in the executable
-                    // path becomes '?' in the script.
-                    File.WriteAllText(bat, s, System.Text.Encoding.ASCII);
+                    // The script is written in the OEM code page that cmd uses to read batch files,
+                    // so non-ASCII characters in the executable path are kept.
+                    File.WriteAllText(bat, s, System.Text.Encoding.GetEncoding(
+                        System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
                     MessageBox.Show(this,
                         "本程序没有管理员权限, 自动安装没成功。\n\n已生成一个脚本:\n" + bat +
                         "\n\n请右键它 -> 以管理员身份运行。", "需要管理员",
