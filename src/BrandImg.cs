@@ -59,9 +59,16 @@ namespace FenlaLor
         public static void ApplyIcon(Form f)
         {
             if (f == null) return;
-            // Forms that already have an icon are left unchanged.
-            try { if (f.Icon == null) { var ic = IconEffective(); if (ic != null) f.Icon = ic; } } catch { }
+            // Forms that already have an icon are left unchanged. A form without one returns the
+            // framework's shared default icon, read once from a blank form.
+            try
+            {
+                if (_defIcon == null) using (var probe = new Form()) _defIcon = probe.Icon;
+                if (f.Icon == null || ReferenceEquals(f.Icon, _defIcon)) { var ic = IconEffective(); if (ic != null) f.Icon = ic; }
+            }
+            catch { }
         }
+        static Icon? _defIcon;
 
         // ---------------- PNG embedded (credito/debito) ----------------
         public static Image? MT() { return Load(MT_B64); }
