@@ -250,6 +250,7 @@ namespace FenlaLor
                 sb.AppendLine(Rule(w, '-'));
             }
             sb.AppendLine(PadLR("TOTAL DEL DIA", Util.Money(d.Total), w));
+            sb.AppendLine(PadLR("Total efectivo", Util.Money(d.Cash), w));
             sb.AppendLine(PadLR("Total tarjeta", Util.Money(d.Card), w));
             if (d.Trans > 0) sb.AppendLine(PadLR("Total transfer.", Util.Money(d.Trans), w));
             if (d.Puntos > 0) sb.AppendLine(PadLR("Total puntos", Util.Money(d.Puntos), w));
@@ -313,6 +314,7 @@ namespace FenlaLor
             ms.Write(bigOn, 0, bigOn.Length);
             Wr(ms, gb, PadLR("TOTAL DEL DIA", Util.Money(d.Total), w) + "\n");
             ms.Write(bigOff, 0, bigOff.Length);
+            Wr(ms, gb, PadLR("Total efectivo", Util.Money(d.Cash), w) + "\n");
             Wr(ms, gb, PadLR("Total tarjeta", Util.Money(d.Card), w) + "\n");
             if (d.Trans > 0) Wr(ms, gb, PadLR("Total transfer.", Util.Money(d.Trans), w) + "\n");
             if (d.Puntos > 0) Wr(ms, gb, PadLR("Total puntos", Util.Money(d.Puntos), w) + "\n");
