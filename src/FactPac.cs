@@ -197,9 +197,11 @@ namespace FenlaLor
             {
                 try
                 {
-                    HttpWebResponse resp = wex.Response as HttpWebResponse;
-                    if (resp != null) LastStatus = ((int)resp.StatusCode) + " " + resp.StatusDescription;
-                    else LastStatus = wex.Message;
+                    using (HttpWebResponse resp = wex.Response as HttpWebResponse)
+                    {
+                        if (resp != null) LastStatus = ((int)resp.StatusCode) + " " + resp.StatusDescription;
+                        else LastStatus = wex.Message;
+                    }
                 }
                 catch { LastStatus = wex.Message; }
                 // Unlike Send, only LastStatus is updated here; LastBody keeps whatever it held
