@@ -230,7 +230,7 @@ Los datos caen en la lista 'Solicitudes recibidas' del POS y el cajero factura.
     // IVA rate entered as a percentage; unparseable text falls back to 16, then is clamped to
     // 0..100 before storing as a fraction, e.g. "16" -> 0.16, "150" -> 1, "-3" -> 0. Invariant
     // culture means "16.5" parses but "16,5" does not.
-    double v; double tasa; if(!double.TryParse(tbIva.Text.Trim(),System.Globalization.NumberStyles.Any,System.Globalization.CultureInfo.InvariantCulture,out v)) v=16; if(v<0)v=0; if(v>100)v=100; tasa=v/100.0;
+    double v; double tasa; if(!double.TryParse(tbIva.Text.Trim(),System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out v)) v=16; if(v<0)v=0; if(v>100)v=100; tasa=v/100.0;
     // Stored with invariant culture and up to six decimals so Load can show it back as a
     // percentage, e.g. 0.16 -> "16" via Tasa*100.
     FactCfg.Set("fac_iva_tasa",tasa.ToString("0.######",System.Globalization.CultureInfo.InvariantCulture));
