@@ -88,9 +88,9 @@ namespace FenlaLor
                     // in the configured folder.
                     string exact = Path.Combine(dir, uuid + "." + kind);
                     if (File.Exists(exact)) return File.ReadAllBytes(exact);
-                    // The wildcard match ignores kind, so when the exact name is absent the first
-                    // file containing the uuid is returned, whichever extension it has.
-                    string[] hits = Directory.GetFiles(dir, "*" + uuid + "*");   // cualquier archivo que contenga el uuid
+                    // When the exact name is absent the first file containing the uuid with the
+                    // requested extension is returned.
+                    string[] hits = string.IsNullOrEmpty(uuid) ? new string[0] : Directory.GetFiles(dir, "*" + uuid + "*." + kind);   // cualquier archivo que contenga el uuid
                     if (hits.Length > 0) return File.ReadAllBytes(hits[0]);
                 }
             }
