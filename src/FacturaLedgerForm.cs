@@ -107,8 +107,8 @@ namespace FenlaLor
         }
 
         /// <summary>
-        /// Replaces both the grid and the rows list. Grid row i is read back as rows[i], so both
-        /// must be filled in the same order.
+        /// Replaces both the grid and the rows list. Each grid row keeps its rows entry in Tag,
+        /// so sorting the grid does not change which record a row reads back.
         /// </summary>
         void Load()
         {
@@ -117,21 +117,20 @@ namespace FenlaLor
                 rows = FacturaData.Ledger();
                 g.Rows.Clear();
                 foreach (string[] r in rows)
-                    g.Rows.Add(r[0], r[1], r[2], r[3], r[4], "$" + r[5], r[6], r[7]);
+                    g.Rows[g.Rows.Add(r[0], r[1], r[2], r[3], r[4], "$" + r[5], r[6], r[7])].Tag = r;
                 L("Registros: " + rows.Count, CINFO);
             }
             catch (Exception ex) { L("Error: " + ex.Message, CERR); }
         }
 
         /// <summary>
-        /// Returns null when no row is current or when the grid index is outside rows. Callers
+        /// Returns null when no row is current or when the current row carries no record. Callers
         /// treat null as "nothing selected".
         /// </summary>
         string[] Cur()
         {
             if (g.CurrentRow == null) return null;
-            int i = g.CurrentRow.Index;
-            return (i < 0 || i >= rows.Count) ? null : rows[i];
+            return g.CurrentRow.Tag as string[];
         }
 
         // ---- Nota de Credito (Egreso, relacion 01)
