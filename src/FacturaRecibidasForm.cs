@@ -172,8 +172,8 @@ namespace FenlaLor
         {
             try
             {
-                // rows is replaced before the grid is rebuilt, and grid row i is always built from
-                // rows[i]; CurXml depends on that one-to-one order.
+                // rows is replaced before the grid is rebuilt, and each grid row keeps its rows
+                // entry in Tag; CurXml reads it from there, so sorting the grid does not matter.
                 rows = FactRec.Lista(dpA.Value, dpB.Value);
                 g.Rows.Clear();
                 decimal sub = 0, tot = 0;
@@ -183,7 +183,7 @@ namespace FenlaLor
                     // RFC, 3 supplier name, 4 date, 5 subtotal, 6 total, 8 XML path. The grid
                     // shows them in a different order, so this mapping, Csv and CurXml must change
                     // together.
-                    g.Rows.Add(r[0], r[4], r[2], r[3], "$" + r[5], "$" + r[6], r[1]);
+                    g.Rows[g.Rows.Add(r[0], r[4], r[2], r[3], "$" + r[5], "$" + r[6], r[1])].Tag = r;
                     decimal a, b;
                     // Amounts are parsed with the invariant culture, so "1234.50" adds 1234.50
                     // whatever the Windows locale; a value that fails to parse leaves a or b at 0
@@ -289,7 +289,7 @@ namespace FenlaLor
         string CurXml()
         {
             if (g.CurrentRow == null) return "";
-            int i = g.CurrentRow.Index;
+            int i = rows.IndexOf(g.CurrentRow.Tag as string[]);
             // The index is checked against rows because rows can be replaced by Load while the
             // grid still points at a row from the previous list.
             if (i < 0 || i >= rows.Count) return "";
