@@ -59,6 +59,7 @@ namespace FenlaLor
             // painted instead of blocking its display.
             Shown += (s2, e) => BeginInvoke(new Action(Load));
             Fit.Enable(this);
+            lblMsg.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
         }
 
         /// <summary>
