@@ -819,7 +819,7 @@ namespace FenlaLor
             var unmatched = new List<string>();           // 匹配不上的文件名, 给店员核对
             var errFiles = new List<string>();            // 出错的 (图打不开 / 写库失败)
             var undo = new List<string>();                // 撤销清单
-            foreach (string f in files)
+            foreach (string f in files.ToArray())
             {
                 string name = Path.GetFileName(f);
                 string stem = Path.GetFileNameWithoutExtension(name);
