@@ -375,7 +375,7 @@ public static class LabelCore
         float total=0;
         for(int i=0;i<n;i++)
         {
-            float hh=fonts[i]!=null?fonts[i].GetHeight(g):10;
+            float hh=i<fonts.Length&&fonts[i]!=null?fonts[i].GetHeight(g):10;
             // The name line gets about two line heights (2.05x) so a long name can wrap; other
             // lines get 1.1x. If the total exceeds the padded height, all lines shrink
             // proportionally and the block is centred vertically.
