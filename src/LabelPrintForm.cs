@@ -150,7 +150,7 @@ namespace FenlaLor
           dgv.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
 
           var cSel = new DataGridViewCheckBoxColumn();
-          cSel.Name = "sel"; cSel.HeaderText = "选"; cSel.Width = 44; cSel.ReadOnly = false;
+          cSel.Name = "sel"; cSel.HeaderText = "选"; cSel.Width = 44; cSel.ReadOnly = true;
           dgv.Columns.Add(cSel);
           string[] hdr = { "货号", "条码", "名称", "类别", "零售价", "批发价", "促销价", "修改时间", "打印状态" };
           // A width of 0 marks the name column, which fills the remaining space.
@@ -171,9 +171,9 @@ namespace FenlaLor
               // The cell value may be a bool or an unset or string value. Anything other than true
               // or "True" counts as unticked.
               bool now = cur is bool ? (bool)cur : (cur != null && Convert.ToString(cur) == "True");
-              // Setting Value directly makes the cell dirty. The handler below commits it so
-              // CellValueChanged fires.
-              dgv.Rows[e.RowIndex].Cells[0].Value = !now;              // dirty -> 下面的 CurrentCellDirtyStateChanged 会 Commit
+              // The column is read-only, so this click is the only toggle; setting Value raises
+              // CellValueChanged at once.
+              dgv.Rows[e.RowIndex].Cells[0].Value = !now;
               UpdateCount();
           };
           // A checkbox edit is not committed until focus leaves the cell. Committing immediately
