@@ -1540,9 +1540,14 @@ namespace FenlaLor
             {
                 System.Windows.Forms.FormCollection fs =
                     System.Windows.Forms.Application.OpenForms;
-                // Only forms listed in `OpenForms` are walked, and each one through `Apply`, so
-                // the closing-screen exclusions still hold.
-                for (int i = 0; i < fs.Count; i++) Apply(fs[i]);
+                // Only forms listed in `OpenForms` are walked, and the closing-screen exclusions
+                // of `Apply` still hold.
+                for (int i = 0; i < fs.Count; i++)
+                {
+                    string n = fs[i].GetType().Name;
+                    if (n == "CierreForm" || n == "CierreMainForm") continue;
+                    try { Walk(fs[i]); } catch { }
+                }
             }
             catch { }
         }
