@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Drawing;
 using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Windows.Forms;
 
 namespace FenlaLor
@@ -192,6 +194,17 @@ namespace FenlaLor
                 var sb = new System.Text.StringBuilder();
                 foreach (var r in rows)
                     if (r != null && r.Length >= 2) sb.AppendLine(r[0] + "|" + r[1].Replace("|", "/") + "|" + (r.Length > 2 ? (r[2] ?? "") : ""));
+                File.WriteAllText(OffCachePath(), "", new System.Text.UTF8Encoding(false));
+                // Where the file system has no Windows access rules the file keeps its own
+                // permissions, and the list is still written for offline login.
+                try
+                {
+                    var sec = new FileSecurity();                 // 仅当前 Windows 用户可读写
+                    sec.SetAccessRuleProtection(true, false);
+                    sec.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
+                    File.SetAccessControl(OffCachePath(), sec);
+                }
+                catch { }
                 File.WriteAllText(OffCachePath(), sb.ToString(), new System.Text.UTF8Encoding(false));
             }
             catch { }
