@@ -1259,6 +1259,7 @@ namespace FenlaLor
             discAuthId = 0; discAuthName = "";
             majAuthId = 0; majAuthName = "";
             devAuthId = 0; devAuthName = "";
+            ticketAudit.Clear();
             discBuf = "";
             pendingDisc = 0m; pendingDiscAll = false;
         }
@@ -1676,6 +1677,16 @@ namespace FenlaLor
                     // A quantity that fails to parse restores as 1.
                     l.Coste = Util.ParseDec(f[8], 0m); l.Cantidad = Util.ParseDec(f[9], 1m);
                     l.Temp = (f[10] == "1");
+                    if (!l.Temp)
+                    {
+                        try
+                        {
+                            List<string[]> d = QueryRows("SELECT CantidadPorUnidad, PrecioOferta, IFNULL(CONVERT(FechaCaducada,CHAR),'') FROM articulo WHERE ArticuloID=? LIMIT 1", 3, l.Aid);
+                            if (d.Count > 0) { l.MinQty = Util.ParseDec(d[0][0], 6m); l.PrecioOferta = Util.ParseDec(d[0][1], 0m); l.FechaCad = d[0][2]; }
+                        }
+                        catch { }
+                    }
+                    if (l.MinQty <= 0) l.MinQty = 6m;
                     lines.Add(l);
                 }
                 // When every line was unreadable the file is deleted, so the next start does not
@@ -2463,9 +2474,22 @@ namespace FenlaLor
             {
                 if (f.ShowDialog(this) == DialogResult.OK && f.Picked != null)
                 {
-                    // A picked item takes the pending quantity but skips the return sign-off that
-                    // scanning asks for.
+                    // A picked item takes the pending quantity and goes through the same return
+                    // sign-off that scanning asks for.
                     f.Picked.Cantidad = pendingQty;
+                    if (f.Picked.Cantidad < 0)
+                    {
+                        bool devAuth3;
+                        if (!EnsureDevAuth(Lang.T("退货 ") + Math.Abs(f.Picked.Cantidad).ToString("0.###") + Lang.T(" 件  ") + f.Picked.Display, out devAuth3))
+                        {
+                            Sound.Warn();
+                            Status(Lang.T("退货已取消 (授权未通过)"));
+                            ResetQty();
+                            txtScan.Focus();
+                            return;
+                        }
+                        if (!devAuth3) NoteDevWithMemo(f.Picked.Aid, f.Picked.Cantidad, Lang.T("退货 ") + Math.Abs(f.Picked.Cantidad).ToString("0.###") + Lang.T(" 件  ") + f.Picked.NomES);
+                    }
                     ApplyPrice(f.Picked);
                     AddLine(f.Picked);
                     ResetQty();
