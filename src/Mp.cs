@@ -215,7 +215,12 @@ static class Mp
         for (int i = 0; i < 90; i++) // 约 3 分钟
         {
             Thread.Sleep(2000);
-            if (canceled != null && canceled()) { Cancel(id); return "{\"ok\":false,\"status\":\"canceled\",\"orderId\":\"" + Esc(id) + "\",\"reason\":\"刷卡已取消 / Cancelado\"}"; }
+            if (canceled != null && canceled())
+            {
+                Cancel(id);
+                if (Json(Api("GET", "/v1/orders/" + Uri.EscapeDataString(id), null, 20, null), "status") == "canceled")
+                    return "{\"ok\":false,\"status\":\"canceled\",\"orderId\":\"" + Esc(id) + "\",\"reason\":\"刷卡已取消 / Cancelado\"}";
+            }
             string g = Api("GET", "/v1/orders/" + Uri.EscapeDataString(id), null, 20, null);
             string st = Json(g, "status");
             if (st == "processed" || st == "failed" || st == "canceled")
@@ -226,6 +231,10 @@ static class Mp
                 return "{\"ok\":" + (st == "processed" ? "true" : "false") + ",\"status\":\"" + Esc(st) + "\",\"orderId\":\"" + Esc(id) + "\",\"detail\":\"" + Esc(det) + "\",\"reason\":\"" + Esc(FailReason(det)) + "\"}";
             }
         }
+        Cancel(id);
+        string gt = Api("GET", "/v1/orders/" + Uri.EscapeDataString(id), null, 20, null);
+        if (Json(gt, "status") == "processed")
+            return "{\"ok\":true,\"status\":\"processed\",\"orderId\":\"" + Esc(id) + "\",\"detail\":\"" + Esc(JsonPayDetail(gt)) + "\",\"reason\":\"\"}";
         return "{\"ok\":false,\"status\":\"timeout\",\"orderId\":\"" + Esc(id) + "\",\"error\":\"超时: 未收到刷卡结果\"}";
     }
 
