@@ -138,6 +138,7 @@ class MpConfigForm : Form
         {
             string datPath = Path.Combine(Mp.Dir(), "MPPointBridge.dat");
             if (File.Exists(datPath)) File.Delete(datPath);
+            tbTok.Text = "";
             SetStatus("已清空本机令牌。", true);
         }
         catch (Exception ex) { SetStatus("清空失败: " + ex.Message, false); }
