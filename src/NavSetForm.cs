@@ -46,9 +46,9 @@ namespace FenlaLor
             cbs = new CheckBox[KEYS.Length];
             for (int i = 0; i < KEYS.Length; i++)
             {
-                // Eight checkboxes per column at 38 px row spacing; 17 items fill three columns,
-                // with the third starting at x 550, outside the 520-wide client area.
-                int col = i / 8, row = i % 8;
+                // Nine checkboxes per column at 38 px row spacing; 17 items fill two columns,
+                // both starting inside the 520-wide client area and above the buttons.
+                int col = i / 9, row = i % 9;
                 CheckBox cb = new CheckBox();
                 cb.Text = NAMES[i];
                 cb.SetBounds(30 + col * 260, 48 + row * 38, 240, 30);
