@@ -95,7 +95,7 @@ namespace FenlaLor
                 if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); }
                 else if (e.KeyCode == Keys.F3) { e.SuppressKeyPress = true; TkQuery(); }
                 else if (e.KeyCode == Keys.F5) { e.SuppressKeyPress = true; Load(); }
-                else if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; View(); }
+                else if (e.KeyCode == Keys.Enter && !txtFind.Focused) { e.SuppressKeyPress = true; View(); }
                 else if (e.KeyCode == Keys.F8) { e.SuppressKeyPress = true; PrintNow(); }
             };
             Shown += (s, e) => BeginInvoke((Action)Load);
