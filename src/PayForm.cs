@@ -223,7 +223,7 @@ namespace FenlaLor
                 BackColor = Color.FromArgb(30, 126, 70), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Microsoft YaHei", 13F, FontStyle.Bold) };
             btnOk.Click += (s, e) => Confirm(); Controls.Add(btnOk);
             Button bCancel = new Button { Text = Lang.T("取消 (Esc)"), Bounds = new Rectangle(436, 604, 204, 48), FlatStyle = FlatStyle.Flat, Font = new Font("Microsoft YaHei", 12F) };
-            bCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); }; Controls.Add(bCancel);
+            bCancel.Click += (s, e) => { if (busy) return; DialogResult = DialogResult.Cancel; Close(); }; Controls.Add(bCancel);
 
             // 快捷键: Esc 取消; F1..F5 切换方式; +/= 轮换; 刷卡页 (或 Ctrl) 按 1/2 选刷卡机
             KeyDown += (s, e) => {
@@ -454,6 +454,7 @@ namespace FenlaLor
             // 200 seconds the loop gives up even if the thread is still running; raw then stays
             // null and is reported as a timeout.
             while (th.IsAlive && (DateTime.Now - t0).TotalSeconds < 200) { Application.DoEvents(); Thread.Sleep(80); }
+            if (th.IsAlive) cancelReq = true;
 
             busy = false;
             if (btnCardCancel != null) btnCardCancel.Visible = false;
@@ -726,10 +727,10 @@ namespace FenlaLor
             // A missing or zero configured point value falls back to 0.10 per point so the
             // division below never divides by zero.
             decimal pv = MbrCfg.PointValue > 0 ? MbrCfg.PointValue : 0.10m;
-            // The points discount is capped both by MaxPct of the total and by the remainder.
-            // Example: total 80, MaxPct 50, remainder 30, value 0.10: min(40, 30) = 30 gives 300
-            // points, then limited to the member's balance.
-            decimal capD = total * ((decimal)MbrCfg.MaxPct / 100m);
+            // The points discount is capped both by MaxPct of the total, less points lines already
+            // added, and by the remainder. Example: total 80, MaxPct 50, remainder 30, value 0.10:
+            // min(40, 30) = 30 gives 300 points, then limited to the member's unused balance.
+            decimal capD = total * ((decimal)MbrCfg.MaxPct / 100m) - PointsAmount();
             decimal cap = Remaining() > 0 ? Remaining() : 0;
             decimal d = capD < cap ? capD : cap;
             // For a refund capD is negative, so points are never usable there.
@@ -737,7 +738,7 @@ namespace FenlaLor
             // Floor means a fractional point is never granted; the result always fits within the
             // cap.
             int maxpts = (int)Math.Floor(d / pv);
-            if (maxpts > M.Puntos) maxpts = M.Puntos;
+            if (maxpts > M.Puntos - PointsUsed()) maxpts = M.Puntos - PointsUsed();
             if (maxpts < 0) maxpts = 0;
             return maxpts;
         }
@@ -795,7 +796,7 @@ namespace FenlaLor
             // Checks go from the cheapest to the most specific: minimum redemption, member
             // balance, then the per-sale limit from MaxUsablePts.
             if (use < MbrCfg.MinRedeem) { MessageBox.Show(Lang.T("最少使用 ") + MbrCfg.MinRedeem.ToString() + Lang.T(" 积分"), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            if (use > M.Puntos) { MessageBox.Show(Lang.T("积分不足, 当前 ") + M.Puntos.ToString(), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (use > M.Puntos - PointsUsed()) { MessageBox.Show(Lang.T("积分不足, 当前 ") + (M.Puntos - PointsUsed()).ToString(), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             int maxpts = MaxUsablePts();
             if (use > maxpts) { MessageBox.Show(Lang.T("本单最多可用 ") + maxpts.ToString() + Lang.T(" 积分"), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             decimal pv = MbrCfg.PointValue > 0 ? MbrCfg.PointValue : 0.10m;
