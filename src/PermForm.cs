@@ -207,6 +207,7 @@ namespace FenlaLor
                     "WHERE e.Bloqueado=0 " +
                     "ORDER BY e.ClaseID, e.EmpleadoID", 25);
                 emps.Clear();
+                cur = -1;
                 // This flag keeps RowEnter from calling ShowEmp while the grid is being cleared
                 // and refilled and emps is only partly built.
                 loading = true;
