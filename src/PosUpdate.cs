@@ -236,9 +236,10 @@ internal static class PosUpdate
                                     throw new Exception(Lang.T("下载的文件校验不对, 没有更新 (请重试)"));
                                 try
                                 {
-                                    // A previous copy is kept as .bak_upd; a failed backup does
+                                    // The current file is moved aside to .bak_upd, since a file in
+                                    // use can be renamed but not overwritten; a failed move does
                                     // not stop the update.
-                                    if (File.Exists(dest)) File.Copy(dest, dest + ".bak_upd", true);
+                                    if (File.Exists(dest)) { File.Delete(dest + ".bak_upd"); File.Move(dest, dest + ".bak_upd"); }
                                 }
                                 catch { }
                                 await Task.Run(() => File.WriteAllBytes(dest, data));
