@@ -97,11 +97,11 @@ namespace FenlaLor
             txtServer.Text = server != "" ? server : d1;
             txtDb.Text = db != "" ? db : d2;
             txtUid.Text = uid != "" ? uid : d3;
-            // The saved password is held in keepPwd and never shown. The box gets only the default
-            // d4, so an empty box still connects with the saved password through PwdOf.
+            // The saved password is held in keepPwd and never shown. The box is left empty, so it
+            // still connects with the saved password (or the default d4) through PwdOf.
             keepPwd = NetFind.ParseConnValue(cs, "Pwd");
             if (keepPwd == "" && d4 != "") keepPwd = d4;
-            txtPwd.Text = d4;
+            txtPwd.Text = "";
             // Port order is saved value, then a positive d5, then 3307.
             txtPort.Text = port != "" ? port : (d5 > 0 ? d5.ToString() : "3307");
             var ips = NetFind.LocalIPv4();
