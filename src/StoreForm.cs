@@ -106,6 +106,7 @@ internal class StoreForm : Form
 
     private void Load6()
     {
+        bool ok = true;
         try
         {
             var d = Store.LoadDb();
@@ -113,7 +114,7 @@ internal class StoreForm : Form
             // is shown instead of the fields.
             for (int i = 0; i < 5; i++) t[i].Text = d[i];
         }
-        catch (Exception ex) { lblMsg.Text = "读取店铺信息失败: " + ex.Message; }
+        catch (Exception ex) { ok = false; lblMsg.Text = "读取店铺信息失败: " + ex.Message; }
         try
         {
             var ini = Store.LoadIni();
@@ -124,9 +125,10 @@ internal class StoreForm : Form
             ckQr.Checked = Db.IniGet("fac_qr_on") == "1";
             tbRfc.Text = FactCfg.Get("fac_emisor_rfc", "");
         }
-        catch (Exception ex) { lblMsg.Text = "读取小票文案失败: " + ex.Message; }
+        catch (Exception ex) { ok = false; lblMsg.Text = "读取小票文案失败: " + ex.Message; }
         // A currency read failure is ignored, and the box keeps whatever text it already had.
         try { cbCur.Text = Store.LoadCurrency(); } catch { }
+        if (!ok) return;
         lblMsg.ForeColor = Color.FromArgb(91, 102, 118);
         lblMsg.Text = "改完点「保存」。小票抬头会立即生效。";
     }
