@@ -416,7 +416,8 @@ namespace FenlaLor
                     decimal tTot = 0;
                     foreach (string[] r in sel) { decimal tt; decimal.TryParse(r[2], NumberStyles.Any, CultureInfo.InvariantCulture, out tt); tTot += tt; }
                     decimal tIva = tTot - Math.Round(tTot / (decimal)(1.0 + tasa), 2);
-                    VgData.Archivar(uuid, tTot, tIva, sel);
+                    try { VgData.Archivar(uuid, tTot, tIva, sel); }
+                    catch (Exception ex) { MessageBox.Show("Archivo de la venta global incompleto: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 }
 
                 lblMsg.Text = "Factura global emitida. UUID=" + uuid;

@@ -49,7 +49,8 @@ namespace FenlaLor
             // Unparseable counts also fall back to 0 (no limit). Nothing checks that min is not
             // above max or that values are non-negative, so whatever parses is saved.
             int mn = 0, mx = 0; int.TryParse(tbMin.Text.Trim(), out mn); int.TryParse(tbMax.Text.Trim(), out mx);
-            VgCfg.Save(monto, mn, mx, ckHab.Checked);
+            try { VgCfg.Save(monto, mn, mx, ckHab.Checked); }
+            catch (Exception ex) { lblMsg.Text = "No se guardo: " + ex.Message; return; }
             // The message echoes the values as parsed, so a typo that became 0 shows up here.
             lblMsg.Text = "Guardado: max/ticket $" + monto.ToString("0.##") + "  min " + mn + "  max " + mx + "  " + (ckHab.Checked ? "habilitado" : "deshabilitado");
         }

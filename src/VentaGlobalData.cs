@@ -35,16 +35,12 @@ internal static class VgCfg
         // Memory is updated even if the database write then fails, so the two can differ until the
         // next Load.
         MontoMax = monto; MinTickets = min; MaxTickets = max; Habilitado = hab;
-        try
-        {
-            // An upsert on id 1 keeps a single settings row; amounts use invariant formatting so
-            // the decimal point stays a dot.
-            Db.Exec("INSERT INTO venta_global_config (id, monto_max_por_ticket, min_tickets, max_tickets, habilitado) VALUES (1," +
-                monto.ToString("0.00", CultureInfo.InvariantCulture) + "," + min + "," + max + "," + (hab ? 1 : 0) +
-                ") ON DUPLICATE KEY UPDATE monto_max_por_ticket=" + monto.ToString("0.00", CultureInfo.InvariantCulture) +
-                ", min_tickets=" + min + ", max_tickets=" + max + ", habilitado=" + (hab ? 1 : 0));
-        }
-        catch { }
+        // An upsert on id 1 keeps a single settings row; amounts use invariant formatting so
+        // the decimal point stays a dot. A failed write is passed on to the caller.
+        Db.Exec("INSERT INTO venta_global_config (id, monto_max_por_ticket, min_tickets, max_tickets, habilitado) VALUES (1," +
+            monto.ToString("0.00", CultureInfo.InvariantCulture) + "," + min + "," + max + "," + (hab ? 1 : 0) +
+            ") ON DUPLICATE KEY UPDATE monto_max_por_ticket=" + monto.ToString("0.00", CultureInfo.InvariantCulture) +
+            ", min_tickets=" + min + ", max_tickets=" + max + ", habilitado=" + (hab ? 1 : 0));
     }
 }
 
@@ -77,16 +73,12 @@ internal static class VgData
 
     public static void Archivar(string folio, decimal total, decimal iva, List<string[]> tickets)
     {
-        try
-        {
-            // Each ticket becomes one row repeating the invoice totals; an error stops the rest
-            // silently, leaving a partial archive.
-            foreach (var t in tickets)
-                Db.Exec("INSERT INTO venta_global_archivo (folio_cfdi_global, fecha_generacion, total_monto, total_iva, ticket_id, numero_ticket, monto_ticket, fecha_ticket) VALUES ('" +
-                    FacturaData.Q(folio) + "', NOW(), " + total.ToString("0.00", CultureInfo.InvariantCulture) + ", " + iva.ToString("0.00", CultureInfo.InvariantCulture) + ", " +
-                    ToLong(t[0]) + ", '" + FacturaData.Q(t[0]) + "', " + Num(t[2]) + ", '" + FacturaData.Q(t[1]) + "')");
-        }
-        catch { }
+        // Each ticket becomes one row repeating the invoice totals; an error stops the rest
+        // and is passed on to the caller, leaving a partial archive.
+        foreach (var t in tickets)
+            Db.Exec("INSERT INTO venta_global_archivo (folio_cfdi_global, fecha_generacion, total_monto, total_iva, ticket_id, numero_ticket, monto_ticket, fecha_ticket) VALUES ('" +
+                FacturaData.Q(folio) + "', NOW(), " + total.ToString("0.00", CultureInfo.InvariantCulture) + ", " + iva.ToString("0.00", CultureInfo.InvariantCulture) + ", " +
+                ToLong(t[0]) + ", '" + FacturaData.Q(t[0]) + "', " + Num(t[2]) + ", '" + FacturaData.Q(t[1]) + "')");
     }
 
     public static List<string[]> Archivo(string desde, string hasta, string folio)

@@ -74,7 +74,8 @@ namespace FenlaLor
             decimal monto; decimal.TryParse(tbMaxTicket.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out monto);
             // Invalid or empty counts save as 0; min and max are not cross-checked.
             int mn = 0, mx = 0; int.TryParse(tbMinTk.Text.Trim(), out mn); int.TryParse(tbMaxTk.Text.Trim(), out mx);
-            VgCfg.Save(monto, mn, mx, ckHab.Checked);
+            try { VgCfg.Save(monto, mn, mx, ckHab.Checked); }
+            catch (Exception ex) { lblMsg.Text = "No se guardo: " + ex.Message; return; }
             // Confirms the values actually stored after parsing fallbacks.
             lblMsg.Text = "Guardado. max/ticket $" + monto.ToString("0.##") + "  min " + mn + "  max " + mx + "  " + (ckHab.Checked ? "ON" : "OFF");
         }
