@@ -417,10 +417,8 @@ namespace FenlaLor
             if (t == "") return;
 
             List<string> ks = KeysFor(t);
-            // First try clips with the system voice as fallback, then clips only; if neither
-            // plays, Speak runs. When the clips fail, the first PlayKeys already calls Speak, so
-            // the second call only retries the clips and Speak can run twice for the same text.
-            if (ks != null && PlayKeys(ks, t)) return;
+            // Clips are tried without a system voice fallback; if they do not play, Speak runs
+            // once for the text.
             if (ks != null && PlayKeys(ks, "")) return;
 
             Speak(t);
