@@ -255,10 +255,9 @@ namespace FenlaLor
         public static string Money(string s)
         {
             decimal d;
-            // This TryParse uses the current culture, while the amounts are written with '.';
-            // under a culture with a decimal comma the value may parse differently or be shown as
-            // raw text.
-            if (decimal.TryParse((s ?? "").Trim(), out d)) return Util.Money(d);
+            // The amounts are written with '.', so they are parsed with the invariant culture
+            // whatever the system culture is.
+            if (decimal.TryParse((s ?? "").Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out d)) return Util.Money(d);
             return (s ?? "").Trim();
         }
     }
