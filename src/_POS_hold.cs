@@ -247,7 +247,7 @@ namespace FenlaLor
                 var rows = reload();
                 g.Rows.Clear();
                 foreach (var h in rows)
-                    g.Rows.Add(h.Fecha, h.Memo, h.Renglones, h.Piezas, Util.Money(Util.ParseDec(h.Total, 0m)), h.Empleado);
+                    g.Rows[g.Rows.Add(h.Fecha, h.Memo, h.Renglones, h.Piezas, Util.Money(Util.ParseDec(h.Total, 0m)), h.Empleado)].Tag = h;
                 lblMsg.Text = Lang.T("共 ") + rows.Count.ToString() + Lang.T(" 张挂单");
                 btnPark.Enabled = true;
             }
@@ -266,9 +266,10 @@ namespace FenlaLor
         void DoRecall()
         {
             if (g.CurrentRow == null) { lblMsg.Text = Lang.T("请先选一张挂单"); return; }
-            int i = g.CurrentRow.Index;
+            var sel = g.CurrentRow.Tag as HoldRec;
             var rows = reload();
-            if (i >= rows.Count) { Fill(); return; }
+            int i = sel == null ? -1 : rows.FindIndex(r => r.Id == sel.Id);
+            if (i < 0) { Fill(); return; }
             recall(rows[i]);
             Close();
         }
@@ -276,9 +277,10 @@ namespace FenlaLor
         void DoDelete()
         {
             if (g.CurrentRow == null) { lblMsg.Text = Lang.T("请先选一张挂单"); return; }
-            int i = g.CurrentRow.Index;
+            var sel = g.CurrentRow.Tag as HoldRec;
             var rows = reload();
-            if (i >= rows.Count) { Fill(); return; }
+            int i = sel == null ? -1 : rows.FindIndex(r => r.Id == sel.Id);
+            if (i < 0) { Fill(); return; }
             var h = rows[i];
             if (MessageBox.Show(Lang.T("删除这张挂单吗?\r\n\r\n") + h.Fecha + "  " + h.Memo + "\r\n" + h.Renglones + Lang.T(" 行  ") + Util.Money(Util.ParseDec(h.Total, 0m)) + Lang.T("\r\n\r\n(商品不会丢, 只是这张挂单作废)"), Lang.T("删除挂单"), MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
             try { Hold.Delete(h.Id); Fill(); }
