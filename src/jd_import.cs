@@ -150,7 +150,7 @@ namespace FenlaLor
                 decimal d;
                 // Invariant culture is tried first so "12.50" reads as 12.50; current culture is
                 // the fallback for values like "12,50" on a comma-decimal system.
-                if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return d;
+                if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d)) return d;
                 if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out d)) return d;
                 return 0;
             }
