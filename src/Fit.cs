@@ -21,6 +21,15 @@ namespace FenlaLor
                 f.MaximizeBox = true;
                 if (f.MinimumSize.Width < 320 || f.MinimumSize.Height < 200) f.MinimumSize = new Size(320, 200);
                 foreach (Control c in f.Controls) Attach(f, c, true);
+                // A control whose middle lies under a growing grid or log moves down with the
+                // bottom edge, so the grid does not grow over it.
+                foreach (Control c in f.Controls)
+                    foreach (Control g in f.Controls)
+                        if (g != c && g.Dock == DockStyle.None && c.Dock == DockStyle.None
+                            && (g.Anchor & (AnchorStyles.Top | AnchorStyles.Bottom)) == (AnchorStyles.Top | AnchorStyles.Bottom)
+                            && (c.Anchor & AnchorStyles.Bottom) == 0 && c.Top + c.Height / 2 >= g.Bottom
+                            && c.Left < g.Right && g.Left < c.Right)
+                            c.Anchor = (c.Anchor & ~AnchorStyles.Top) | AnchorStyles.Bottom;
             }
             catch { }
         }
@@ -41,7 +50,7 @@ namespace FenlaLor
                 {
                     AnchorStyles a = c.Anchor;
                     if (c.Right >= f.ClientSize.Width - 100) a |= AnchorStyles.Right;
-                    if (c.Bottom >= f.ClientSize.Height - 100) a |= AnchorStyles.Bottom;
+                    if (c.Bottom >= f.ClientSize.Height - 100 && (a & AnchorStyles.Bottom) == 0) a = (a & ~AnchorStyles.Top) | AnchorStyles.Bottom;
                     c.Anchor = a;
                 }
             }
