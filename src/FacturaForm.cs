@@ -139,6 +139,8 @@ namespace FenlaLor {
             gTk.Columns[4].Width = 80;
             gTk.Columns.Add("st", "Factura");
             gTk.Columns[5].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            // A row index doubles as a tickets index, so the rows keep their loaded order.
+            foreach (DataGridViewColumn col in gTk.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             gTk.Columns[0].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
             gTk.Columns[0].DefaultCellStyle.ForeColor = ZcbTheme.Primary;
             gTk.Columns[0].DefaultCellStyle.Font = new Font("Microsoft YaHei", 10.5f, FontStyle.Bold);

@@ -257,7 +257,7 @@ namespace FenlaLor
 
                 g.Rows.Clear();
                 foreach (string[] r in rows)
-                    g.Rows.Add(new object[] { r[0], r[1], "$" + r[2], r[3], r[4], true });
+                    g.Rows[g.Rows.Add(new object[] { r[0], r[1], "$" + r[2], r[3], r[4], true })].Tag = r;
 
                 Sum();
 
@@ -302,7 +302,7 @@ namespace FenlaLor
             {
                 if (g.Rows[i].Cells[5].Value != null && !(bool)g.Rows[i].Cells[5].Value) continue;
                 if (Convert.ToString(g.Rows[i].Cells[4].Value) == "emitida") continue;
-                sel.Add(rows[i]);
+                sel.Add((string[])g.Rows[i].Tag);
             }
 
             decimal importe = 0;

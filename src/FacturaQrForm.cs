@@ -116,13 +116,12 @@ namespace FenlaLor
                 // Setting Checked raises CheckedChanged, which writes the same value back to
                 // fac_qr_auto.
                 ckAuto.Checked = FactCfg.Get("fac_qr_auto", "0") == "1";
-                // rows is kept in the same order as the grid rows. Usar picks a request by grid
-                // row index, so the two must stay in step.
+                // Each grid row keeps its rows entry in Tag, which Usar reads back.
                 rows = FactQr.Pendientes();
                 g.Rows.Clear();
                 // The grid shows fields 0–3, then 9 and 10 as Recibido and Estado. The other
                 // fields stay only in rows.
-                foreach (var r in rows) g.Rows.Add(new object[] { r[0], r[1], r[2], r[3], r[9], r[10] });
+                foreach (var r in rows) g.Rows[g.Rows.Add(new object[] { r[0], r[1], r[2], r[3], r[9], r[10] })].Tag = r;
             }
             catch (Exception ex) { lblMsg.Text = "Error: " + ex.Message; }
         }
@@ -130,11 +129,9 @@ namespace FenlaLor
         void Usar()
         {
             if (g.CurrentRow == null) return;
-            int i = g.CurrentRow.Index;
-            // Guards against the grid and rows getting out of step, for example after a failed
-            // Load.
-            if (i < 0 || i >= rows.Count) return;
-            Sel = rows[i];
+            // Each grid row carries its request, so a sorted grid still picks the right one.
+            if (!(g.CurrentRow.Tag is string[] r)) return;
+            Sel = r;
             // The request is marked "usado" before the dialog closes with OK. The caller then
             // reads the customer data from Sel.
             FactQr.SetEstado(int.Parse(Sel[0]), "usado");

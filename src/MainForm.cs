@@ -275,6 +275,7 @@ namespace FenlaLor
             dgv.Columns[6].SortMode = DataGridViewColumnSortMode.NotSortable;
             foreach (DataGridViewColumn col in dgv.Columns)
             {
+                col.SortMode = DataGridViewColumnSortMode.NotSortable;   // 行号即 lines 下标, 不许点表头重排
                 if (col.Index != 1 && col.Index != 2 && col.Index != 4)
                     col.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;   // 编号/单价/小计靠右
             }

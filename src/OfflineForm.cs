@@ -177,6 +177,7 @@ namespace FenlaLor
             dgv.Columns[4].FillWeight = 9;
             dgv.Columns.Add("sub", Lang.T("小计"));
             dgv.Columns[5].FillWeight = 16;
+            foreach (DataGridViewColumn col in dgv.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;   // 行号即 cart 下标
             dgv.Columns[2].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             dgv.Columns[3].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             dgv.Columns[4].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;

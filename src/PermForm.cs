@@ -80,6 +80,8 @@ namespace FenlaLor
             dgvEmp.Columns.Add("id", "ID"); dgvEmp.Columns[0].Width = 54;
             dgvEmp.Columns.Add("nm", "姓名"); dgvEmp.Columns[1].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             dgvEmp.Columns.Add("pc", "已开权限"); dgvEmp.Columns[2].Width = 92;
+            // A grid row index doubles as an emps index, so the rows keep their loaded order.
+            foreach (DataGridViewColumn col in dgvEmp.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             dgvEmp.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
             // e.RowIndex is negative for header events, which do not map to an employee.
             dgvEmp.RowEnter += (s, e) => { if (loading) return; if (e.RowIndex < 0) return; ShowEmp(e.RowIndex); };

@@ -1443,6 +1443,7 @@ namespace FenlaLor
             grid.Columns[0].Width = 130; grid.Columns[1].Width = 90; grid.Columns[2].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             for (int c = 3; c <= 5; c++) { grid.Columns[c].Width = 88; grid.Columns[c].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight; }
             grid.Columns[6].Width = 96; grid.Columns[6].ReadOnly = true;
+            foreach (DataGridViewColumn col in grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;   // 行号即 lines 下标
             grid.ReadOnly = false;
             grid.Columns[0].ReadOnly = true; grid.Columns[1].ReadOnly = true; grid.Columns[2].ReadOnly = true;
             grid.Columns[3].ReadOnly = false; grid.Columns[4].ReadOnly = false; grid.Columns[4].DefaultCellStyle.BackColor = Color.FromArgb(255, 253, 240); // 进价单价可手改(金额类退货)

@@ -152,6 +152,7 @@ namespace FenlaLor
             grid.Columns.Add("hist", "保存记录");
             grid.Columns["caja"].FillWeight = 70f;
             grid.Columns["hist"].FillWeight = 150f;
+            foreach (DataGridViewColumn col in grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;   // 行号即 rows 下标
             grid.CellClick += delegate (object s, DataGridViewCellEventArgs e)
             {
                 if (e.RowIndex >= 0 && rows != null && e.RowIndex < rows.Count)
