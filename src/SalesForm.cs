@@ -288,7 +288,7 @@ namespace FenlaLor
         /// </summary>
         private static decimal DetNum(string s)
         {
-            decimal v; return decimal.TryParse(s, out v) ? v : 0;
+            decimal v; return decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : 0;
         }
 
         /// <summary>

@@ -63,6 +63,6 @@ namespace FenlaLor
         /// <summary>
         /// Any text that does not parse, including empty or null, counts as 0 rather than throwing.
         /// </summary>
-        private static decimal Num(string s) { decimal x; return decimal.TryParse(s, out x) ? x : 0m; }
+        private static decimal Num(string s) { decimal x; return decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out x) ? x : 0m; }
     }
 }

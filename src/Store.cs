@@ -251,9 +251,9 @@ namespace FenlaLor
         public static string Num(string s)
         {
             decimal d;
-            // Uses the current culture for both parsing and output. Non-numeric text returns as
-            // is, and null returns "".
-            return decimal.TryParse(s, out d) ? d.ToString("0.##") : (s ?? "");
+            // Stored numbers are read with '.' whatever the system culture; the output uses the
+            // current culture. Non-numeric text returns as is, and null returns "".
+            return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? d.ToString("0.##") : (s ?? "");
         }
         // 数量显示：最多 2 位小数、去尾零（20.5 就是 20.5，不显示 20.50），比较框等处共用
         public static string Num(decimal d)
