@@ -102,7 +102,8 @@ namespace FenlaLor.Tests
         public void Employee_GrantedPermissionsOnly()
         {
             TestEnv.Installed(DB);
-            Db.Exec("DELETE FROM empleado WHERE Nombre='cajera8'");
+            Db.Exec("DELETE FROM hiperpos_permiso WHERE EmpleadoID IN (SELECT EmpleadoID FROM empleado WHERE Nombre IN ('cajera8', 'cajera9'))");
+            Db.Exec("DELETE FROM empleado WHERE Nombre IN ('cajera8', 'cajera9')");
             var add = new AddEmpForm();
             F<TextBox>(add, "tbName").Text = "cajera8";
             F<TextBox>(add, "tbPwd1").Text = "888"; F<TextBox>(add, "tbPwd2").Text = "888";
@@ -129,6 +130,21 @@ namespace FenlaLor.Tests
             Assert.False(HipPerm.Allowed(id, "NoSuchKey"));
             Assert.True(HipPerm.Allowed(1, "VerVentas"));       // the master admin holds all
             Assert.Equal("添加员工", Db.Text("SELECT Tipo FROM hiperpos_audit WHERE Detalle LIKE 'ID " + id + ": cajera8%'"));
+
+            // an employee deleted while shown takes his switches along: the next in the list keeps hers
+            var add9 = new AddEmpForm();
+            F<TextBox>(add9, "tbName").Text = "cajera9";
+            F<TextBox>(add9, "tbPwd1").Text = "999"; F<TextBox>(add9, "tbPwd2").Text = "999";
+            Call(add9, "DoSave");
+            Call(pf, "LoadAll");
+            var grid = F<DataGridView>(pf, "dgvEmp");
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == id.ToString()).Cells[0];
+            Call(pf, "ShowEmp", grid.CurrentRow.Index);
+            Call(pf, "SetAll", true);
+            TestEnv.Modal(() => Call(pf, "DelEmp"), f => f.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "OK").PerformClick());
+            Call(pf, "SaveAll");
+            Assert.Equal("1", Db.Text("SELECT Bloqueado FROM empleado WHERE EmpleadoID=" + id));
+            Assert.False(HipPerm.Allowed(add9.NewId, "VerVentas"));
         }
 
         [Fact]

@@ -164,9 +164,10 @@ namespace FenlaLor.Tests
             {
                 l.Show(); M(l, "Load"); Application.DoEvents();
                 var g = (DataGridView)F(l, "g");
-                Func<int> row = () => ((List<string[]>)F(l, "rows")).FindIndex(r => r[7] == uuid);
+                Func<int> row = () => g.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[7].Value == uuid).Index;
                 g.CurrentCell = g.Rows[row()].Cells[0];
                 Answering(() => M(l, "NotaCredito"));
+                g.Sort(g.Columns[0], System.ComponentModel.ListSortDirection.Ascending);   // a header click: the book's order is gone
                 g.CurrentCell = g.Rows[row()].Cells[0];
                 Answering(() => M(l, "Cancelar"));
             }

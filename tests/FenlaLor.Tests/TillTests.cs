@@ -141,6 +141,12 @@ namespace FenlaLor.Tests
             Assert.Equal("-1.0000", Q("SELECT Cantidad FROM ticketarticulo WHERE DocumentoNo=" + doc));
             Assert.Equal("21.0000", Q("SELECT stock FROM stock WHERE ArticuloID='" + a.Substring(2) + "'"));
             Assert.Equal("1", Q("SELECT COUNT(*) FROM hiperpos_audit WHERE Tipo='退货' AND DocumentoNo=" + doc));
+            // a return parked away is not signed off on the next ticket
+            Scan(mf, "1-"); Scan(mf, a);
+            Assert.True((bool)Call(mf, "ParkCurrent", "dev T3"));
+            Scan(mf, a);
+            string next = Pay(mf, 25m);
+            Assert.Equal("0", Q("SELECT COUNT(*) FROM hiperpos_audit WHERE DocumentoNo=" + next));
         }
 
         [Fact]
@@ -154,6 +160,19 @@ namespace FenlaLor.Tests
             Call(mf, "RecallHold", r);
             Assert.Equal(new[] { "Pan T4", "Sal T4" }, Get<List<Line>>(mf, "lines").Select(x => x.NomES));
             Assert.DoesNotContain(Hold.List(), x => x.Id == r.Id);
+            // the hold picked in the list is the one recalled, though another till took an earlier one meanwhile
+            Call(mf, "ClearAll", false);
+            Scan(mf, Prod("Uva T4", 5m)); Call(mf, "ParkCurrent", "mesa 5");
+            Scan(mf, Prod("Kiwi T4", 6m)); Call(mf, "ParkCurrent", "mesa 6");
+            using (var hf = new HoldForm(Hold.List, m => (bool)Call(mf, "ParkCurrent", m), h => Call(mf, "RecallHold", h)))
+            {
+                hf.Show();
+                var g = Get<DataGridView>(hf, "g");
+                g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(x => (string)x.Cells[1].Value == "mesa 6").Cells[0];
+                Hold.Delete(Hold.List().First(x => x.Memo == "mesa 5").Id);
+                Call(hf, "DoRecall");
+            }
+            Assert.Equal(new[] { "Kiwi T4" }, Get<List<Line>>(mf, "lines").Select(x => x.NomES));
         }
 
         [Fact]
