@@ -68,7 +68,7 @@ namespace FenlaLor
             KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
             // The preview is filled on Load rather than in the constructor, once the controls
             // exist on screen.
-            Load += (s, e) => Refresh2();
+            Load += (s, e) => ShowLogo();
             // Called after every control has been added, so it works on the finished layout.
             Fit.Enable(this);
             btnSave.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;   // stays above lblMsg
@@ -78,7 +78,7 @@ namespace FenlaLor
         /// Shows the logo currently in effect and reports where it comes from. A blank app_logo key
         /// means the built-in image. Any read error is shown in lblCur instead of being thrown.
         /// </summary>
-        private void Refresh2()
+        private void ShowLogo()
         {
             try
             {
@@ -119,7 +119,7 @@ namespace FenlaLor
                     BrandImg.ResetIconCache();
                     lblMsg.ForeColor = Color.FromArgb(30, 126, 70);
                     lblMsg.Text = "已选用自定义店标: " + dst + "\r\n点【保存】后重启程序即可看到 (主窗/登录窗)。";
-                    Refresh2();
+                    ShowLogo();
                 }
             }
             catch (Exception ex) { lblMsg.ForeColor = Color.FromArgb(192, 57, 43); lblMsg.Text = "选图失败: " + ex.Message; }
@@ -138,7 +138,7 @@ namespace FenlaLor
                 Db.IniSet("app_logo", "");
                 BrandImg.ResetIconCache();
                 lblMsg.ForeColor = Color.FromArgb(30, 126, 70);
-                lblMsg.Text = "已恢复内置 LOGO。"; Refresh2();
+                lblMsg.Text = "已恢复内置 LOGO。"; ShowLogo();
             }
             catch (Exception ex) { lblMsg.ForeColor = Color.FromArgb(192, 57, 43); lblMsg.Text = "恢复失败: " + ex.Message; }
         }

@@ -47,7 +47,7 @@ namespace FenlaLor
             Fit.Enable(this);
         }
 
-        static string Name2(string es, string cn) { return es + (cn != "" ? " / " + cn : ""); }
+        static string BothNames(string es, string cn) { return es + (cn != "" ? " / " + cn : ""); }
 
         void LoadTree(string select)
         {
@@ -57,7 +57,7 @@ namespace FenlaLor
                 tv.BeginUpdate(); tv.Nodes.Clear(); padre.Clear();
                 cboPadre.Items.Clear(); cboPadre.Items.Add(new ComboItem("0", Lang.Tr("(顶级)")));
                 var nodes = new Dictionary<string, TreeNode>();
-                foreach (var r in rows) { nodes[r[0]] = new TreeNode(r[0] + "  " + Name2(r[2], r[3])) { Tag = r }; padre[r[0]] = r[1]; cboPadre.Items.Add(new ComboItem(r[0], r[0] + " - " + Name2(r[2], r[3]))); }
+                foreach (var r in rows) { nodes[r[0]] = new TreeNode(r[0] + "  " + BothNames(r[2], r[3])) { Tag = r }; padre[r[0]] = r[1]; cboPadre.Items.Add(new ComboItem(r[0], r[0] + " - " + BothNames(r[2], r[3]))); }
                 // 上级不存在 (或指向自己) 的类别放在顶级
                 foreach (var r in rows)
                 {

@@ -388,7 +388,7 @@ namespace FenlaLor
                 (FactCfg.Serie == "" ? "" : ",\"Serie\":" + FactPac.J(FactCfg.Serie)) +
                 ",\"Folio\":" + FactPac.J(DateTime.Now.ToString("yyMMddHHmm")) + ",\"Date\":" + FactPac.J(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")) +
                 ",\"FormaPago\":" + FactPac.J(FacturaData.CatCode(cbPago)) + ",\"MetodoPago\":\"PUE\",\"Moneda\":\"MXN\",\"Exportacion\":\"01\",\"TipoComprobante\":\"I\",\"CfdiType\":\"I\",\"LugarExpedicion\":" + FactPac.J(dom2) + ",\"ExpeditionPlace\":" + FactPac.J(dom2) + ",\"PaymentForm\":" + FactPac.J(FacturaData.CatCode(cbPago)) + ",\"PaymentMethod\":\"PUE\",\"Currency\":\"MXN\""
-                + (pub ? ",\"GlobalInformation\":{\"Periodicity\":" + FactPac.J(Pick2(cbPer)) + ",\"Months\":" + FactPac.J(dpB.Value.ToString("MM")) + ",\"Year\":" + FactPac.J("" + dpB.Value.Year) + "}" : "")
+                + (pub ? ",\"GlobalInformation\":{\"Periodicity\":" + FactPac.J(CodeOf(cbPer)) + ",\"Months\":" + FactPac.J(dpB.Value.ToString("MM")) + ",\"Year\":" + FactPac.J("" + dpB.Value.Year) + "}" : "")
                 + ",\"Issuer\":{\"Rfc\":" + FactPac.J(FactCfg.EmisorRfc) + ",\"Name\":" + FactPac.J((FactCfg.EmisorNombre ?? "").ToUpper()) + ",\"FiscalRegime\":" + FactPac.J(FactCfg.EmisorRegimen)
                 + "},\"Receiver\":{\"Rfc\":" + FactPac.J(rfc) + ",\"Name\":" + FactPac.J((nombre ?? "").ToUpper()) + ",\"CfdiUse\":" + FactPac.J(uso) + ",\"FiscalRegime\":" + FactPac.J(regimen) + ",\"TaxZipCode\":" + FactPac.J(dom) + "}"
                 + ",\"Items\":[" + sb.ToString() + "]}";
@@ -431,7 +431,7 @@ namespace FenlaLor
             }
         }
 
-        private static string Pick2(ComboBox cb)
+        private static string CodeOf(ComboBox cb)
         {
             string s = Convert.ToString(cb.SelectedItem);  // "04 - Mensual"
             int i = s.IndexOf(" - ");

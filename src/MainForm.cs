@@ -417,8 +417,8 @@ namespace FenlaLor
         }
 
 
-        static void btn3(Control parent, string text, int x, int y, EventHandler h) { btn3(parent, text, x, y, h, ""); }
-        static void btn3(Control parent, string text, int x, int y, EventHandler h, string keyTip)
+        static void AddButton(Control parent, string text, int x, int y, EventHandler h) { AddButton(parent, text, x, y, h, ""); }
+        static void AddButton(Control parent, string text, int x, int y, EventHandler h, string keyTip)
         {
             Button b = new Button();
             // 操作按钮: 白底 + 细边线 + 左对齐 + 按键提示
@@ -612,13 +612,13 @@ namespace FenlaLor
             }
             // 第二行: 删除行 / 清空购物车 / 全单打折 / 单品打折
             int ox = 12;
-            btn3(pnlKeys, Lang.T("删除行"), ox, 54, delegate { DelRow(); }, "Ctrl+-");
+            AddButton(pnlKeys, Lang.T("删除行"), ox, 54, delegate { DelRow(); }, "Ctrl+-");
             ox += 176;
-            btn3(pnlKeys, Lang.T("清空购物车"), ox, 54, delegate { ClearAll(true); }, "Ctrl+Del");
+            AddButton(pnlKeys, Lang.T("清空购物车"), ox, 54, delegate { ClearAll(true); }, "Ctrl+Del");
             ox += 176;
-            btn3(pnlKeys, Lang.T("全单打折"), ox, 54, delegate { DiscAllClick(); }, Lang.T("数字 + Ctrl+T"));
+            AddButton(pnlKeys, Lang.T("全单打折"), ox, 54, delegate { DiscAllClick(); }, Lang.T("数字 + Ctrl+T"));
             ox += 176;
-            btn3(pnlKeys, Lang.T("单品打折"), ox, 54, delegate { DiscRowClick(); }, Lang.T("数字 + Ctrl+P"));
+            AddButton(pnlKeys, Lang.T("单品打折"), ox, 54, delegate { DiscRowClick(); }, Lang.T("数字 + Ctrl+P"));
         }
 
         void LayoutAdminArea()

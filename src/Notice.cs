@@ -37,12 +37,12 @@ internal class AuditForm : Form
     cboTipo.Items.AddRange(TIPOS);
     cboTipo.SelectedIndex = 0;
     cboTipo.SetBounds(14, 52, 180, 30);
-    cboTipo.SelectedIndexChanged += (s, e) => Load5();
+    cboTipo.SelectedIndexChanged += (s, e) => LoadRows();
     Controls.Add(cboTipo);
 
     txtKey = new TextBox();
     txtKey.SetBounds(206, 52, 360, 30);
-    txtKey.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Load5(); } };
+    txtKey.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; LoadRows(); } };
     Controls.Add(txtKey);
 
     Label lk = new Label { Text = "货号 / 单号 / 姓名 (可空)" };
@@ -52,7 +52,7 @@ internal class AuditForm : Form
 
     Button b1 = new Button { Text = "查询" };
     b1.SetBounds(820, 52, 120, 30);
-    b1.Click += (s, e) => Load5();
+    b1.Click += (s, e) => LoadRows();
     Controls.Add(b1);
 
     dgv = new DataGridView();
@@ -83,11 +83,11 @@ internal class AuditForm : Form
     KeyPreview = true;
     KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
     // The grid fills when the window first shows, with no filter and the newest 300 records.
-    Load += (s, e) => Load5();
+    Load += (s, e) => LoadRows();
     Fit.Enable(this);
   }
 
-  private void Load5()
+  private void LoadRows()
   {
     try
     {
@@ -185,7 +185,7 @@ internal class PrinterForm : Form
 
     Button b1 = new Button { Text = "刷新列表" };
     b1.SetBounds(20, y, 200, 34);
-    b1.Click += (s, e) => { Fill(); Load5(); Look(); };
+    b1.Click += (s, e) => { Fill(); LoadSettings(); Look(); };
     Controls.Add(b1);
     Button b2 = new Button { Text = "保存设置" };
     b2.SetBounds(230, y, 410, 34);
@@ -214,7 +214,7 @@ internal class PrinterForm : Form
     lblMsg.ForeColor = Color.FromArgb(91, 102, 118);
     Controls.Add(lblMsg);
 
-    Load += (s, e) => { Fill(); Load5(); Look(); };
+    Load += (s, e) => { Fill(); LoadSettings(); Look(); };
     KeyPreview = true;
     KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; DialogResult = DialogResult.Cancel; Close(); } };
     Fit.Enable(this);
@@ -249,17 +249,17 @@ internal class PrinterForm : Form
     string keepG = Sel(cboG);
     string keepR = Sel(cboR);
     string keepM = Sel(cboM);
-    Fill1(cboG, keepG, false);
-    Fill1(cboR, keepR, true);
-    Fill1(cboM, keepM, true);
+    FillCombo(cboG, keepG, false);
+    FillCombo(cboR, keepR, true);
+    FillCombo(cboM, keepM, true);
     // With auto-detect on, a refresh lets AutoPick override the selections that were just kept.
     if (chkAuto != null && chkAuto.Checked) AutoPick();
     // This count comes from a second call to Drawer.Installed, so it can throw separately from the
-    // call inside Fill1.
+    // call inside FillCombo.
     lblMsg.Text = "找到 " + Drawer.Installed().Count + " 台打印机";
   }
 
-  private void Fill1(ComboBox c, string keep, bool allowFollow)
+  private void FillCombo(ComboBox c, string keep, bool allowFollow)
   {
     c.Items.Clear();
     // Only retail and wholesale get a 跟通用 entry at index 0. The general printer always needs a
@@ -330,7 +330,7 @@ internal class PrinterForm : Form
     }
   }
 
-  private void Load5()
+  private void LoadSettings()
   {
     // Auto-detect is on only when the value is exactly "1". Sale printing is on unless the value
     // is exactly "0", so a missing key means on.
@@ -356,7 +356,7 @@ internal class PrinterForm : Form
     Db.IniSet("printer_mayoreo", m);
     Db.IniSet("printer_auto", chkAuto.Checked ? "1" : "0");
     // "0" is written only when the box exists and is unchecked, which keeps the default-on reading
-    // in Load5 consistent.
+    // in LoadSettings consistent.
     Db.IniSet("print_sale_auto", chkSalePrint != null && !chkSalePrint.Checked ? "0" : "1");
     lblMsg.ForeColor = Color.FromArgb(30, 126, 70);
     lblMsg.Text = "已保存到 FenlaLor.ini";

@@ -162,8 +162,8 @@ namespace FenlaLor
             Fit.Enable(this);
         }
 
-        private string F1() { return dp1.Value.ToString("yyyy-MM-dd"); }
-        private string F2() { return dp2.Value.ToString("yyyy-MM-dd"); }
+        private string FromDate() { return dp1.Value.ToString("yyyy-MM-dd"); }
+        private string ToDate() { return dp2.Value.ToString("yyyy-MM-dd"); }
 
         /// <summary>
         /// Resets drill state before reloading, so a refresh always returns to the supplier level.
@@ -182,12 +182,12 @@ namespace FenlaLor
             Cursor = Cursors.WaitCursor;
             string err;
             // Both calls write to err; only the message of the second call survives and is shown.
-            decimal tot = RtData.TotalVentas(F1(), F2(), out err);
-            List<RtData.ProvRow> rows = RtData.ProviderSales(F1(), F2(), out err);
+            decimal tot = RtData.TotalVentas(FromDate(), ToDate(), out err);
+            List<RtData.ProvRow> rows = RtData.ProviderSales(FromDate(), ToDate(), out err);
             Cursor = Cursors.Default;
 
             lblTitle.Text = "销售数据   VENTAS POR PROVEEDOR";
-            lblSum.Text = "营业额: " + Util.Money(tot) + "   （" + F1() + " 至 " + F2() + "）";
+            lblSum.Text = "营业额: " + Util.Money(tot) + "   （" + FromDate() + " 至 " + ToDate() + "）";
             g.Columns.Clear();
             g.Columns.Add("prov", "供应商"); g.Columns[0].Width = 250;
             g.Columns.Add("prods", "产品数"); g.Columns[1].Width = 130;
@@ -214,7 +214,7 @@ namespace FenlaLor
             string err;
             // The current sort key, direction and the sales-only flag are passed to the query, so
             // sorting is done by the data layer, not by the grid.
-            List<RtData.ProdRow> rows = RtData.ProviderProducts(prov, F1(), F2(), srt, desc, chkSolo.Checked, out err);
+            List<RtData.ProdRow> rows = RtData.ProviderProducts(prov, FromDate(), ToDate(), srt, desc, chkSolo.Checked, out err);
             Cursor = Cursors.Default;
 
             lblTitle.Text = "供应商: " + prov;
@@ -252,7 +252,7 @@ namespace FenlaLor
             chkSolo.Visible = false;
             Cursor = Cursors.WaitCursor;
             string err;
-            RtData.ArtDetail d = RtData.ProductDetail(art, F1(), F2(), out err);
+            RtData.ArtDetail d = RtData.ProductDetail(art, FromDate(), ToDate(), out err);
             Cursor = Cursors.Default;
 
             lblTitle.Text = "商品详情   DETALLE ARTICULO";
@@ -280,7 +280,7 @@ namespace FenlaLor
                 foreach (RtData.DayRow r in d.Days)
                     g.Rows.Add(r.Fecha, r.Cant.ToString("0.##"), Util.Money(r.Imp));
             }
-            lblMsg.Text = (err != "" ? "★ " + err + "  " : "") + (canSales ? "每日销量历史 (" + F1() + " 至 " + F2() + ")" : "无权限查看历史销量");
+            lblMsg.Text = (err != "" ? "★ " + err + "  " : "") + (canSales ? "每日销量历史 (" + FromDate() + " 至 " + ToDate() + ")" : "无权限查看历史销量");
         }
 
         /// <summary>

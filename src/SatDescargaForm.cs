@@ -75,7 +75,7 @@ namespace FenlaLor
             using (OpenFileDialog o = new OpenFileDialog()) { o.Filter = ext == "cer" ? "Certificado (*.cer)|*.cer|Todos (*.*)|*.*" : "Llave (*.key)|*.key|Todos (*.*)|*.*"; if (o.ShowDialog() == DialogResult.OK) tb.Text = o.FileName; }
         }
         // guarda lo que esta en pantalla a la configuracion (no depende de "Guardar")
-        void Save2()
+        void SaveFields()
         {
             FactCfg.Set("fac_sat_cer", tbCer.Text.Trim());
             FactCfg.Set("fac_sat_key", tbKey.Text.Trim());
@@ -178,7 +178,7 @@ namespace FenlaLor
         {
             // The screen values are written to the configuration before the call, so they are kept
             // even when authentication fails.
-            Save2();
+            SaveFields();
             // The RFC is checked after saving, so an empty RFC is still written to the
             // configuration.
             if (tbRfc.Text.Trim() == "") { L("Falta el RFC.", Color.FromArgb(192, 57, 43)); return; }
@@ -190,7 +190,7 @@ namespace FenlaLor
         }
         void Paso2()
         {
-            Save2();
+            SaveFields();
             L("2) Solicitando descarga de RECIBIDAS (" + dpA.Value.ToString("yyyy-MM-dd") + " a " + dpB.Value.ToString("yyyy-MM-dd") + ") ...", Color.FromArgb(90, 100, 115)); Application.DoEvents();
             // Hasta = FIN del dia final (23:59:59), para no dejar fuera las facturas de la noche.
             idSol = SatDesc.Solicitar(dpA.Value, dpB.Value.AddDays(1).AddSeconds(-1), "");

@@ -33,12 +33,12 @@ internal class ServerForm : Form
         lblMsg = new Label { Location = new Point(16, 318), Size = new Size(648, 90), ForeColor = Color.FromArgb(91, 102, 118) };
         Controls.Add(lblMsg);
         KeyPreview = true; KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
-        Load += (s, e) => Load7();
+        Load += (s, e) => LoadSettings();
         Fit.Enable(this);
         txtConn.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;   // grows sideways only, above the buttons
     }
 
-    private void Load7()
+    private void LoadSettings()
     {
         txtConn.Text = Db.IniGet("conn");
         txtDsn.Text = Db.IniGet("dsn");

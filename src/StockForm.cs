@@ -142,7 +142,7 @@ namespace FenlaLor
             };
             // Opens the history for the clicked product over the current date range. Row indexes
             // refer to `shown`, not to `all`.
-            g.CellDoubleClick += (s, e) => { if (e.RowIndex < 0) return; string cod = (e.RowIndex >= 0 && e.RowIndex < shown.Count) ? shown[e.RowIndex].Cod : ""; if (cod != "") using (var f = new StockDetailForm(cod, F1(), F2())) f.ShowDialog(this); };
+            g.CellDoubleClick += (s, e) => { if (e.RowIndex < 0) return; string cod = (e.RowIndex >= 0 && e.RowIndex < shown.Count) ? shown[e.RowIndex].Cod : ""; if (cod != "") using (var f = new StockDetailForm(cod, FromDate(), ToDate())) f.ShowDialog(this); };
             FormClosing += (s, e) => WinGeom.Save(GeoKey, this);
             // With `KeyPreview` on, the form sees Esc and F5 before the focused control does. Esc
             // closes the window and F5 reloads.
@@ -196,8 +196,8 @@ namespace FenlaLor
             }
         }
 
-        private string F1() { return dp1.Value.ToString("yyyy-MM-dd"); }
-        private string F2() { return dp2.Value.ToString("yyyy-MM-dd"); }
+        private string FromDate() { return dp1.Value.ToString("yyyy-MM-dd"); }
+        private string ToDate() { return dp2.Value.ToString("yyyy-MM-dd"); }
 
         /// <summary>
         /// The current display text is saved before the items are cleared, then restored by
@@ -240,7 +240,7 @@ namespace FenlaLor
             string prov = ProvVal();
             // The sort key and direction are passed in here, but `Render` re-sorts locally anyway.
             // That keeps header clicks consistent without a reload.
-            all = RtData.StockList(prov, F1(), F2(), srt, desc, out err2);
+            all = RtData.StockList(prov, FromDate(), ToDate(), srt, desc, out err2);
             Cursor = Cursors.Default;
             string sum = "总库存金额: " + Util.Money(total);
             decimal units = 0; foreach (var r in all) units += r.Stock;
@@ -250,7 +250,7 @@ namespace FenlaLor
                 sum += "    当前供应商[" + cboProv.Text.Trim() + "]库存金额: " + Util.Money(pv);
             }
             // 摘要补上种类/数量与销售区间。
-            sum += "    库存商品: " + all.Count.ToString() + " 种 " + units.ToString("0.##") + " 个    双击看历史销售区间: " + F1() + " 至 " + F2();
+            sum += "    库存商品: " + all.Count.ToString() + " 种 " + units.ToString("0.##") + " 个    双击看历史销售区间: " + FromDate() + " 至 " + ToDate();
             lblSum.Text = sum;
             // Rendering comes after `all` is replaced, so the search and column filters are
             // applied again to the fresh rows.

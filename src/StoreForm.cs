@@ -100,11 +100,11 @@ internal class StoreForm : Form
         // 按内容伸缩窗口高度 (留余量), 按钮不会掉出窗外
         ClientSize = new Size(660, Math.Max(y + 78, 660));
         KeyPreview = true; KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
-        Load += (s, e) => Load6();
+        Load += (s, e) => LoadFields();
         Fit.Enable(this);
     }
 
-    private void Load6()
+    private void LoadFields()
     {
         bool ok = true;
         try
@@ -143,7 +143,7 @@ internal class StoreForm : Form
             var ini = new string[3];
             for (int i = 0; i < 3; i++) ini[i] = x[i].Text.Trim();
             Store.SaveIni(ini);
-            // This is the inverse of the mapping in Load6 and must stay in step with the order of
+            // This is the inverse of the mapping in LoadFields and must stay in step with the order of
             // items in cbRule.
             Store.SaveRule(cbRule.SelectedIndex == 2 ? "3" : (cbRule.SelectedIndex == 1 ? "2" : "1"));
             Db.IniSet("fac_qr_on", ckQr.Checked ? "1" : "0");
@@ -155,7 +155,7 @@ internal class StoreForm : Form
             Util.ReloadCurrency();
             // This reloads the fields so they show what was actually stored. It also overwrites
             // lblMsg, so the success text has to be set after it.
-            Load6();
+            LoadFields();
             lblMsg.ForeColor = Color.FromArgb(30, 126, 70);
             lblMsg.Text = "已保存。\r\n店铺信息 -> hipospda id=0\r\n小票文案 -> FenlaLor.ini";
         }

@@ -39,9 +39,9 @@ namespace FenlaLor
             y += 46;
             lblMsg = new Label { ForeColor = Color.FromArgb(30, 126, 70) }; lblMsg.SetBounds(20, y, 520, 26); Controls.Add(lblMsg);
             KeyPreview = true; KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); } };
-            // Load2 is called only after every control is created, because it writes into all of
+            // LoadRules is called only after every control is created, because it writes into all of
             // them.
-            Load2();
+            LoadRules();
             Fit.Enable(this);
         }
         /// <summary>
@@ -62,7 +62,7 @@ namespace FenlaLor
             tb = new TextBox(); tb.SetBounds(280, y, 130, 26); Controls.Add(tb);
             y += 32;
         }
-        void Load2()
+        void LoadRules()
         {
             VgCfg.Load();
             tbMaxTicket.Text = VgCfg.MontoMax.ToString("0.##"); tbMinTk.Text = VgCfg.MinTickets.ToString(); tbMaxTk.Text = VgCfg.MaxTickets.ToString(); ckHab.Checked = VgCfg.Habilitado;

@@ -156,7 +156,7 @@ namespace FenlaLor.Tests
             finally { Program.AdminId = 0; Program.AdminName = ""; }
             var af = new AuditForm();
             F<TextBox>(af, "txtKey").Text = "prueba-i8";
-            Call(af, "Load5");
+            Call(af, "LoadRows");
             var dgv = F<DataGridView>(af, "dgv");
             Assert.True(dgv.Rows.Count > 0);
             Assert.Equal("改员工", dgv.Rows[0].Cells[2].Value);
@@ -168,7 +168,7 @@ namespace FenlaLor.Tests
         {
             TestEnv.Installed(DB);
             var sf = new StoreForm();
-            Call(sf, "Load6");
+            Call(sf, "LoadFields");
             F<TextBox[]>(sf, "t")[0].Text = "Tienda i8";
             F<ComboBox>(sf, "cbCur").Text = "MX$";
             Call(sf, "Save");
@@ -187,7 +187,7 @@ namespace FenlaLor.Tests
         {
             TestEnv.UseDb(DB, false, "ui_lang=es", "printer=PDF", "printer_menudeo=PDF");
             var pf = new PrinterForm();
-            Call(pf, "Fill"); Call(pf, "Load5");
+            Call(pf, "Fill"); Call(pf, "LoadSettings");
             var r = F<ComboBox>(pf, "cboR");
             Assert.Equal("Usar general", r.Items[0]);
             r.SelectedIndex = 0;
