@@ -417,7 +417,7 @@ namespace FenlaLor
         public decimal PrecioMay;     // 批发价
         public decimal PrecioOferta;  // 促销价 (<=0=无促销)
         public string FechaCad = "";  // 促销截止日
-        public decimal MinQty = 6;    // 起订量
+        public decimal MinQty = Program.MayoreoMinQty;    // 起订量
         public bool Temp;             // 临时商品/折扣
         public decimal Subtotal
         {

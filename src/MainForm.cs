@@ -1193,8 +1193,8 @@ namespace FenlaLor
                 l.Coste = Util.ParseDec(data[0][8], 0m);
                 // CantidadPorUnidad is the bulk threshold. Missing, 0 or negative defaults to 6,
                 // so six or more units switch to the wholesale price.
-                l.MinQty = Util.ParseDec(data[0][9], 6m);
-                if (l.MinQty <= 0) l.MinQty = 6m;
+                l.MinQty = Util.ParseDec(data[0][9], Program.MayoreoMinQty);
+                if (l.MinQty <= 0) l.MinQty = Program.MayoreoMinQty;
                 l.Cantidad = pendingQty;
                 // 负数量 = 退货, 走退货授权 (一单只弹一次)
                 if (l.Cantidad < 0)
@@ -1683,11 +1683,11 @@ namespace FenlaLor
                         try
                         {
                             List<string[]> d = QueryRows("SELECT CantidadPorUnidad, PrecioOferta, IFNULL(CONVERT(FechaCaducada,CHAR),'') FROM articulo WHERE ArticuloID=? LIMIT 1", 3, l.Aid);
-                            if (d.Count > 0) { l.MinQty = Util.ParseDec(d[0][0], 6m); l.PrecioOferta = Util.ParseDec(d[0][1], 0m); l.FechaCad = d[0][2]; }
+                            if (d.Count > 0) { l.MinQty = Util.ParseDec(d[0][0], Program.MayoreoMinQty); l.PrecioOferta = Util.ParseDec(d[0][1], 0m); l.FechaCad = d[0][2]; }
                         }
                         catch { }
                     }
-                    if (l.MinQty <= 0) l.MinQty = 6m;
+                    if (l.MinQty <= 0) l.MinQty = Program.MayoreoMinQty;
                     lines.Add(l);
                 }
                 // When every line was unreadable the file is deleted, so the next start does not
@@ -2442,7 +2442,7 @@ namespace FenlaLor
                 Lang.T("F2  计算器\r\n") +
                 Lang.T("F4  单据记录 (今日订单: 查看 / 重新打印)\r\n") +
                 Lang.T("F6  价格查询 (价格 / 库存 / 产品图片)\r\n") +
-                Lang.T("F9  零售价 / 批发价 切换 (零售满 ") + 6m.ToString() + Lang.T(" 件自动批发") + (Db.IniGet("mode_auth") != "0" ? Lang.T("; 开启批发价需授权") : "") + Lang.T(")\r\n") +
+                Lang.T("F9  零售价 / 批发价 切换 (零售满 ") + Program.MayoreoMinQty.ToString() + Lang.T(" 件自动批发") + (Db.IniGet("mode_auth") != "0" ? Lang.T("; 开启批发价需授权") : "") + Lang.T(")\r\n") +
                 Lang.T("F3  开收银箱 (CAJON)\r\n") +
                 Lang.T("F7  管理员登录 -> 产品编辑 (改价 / 改名称)\r\n") +
                 Lang.T("收款窗刷卡: 按 1 = MT 刷卡机 / 按 2 = ST (Getnet) -> 手刷\r\n") +

@@ -134,7 +134,7 @@ namespace FenlaLor
                         p.Aid = Unesc(f[0]); p.Barra = Unesc(f[1]); p.NomCN = Unesc(f[2]); p.NomES = Unesc(f[3]);
                         p.Det = Util.ParseDec(f[4], 0); p.May = Util.ParseDec(f[5], 0); p.Oferta = Util.ParseDec(f[6], 0);
                         p.FechaCad = Unesc(f[7]);
-                        if (f.Length >= 9) { p.MinQty = Util.ParseDec(f[8], 6); if (p.MinQty <= 0) p.MinQty = 6; }
+                        if (f.Length >= 9) { p.MinQty = Util.ParseDec(f[8], Program.MayoreoMinQty); if (p.MinQty <= 0) p.MinQty = Program.MayoreoMinQty; }
                         lst.Add(p);
                     }
                 }

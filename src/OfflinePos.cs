@@ -7,7 +7,7 @@ namespace FenlaLor
     {
         public string Aid = "", Barra = "", NomES = "", NomCN = "", FechaCad = "";
         public decimal Det, May, Oferta;
-        public decimal MinQty = 6;       // 数量达到这个数按批发价
+        public decimal MinQty = Program.MayoreoMinQty;       // 数量达到这个数按批发价
         /// <summary>这一笔的单价: 有效的 Oferta 优先, 其次按批发价 / 零售价。</summary>
         public decimal Price(bool mayoreo, decimal qty)
         {

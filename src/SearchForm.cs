@@ -45,8 +45,8 @@ namespace FenlaLor
                 found.Clear(); lst.Items.Clear();
                 foreach (var f in r)
                 {
-                    var l = new Line { Aid = f[0], Barra = f[1], NomES = f[2], NomCN = f[3], PrecioDet = Util.ParseDec(f[4], 0), PrecioMay = Util.ParseDec(f[7], 0), MinQty = Util.ParseDec(f[8], 6) };
-                    if (l.MinQty <= 0) l.MinQty = 6;
+                    var l = new Line { Aid = f[0], Barra = f[1], NomES = f[2], NomCN = f[3], PrecioDet = Util.ParseDec(f[4], 0), PrecioMay = Util.ParseDec(f[7], 0), MinQty = Util.ParseDec(f[8], Program.MayoreoMinQty) };
+                    if (l.MinQty <= 0) l.MinQty = Program.MayoreoMinQty;
                     l.Precio = l.PrecioDet; if (l.Precio <= 0) l.Precio = l.PrecioMay; l.Descuento = Util.ParseDec(f[5], 0); l.Coste = Util.ParseDec(f[6], 0);
                     found.Add(l);
                     lst.Items.Add(l.Aid + "  " + l.Barra + "   " + l.Display + "   " + Util.Money(l.Precio));
