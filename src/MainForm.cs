@@ -1017,6 +1017,22 @@ namespace FenlaLor
             return PermOk("Devolucion");
         }
 
+        // 负数量 = 退货, 走退货授权 (一单只弹一次); false when the sign-off is refused
+        bool ReturnSignedOff(Line l)
+        {
+            if (l.Cantidad >= 0) return true;
+            bool devAuth;
+            if (!EnsureDevAuth(Lang.T("退货 ") + Math.Abs(l.Cantidad).ToString("0.###") + Lang.T(" 件  ") + l.Display, out devAuth))
+            {
+                Sound.Warn();
+                Status(Lang.T("退货已取消 (授权未通过)"));
+                ResetQty();
+                return false;
+            }
+            if (!devAuth) NoteDevWithMemo(l.Aid, l.Cantidad, Lang.T("退货 ") + Math.Abs(l.Cantidad).ToString("0.###") + Lang.T(" 件  ") + l.NomES);
+            return true;
+        }
+
         // 退货授权: 弹认证窗口, 通过记一条"退货"审计。一单只授权一次
         bool EnsureDevAuth(string detalle, out bool justAuthed)
         {
@@ -1196,19 +1212,7 @@ namespace FenlaLor
                 l.MinQty = Util.ParseDec(data[0][9], Program.MayoreoMinQty);
                 if (l.MinQty <= 0) l.MinQty = Program.MayoreoMinQty;
                 l.Cantidad = pendingQty;
-                // 负数量 = 退货, 走退货授权 (一单只弹一次)
-                if (l.Cantidad < 0)
-                {
-                    bool devAuth0;
-                    if (!EnsureDevAuth(Lang.T("退货 ") + Math.Abs(l.Cantidad).ToString("0.###") + Lang.T(" 件  ") + l.Display, out devAuth0))
-                    {
-                        Sound.Warn();
-                        Status(Lang.T("退货已取消 (授权未通过)"));
-                        ResetQty();
-                        return;
-                    }
-                    if (!devAuth0) NoteDevWithMemo(l.Aid, l.Cantidad, Lang.T("退货 ") + Math.Abs(l.Cantidad).ToString("0.###") + Lang.T(" 件  ") + l.NomES);
-                }
+                if (!ReturnSignedOff(l)) return;
 
                 // An item with neither retail nor wholesale price is refused, and the pending
                 // quantity goes back to 1.
@@ -2478,23 +2482,13 @@ namespace FenlaLor
                     // A picked item takes the pending quantity and goes through the same return
                     // sign-off that scanning asks for.
                     f.Picked.Cantidad = pendingQty;
-                    if (f.Picked.Cantidad < 0)
+                    if (ReturnSignedOff(f.Picked))
                     {
-                        bool devAuth3;
-                        if (!EnsureDevAuth(Lang.T("退货 ") + Math.Abs(f.Picked.Cantidad).ToString("0.###") + Lang.T(" 件  ") + f.Picked.Display, out devAuth3))
-                        {
-                            Sound.Warn();
-                            Status(Lang.T("退货已取消 (授权未通过)"));
-                            ResetQty();
-                            txtScan.Focus();
-                            return;
-                        }
-                        if (!devAuth3) NoteDevWithMemo(f.Picked.Aid, f.Picked.Cantidad, Lang.T("退货 ") + Math.Abs(f.Picked.Cantidad).ToString("0.###") + Lang.T(" 件  ") + f.Picked.NomES);
+                        ApplyPrice(f.Picked);
+                        AddLine(f.Picked);
+                        ResetQty();
+                        Status(Lang.T("已加入: ") + f.Picked.Display);
                     }
-                    ApplyPrice(f.Picked);
-                    AddLine(f.Picked);
-                    ResetQty();
-                    Status(Lang.T("已加入: ") + f.Picked.Display);
                 }
             }
             txtScan.Focus();
