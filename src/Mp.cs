@@ -215,14 +215,14 @@ static class Mp
         for (int i = 0; i < 90; i++) // 约 3 分钟
         {
             Thread.Sleep(2000);
-            if (canceled != null && canceled())
-            {
-                Cancel(id);
-                if (Json(Api("GET", "/v1/orders/" + Uri.EscapeDataString(id), null, 20, null), "status") == "canceled")
-                    return "{\"ok\":false,\"status\":\"canceled\",\"orderId\":\"" + Esc(id) + "\",\"reason\":\"刷卡已取消 / Cancelado\"}";
-            }
+            bool cancel = canceled != null && canceled();
+            if (cancel) Cancel(id);
+            // After a cancel the order's own status decides: a charge already taken is still
+            // reported as processed below.
             string g = Api("GET", "/v1/orders/" + Uri.EscapeDataString(id), null, 20, null);
             string st = Json(g, "status");
+            if (cancel && st == "canceled")
+                return "{\"ok\":false,\"status\":\"canceled\",\"orderId\":\"" + Esc(id) + "\",\"reason\":\"刷卡已取消 / Cancelado\"}";
             if (st == "processed" || st == "failed" || st == "canceled")
             {
                 string det = JsonPayDetail(g); // 真正卡清算原因 (payments[0].status_detail)
