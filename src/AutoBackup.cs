@@ -196,9 +196,11 @@ namespace FenlaLor
             // The wrapper copies every step into sb for the log file and LastLogText, and still
             // forwards to the caller's log. This allows null, as in the CLI path.
             StringBuilder sb = new StringBuilder(); log = delegate (string s) { sb.AppendLine(s); if (userLog != null) userLog(s); };
+            // Every way out, failed or not, leaves its steps in LastLogText and the log file.
+            Func<bool, bool> done = delegate (bool ok) { LastLogText = sb.ToString(); WriteLog(LastLogText, ok); return ok; };
             BackupDb bd = BackupDb.Parse();
-            if (!bd.Ok) { log("✘ 连接串里缺 Server/Database/User, 无法备份。"); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false; }
-            if (MysqlTools.Dump() == "") { log("✘ 找不到 mysqldump.exe。"); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false; }
+            if (!bd.Ok) { log("✘ 连接串里缺 Server/Database/User, 无法备份。"); return done(false); }
+            if (MysqlTools.Dump() == "") { log("✘ 找不到 mysqldump.exe。"); return done(false); }
 
             string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             // Example: for a database named pos at 2024-03-05 14:30:00, the name is
@@ -212,7 +214,7 @@ namespace FenlaLor
             if (code != 0 || !File.Exists(tmpSql))
             {
                 log("✘ 导出失败 (exit=" + code + ") " + err);
-                MysqlTools.TryDelete(tmpSql); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false;
+                MysqlTools.TryDelete(tmpSql); return done(false);
             }
             // Verification is best effort. If it throws, the run goes on and reports 0 tables.
             int tables = 0; bool fk = false; try { MysqlTools.VerifyDump(tmpSql, out tables, out fk); } catch { }
@@ -221,7 +223,7 @@ namespace FenlaLor
 
             string tmpGz = Path.Combine(Path.GetTempPath(), "obsaren_auto_" + stamp + ".sql.gz");
             try { Gzip(tmpSql, tmpGz); }
-            catch (Exception e) { log("✘ 压缩失败: " + e.Message); MysqlTools.TryDelete(tmpSql); MysqlTools.TryDelete(tmpGz); LastLogText = sb.ToString(); WriteLog(LastLogText, false); return false; }
+            catch (Exception e) { log("✘ 压缩失败: " + e.Message); MysqlTools.TryDelete(tmpSql); MysqlTools.TryDelete(tmpGz); return done(false); }
             // The raw .sql is deleted as soon as the .gz exists, so only the compressed copy stays
             // in the temp folder.
             MysqlTools.TryDelete(tmpSql);
@@ -257,9 +259,7 @@ namespace FenlaLor
             // The last-run time only moves when at least one target got a copy. A run where every
             // target failed stays due, so Due() retries it at the next check.
             if (any) MarkRun();
-            LastLogText = sb.ToString();
-            WriteLog(LastLogText, any);
-            return any;
+            return done(any);
         }
 
         private static void Prune(string dir, int keep)
