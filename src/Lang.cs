@@ -1543,11 +1543,7 @@ namespace FenlaLor
                 // Only forms listed in `OpenForms` are walked, and the closing-screen exclusions
                 // of `Apply` still hold.
                 for (int i = 0; i < fs.Count; i++)
-                {
-                    string n = fs[i].GetType().Name;
-                    if (n == "CierreForm" || n == "CierreMainForm") continue;
-                    try { Walk(fs[i]); } catch { }
-                }
+                    if (!IsCierre(fs[i])) { try { Walk(fs[i]); } catch { } }
             }
             catch { }
         }
@@ -1605,14 +1601,19 @@ namespace FenlaLor
             return true;
         }
 
+        // Las ventanas del cierre de caja no se traducen.
+        static bool IsCierre(System.Windows.Forms.Control c)
+        {
+            string n = c.GetType().Name;
+            return n == "CierreForm" || n == "CierreMainForm";
+        }
+
         /// <summary>Aplica la traduccion a un control y a todos sus hijos.</summary>
         public static void Apply(System.Windows.Forms.Control root)
         {
             // Entry point for a single window or control.
             if (root == null) return;
-            // Las ventanas del cierre de caja no se traducen.
-            try { if (root.GetType().Name == "CierreForm"
-                   || root.GetType().Name == "CierreMainForm") return; }
+            try { if (IsCierre(root)) return; }
             catch { }
             // Checked after the exclusion, so a closing form never consumes the mode-change
             // signal.
