@@ -738,7 +738,7 @@ namespace FenlaLor
             // Floor means a fractional point is never granted; the result always fits within the
             // cap.
             int maxpts = (int)Math.Floor(d / pv);
-            if (maxpts > M.Puntos - PointsUsed()) maxpts = M.Puntos - PointsUsed();
+            maxpts = Math.Min(maxpts, M.Puntos - PointsUsed());
             if (maxpts < 0) maxpts = 0;
             return maxpts;
         }
@@ -796,7 +796,8 @@ namespace FenlaLor
             // Checks go from the cheapest to the most specific: minimum redemption, member
             // balance, then the per-sale limit from MaxUsablePts.
             if (use < MbrCfg.MinRedeem) { MessageBox.Show(Lang.T("最少使用 ") + MbrCfg.MinRedeem.ToString() + Lang.T(" 积分"), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            if (use > M.Puntos - PointsUsed()) { MessageBox.Show(Lang.T("积分不足, 当前 ") + (M.Puntos - PointsUsed()).ToString(), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            int left = M.Puntos - PointsUsed();
+            if (use > left) { MessageBox.Show(Lang.T("积分不足, 当前 ") + left.ToString(), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             int maxpts = MaxUsablePts();
             if (use > maxpts) { MessageBox.Show(Lang.T("本单最多可用 ") + maxpts.ToString() + Lang.T(" 积分"), Lang.T("提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             decimal pv = MbrCfg.PointValue > 0 ? MbrCfg.PointValue : 0.10m;
