@@ -263,25 +263,29 @@ namespace FenlaLor
             catch (Exception x) { MessageBox.Show(Lang.T("挂起失败: ") + x.Message, Lang.T("挂账"), MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
+        // The selected hold as it stands now; null when none is selected or another till has
+        // taken it meanwhile, and then the list is refreshed.
+        HoldRec Picked()
+        {
+            if (g.CurrentRow == null) { lblMsg.Text = Lang.T("请先选一张挂单"); return null; }
+            var sel = g.CurrentRow.Tag as HoldRec;
+            var h = sel == null ? null : reload().Find(r => r.Id == sel.Id);
+            if (h == null) Fill();
+            return h;
+        }
+
         void DoRecall()
         {
-            if (g.CurrentRow == null) { lblMsg.Text = Lang.T("请先选一张挂单"); return; }
-            var sel = g.CurrentRow.Tag as HoldRec;
-            var rows = reload();
-            int i = sel == null ? -1 : rows.FindIndex(r => r.Id == sel.Id);
-            if (i < 0) { Fill(); return; }
-            recall(rows[i]);
+            var h = Picked();
+            if (h == null) return;
+            recall(h);
             Close();
         }
 
         void DoDelete()
         {
-            if (g.CurrentRow == null) { lblMsg.Text = Lang.T("请先选一张挂单"); return; }
-            var sel = g.CurrentRow.Tag as HoldRec;
-            var rows = reload();
-            int i = sel == null ? -1 : rows.FindIndex(r => r.Id == sel.Id);
-            if (i < 0) { Fill(); return; }
-            var h = rows[i];
+            var h = Picked();
+            if (h == null) return;
             if (MessageBox.Show(Lang.T("删除这张挂单吗?\r\n\r\n") + h.Fecha + "  " + h.Memo + "\r\n" + h.Renglones + Lang.T(" 行  ") + Util.Money(Util.ParseDec(h.Total, 0m)) + Lang.T("\r\n\r\n(商品不会丢, 只是这张挂单作废)"), Lang.T("删除挂单"), MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
             try { Hold.Delete(h.Id); Fill(); }
             catch (Exception x) { lblMsg.Text = Lang.T("删除失败: ") + x.Message; }
