@@ -581,6 +581,7 @@ namespace FenlaLor {
                 } catch { }
             };
             _qrAutoTimer.Start();
+            Disposed += (s, e) => _qrAutoTimer.Dispose();   // a closed window issues nothing more
         }
 
         /// <summary>
@@ -620,6 +621,7 @@ namespace FenlaLor {
                 tbTkBusca.Text = ticket;
                 LoadTickets();
                 tbDoc.Text = ticket;
+                selCliente = 0;
                 tbNombre.Text = sol[2];
                 tbRfc.Text = sol[3];
                 FacturaData.SelectCat(cbUso, sol[4]);
@@ -645,6 +647,7 @@ namespace FenlaLor {
                     tbTkBusca.Text = sel[1];
                     LoadTickets();
                     tbDoc.Text = sel[1];
+                    selCliente = 0;
                     tbNombre.Text = sel[2];
                     tbRfc.Text = sel[3];
                     FacturaData.SelectCat(cbUso, sel[4]);
@@ -1262,6 +1265,7 @@ namespace FenlaLor {
                         FacturaData.SetResult(idFac, "emitida", uuid, resp, "Facturama OK " + FactPac.LastStatus);
                         LoadTickets();
                         Log("CFDI emitido OK. UUID=" + uuid + "  (" + FactPac.LastStatus + ")", COK);
+                        tbDoc.Text = "";   // invoiced: QR requests for other tickets are taken again
                         GuardarDefaults();
                         // The PAC's internal Id is the key the files are downloaded by.
                         string fid = FactPac.Pick(resp, "Id");

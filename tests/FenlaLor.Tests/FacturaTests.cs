@@ -131,14 +131,22 @@ namespace FenlaLor.Tests
         [Fact]
         public void QrWebFormRequestIsInvoicedInAutoMode()
         {
-            long doc = Ticket(232m), next = Ticket(116m);
+            long doc = Ticket(232m), next = Ticket(116m), picked = Ticket(58m);
+            int otro = FacturaData.SaveCliente(0, "OTRO CLIENTE", "OTRO010101AB1", "G03", "612", "otro@correo.example", "", "06000", "");
             int port = FacturaStands.Free();
             FactCfg.Set("fac_qr_auto", "1");
             FactQrSrv.Start(port);
+            Timer qt;
             using (var f = new FacturaForm())   // two customers, one after the other, while the window stays open
                 try
                 {
                     f.Show(); Application.DoEvents();
+                    M(f, "StartQrAuto"); qt = (Timer)F(f, "_qrAutoTimer");
+                    // first the cashier invoices a ticket picked in the list for a saved customer
+                    M(f, "LoadClientes", "OTRO CLIENTE");
+                    var cli = (DataGridView)F(f, "dgCli"); cli.CurrentCell = cli.Rows[1].Cells[0]; Application.DoEvents();
+                    ((TextBox)F(f, "tbTkBusca")).Text = picked.ToString(); M(f, "LoadTickets"); Application.DoEvents();
+                    M(f, "PickTicket"); M(f, "Emitir", true);
                     foreach (long t in new[] { doc, next })
                         using (var wc = new WebClient())
                         {
@@ -149,8 +157,11 @@ namespace FenlaLor.Tests
                         }
                 }
                 finally { FactQrSrv.Stop(); }
-            foreach (long t in new[] { doc, next }) Assert.Equal("emitida", Log(t, "Status"));
+            Assert.False(qt.Enabled);   // the closed window takes no more requests
+            foreach (long t in new[] { picked, doc, next }) Assert.Equal("emitida", Log(t, "Status"));
+            Assert.Equal(otro.ToString(), Log(picked, "ClienteID"));
             Assert.Equal("LOAA800101AB1", Log(doc, "RFC"));
+            Assert.NotEqual(otro.ToString(), Log(doc, "ClienteID"));
             Assert.Equal("usado", Db.Text("SELECT Status FROM hiposfactura_qr WHERE Ticket='" + doc + "'"));
         }
 
