@@ -184,11 +184,11 @@ namespace FenlaLor
             // not reopen recursively.
             cboProv.SelectedIndexChanged += (s2, e2) =>
             {
-                // SetProv raises this event while filling in a product. The flag keeps those
-                // programmatic changes from asking for confirmation or overwriting prevProv.
-                if (_provLoading) return;
                 var pc = cboProv.SelectedItem as ComboItem;
                 string pv = pc == null ? "" : pc.Val;
+                // SetProv raises this event while filling in a product. The flag keeps those
+                // programmatic changes from asking for confirmation; prevProv follows them.
+                if (_provLoading) { prevProv = pv; return; }
                 if (pv == "" && prevProv != "" && MessageBox.Show("确认不指定供应商？\n\n该商品将没有供应商。", "确认", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 {
                     _provLoading = true;
@@ -229,6 +229,7 @@ namespace FenlaLor
             tbCost = new TextBox { Left = 764, Top = PY, Width = 130, Height = 26 }; editPanel.Controls.Add(tbCost);
             // Once the cost field has been left, even without editing, the cost stops being
             // recalculated from the factory price and freight until ClearForNew resets the flag.
+            // ShowSel sets it too, since a loaded product has its cost stored.
             tbCost.Leave += (s2, e2) => { costoManual = true; };
             PY += 30;
             // 价格区 - 第2行
@@ -392,6 +393,7 @@ namespace FenlaLor
                 SetClase(r[4]);
                 SetProv(r[20]);
                 tbCost.Text = Util.ParseDec(r[5]).ToString("0.##");
+                costoManual = true;   // margins price from this stored cost, not from the empty factory/freight
                 tbDetail.Text = Util.ParseDec(r[6]).ToString("0.##");
                 tbMayor.Text = Util.ParseDec(r[7]).ToString("0.##");
                 tbMU.Text = Util.ParseDec(r[8]).ToString("0.##");
@@ -581,7 +583,7 @@ namespace FenlaLor
             if (tbMargenDet != null) tbMargenDet.Text = ""; if (tbMargenMay != null) tbMargenMay.Text = "";
             cbDescCambio.Checked = false; cbBloq.Checked = false;
             cboUnit.Text = "";
-            if (cboProv.Items.Count > 0) cboProv.SelectedIndex = 0;
+            if (cboProv.Items.Count > 0) SetProv("");
             if (cboClase.Items.Count > 0) cboClase.SelectedIndex = -1;
             costoManual = false;
             if (bGenBar != null) bGenBar.Visible = true;
@@ -604,7 +606,7 @@ namespace FenlaLor
                         // values for the columns that are not NOW(). Adding a column means adding
                         // one "?" and one value at the same position.
                         Db.Exec(cn, tx, "INSERT INTO articulo (ArticuloID, CodigoBarra, NombreES, NombreCN, PrecioDetalle, PrecioCoste, PrecioMayor, PrecioFactura, PrecioSocio, PrecioInternet, CantidadPorUnidad, UnidadCantidad, ClaseID, FechaPrecioCoste, Descuento, EmpresaID, MiniStock, MaxiStock, SitioEnAlmacen, SitioEnEstante, DescuentoCambioProhibido, Bloqueado, Descripcion, PrecioFabrica, PrecioFlete, MargenDetalle, MargenMayor, UnidadNombre, PrecioPaquete, CantidadPaquete, PrecioOferta, FechaCaducada, CantidadPorUnidad2, MayoreoQty, PrecioCaja, FechaModificado) VALUES (?,?,?,?,?,?,?,?,?,?,?,?,?,NOW(),?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,NOW())",
-                            new object[] { newId, tbBar.Text.Trim(), tbEs.Text.Trim(), tbCn.Text.Trim(), NDec(tbDetail.Text), NDec(tbCost.Text), NDec(tbMayor.Text), NDec(tbFactura.Text), NDec(tbSocio.Text), NDec(tbNet.Text), (tbMU.Text.Trim() == "" ? "1" : NDec(tbMU.Text)), (tbUC.Text.Trim() == "" ? "1" : NDec(tbUC.Text)), ClaseVal(), NDec(tbDesc.Text), (ProvVal() == "" ? "0" : ProvVal()), NDec(tbMini.Text), NDec(tbMaxi.Text), tbAlm.Text.Trim(), tbEstante.Text.Trim(), cbDescCambio.Checked ? -1 : 0, cbBloq.Checked ? -1 : 0, tbNota.Text.Trim(), NDec(tbFabrica.Text), NDec(tbFlete.Text), NDec(tbMargenDet.Text), NDec(tbMargenMay.Text), cboUnit.Text.Trim(), NDec(tbPaq.Text), NDec(tbCP.Text), NDec(tbOferta.Text), dtpOferta.Value.ToString("yyyy-MM-dd"), NDec(tbCaja.Text), NDec(tbMU.Text), NDec(tbBox.Text) });
+                            new object[] { newId, tbBar.Text.Trim(), tbEs.Text.Trim(), tbCn.Text.Trim(), NDec(tbDetail.Text), NDec(tbCost.Text), NDec(tbMayor.Text), NDec(tbFactura.Text), NDec(tbSocio.Text), NDec(tbNet.Text), (tbMU.Text.Trim() == "" ? "1" : NDec(tbMU.Text)), (tbUC.Text.Trim() == "" ? "1" : NDec(tbUC.Text)), ClaseVal(), NDec(tbDesc.Text), (ProvVal() == "" ? "0" : ProvVal()), null, NDec(tbMaxi.Text), tbAlm.Text.Trim(), tbEstante.Text.Trim(), cbDescCambio.Checked ? -1 : 0, cbBloq.Checked ? -1 : 0, tbNota.Text.Trim(), NDec(tbFabrica.Text), NDec(tbFlete.Text), NDec(tbMargenDet.Text), NDec(tbMargenMay.Text), cboUnit.Text.Trim(), NDec(tbPaq.Text), NDec(tbCP.Text), NDec(tbOferta.Text), dtpOferta.Value.ToString("yyyy-MM-dd"), NDec(tbCaja.Text), NDec(tbMU.Text), NDec(tbBox.Text) });
                         // A new product starts with a stock row in warehouse 1 holding the stock
                         // field, which is the warehouse every stock query in this form reads.
                         Db.Exec(cn, tx, "INSERT INTO stock (ArticuloID, AlmacenID, stock) VALUES (?,?,?)", new object[] { newId, "1", Util.ParseDec(tbMini.Text).ToString(CultureInfo.InvariantCulture) });
@@ -644,7 +646,7 @@ namespace FenlaLor
                     }
                     // FechaPrecioCoste is set to NOW() on every save, whether or not the cost
                     // changed.
-                    Db.Exec(cn, tx, "UPDATE articulo SET CodigoBarra=?, NombreES=?, NombreCN=?, ClaseID=?, EmpresaID=?, PrecioCoste=?, PrecioDetalle=?, PrecioMayor=?, UnidadNombre=?, PrecioSocio=?, PrecioOferta=?, FechaCaducada=?, PrecioInternet=?, CantidadPorUnidad2=?, PrecioPaquete=?, PrecioCaja=?, CantidadPorUnidad=?, MayoreoQty=?, UnidadCantidad=?, CantidadPaquete=?, PrecioFactura=?, MiniStock=?, MaxiStock=?, VolumenPeso=?, Descuento=?, DescuentoCambioProhibido=?, Bloqueado=?, Descripcion=?, SitioEnAlmacen=?, SitioEnEstante=?, FechaPrecioCoste=NOW() WHERE ArticuloID=?",
+                    Db.Exec(cn, tx, "UPDATE articulo SET CodigoBarra=?, NombreES=?, NombreCN=?, ClaseID=?, EmpresaID=?, PrecioCoste=?, PrecioDetalle=?, PrecioMayor=?, UnidadNombre=?, PrecioSocio=?, PrecioOferta=?, FechaCaducada=?, PrecioInternet=?, CantidadPorUnidad2=?, PrecioPaquete=?, PrecioCaja=?, CantidadPorUnidad=?, MayoreoQty=?, UnidadCantidad=?, CantidadPaquete=?, PrecioFactura=?, MaxiStock=?, VolumenPeso=?, Descuento=?, DescuentoCambioProhibido=?, Bloqueado=?, Descripcion=?, SitioEnAlmacen=?, SitioEnEstante=?, FechaPrecioCoste=NOW() WHERE ArticuloID=?",
                     new object[] {
                         tbBar.Text.Trim(), tbEs.Text.Trim(), tbCn.Text.Trim(), ClaseVal(), ProvVal(),
                         Util.ParseDec(tbCost.Text).ToString(CultureInfo.InvariantCulture),
@@ -658,7 +660,7 @@ namespace FenlaLor
                         Util.ParseDec(tbCaja.Text).ToString(CultureInfo.InvariantCulture),
                         Util.ParseDec(tbPaq.Text).ToString(CultureInfo.InvariantCulture),
                         Util.ParseDec(tbBox.Text).ToString(CultureInfo.InvariantCulture),
-                        NDec(tbMU.Text), NDec(tbMU.Text), NDec(tbUC.Text), NDec(tbCP.Text), NDec(tbFactura.Text), NDec(tbMini.Text), NDec(tbMaxi.Text), NDec(tbVol.Text), NDec(tbDesc.Text),
+                        NDec(tbMU.Text), NDec(tbMU.Text), NDec(tbUC.Text), NDec(tbCP.Text), NDec(tbFactura.Text), NDec(tbMaxi.Text), NDec(tbVol.Text), NDec(tbDesc.Text),
                         cbDescCambio.Checked ? -1 : 0, cbBloq.Checked ? -1 : 0, tbNota.Text.Trim(), tbAlm.Text.Trim(), tbEstante.Text.Trim(), curAid
                     });
                     // 库存量写入 stock 表；有变化时记一笔 stocksalida 调整单
@@ -669,8 +671,9 @@ namespace FenlaLor
                         // these steps would make the difference always zero, and no adjustment
                         // would ever be logged.
                         decimal oldMini = Util.ParseDec(Db.TxText(cn, tx, "SELECT CONVERT(COALESCE((SELECT SUM(stock) FROM stock WHERE ArticuloID='" + Esc(curAid) + "' AND AlmacenID=1),0),CHAR)"));
-                        // upsert: UPDATE first; if no row was updated, INSERT a new stock row
-                        if (Db.Exec(cn, tx, "UPDATE stock SET stock=? WHERE ArticuloID=? AND AlmacenID=1", new object[] { newMini.ToString(CultureInfo.InvariantCulture), curAid }) == 0)
+                        // upsert: UPDATE first; if no row was changed, INSERT a new stock row. A row that
+                        // already holds this stock also reports 0, so then nothing is inserted.
+                        if (Db.Exec(cn, tx, "UPDATE stock SET stock=? WHERE ArticuloID=? AND AlmacenID=1", new object[] { newMini.ToString(CultureInfo.InvariantCulture), curAid }) == 0 && Math.Abs(newMini - oldMini) > 0.0005m)
                             Db.Exec(cn, tx, "INSERT INTO stock (AlmacenID, ArticuloID, PropCount, PropID1, PropID2, stock) VALUES (1,?,0,'','',?)", new object[] { curAid, newMini.ToString(CultureInfo.InvariantCulture) });
                         // A change smaller than 0.0005 counts as no change, so re-saving a product
                         // whose stock field only differs by formatting writes no adjustment
@@ -696,7 +699,7 @@ namespace FenlaLor
                             Db.Exec(cn, tx, "INSERT INTO stocksalidaarticulo (DocumentoNo, ArticuloID, CodigoBarra, NombreES, NombreCN, Precio, Cantidad) VALUES (?,?,?,?,?,0,?)", new object[] { sdn.ToString(), curAid, tbBar.Text.Trim(), tbEs.Text.Trim(), tbCn.Text.Trim(), diff.ToString(CultureInfo.InvariantCulture) });
                         }
                     }
-                    catch { }
+                    catch (Exception e) { throw new Exception("库存未保存: " + e.Message); }
                     AuditLog.Price(cn, tx, curAid, "商品管理编辑", "-", "-", admin.Id, admin.Name, "manual");
                     tx.Commit();
                     lblMsg.ForeColor = Color.FromArgb(30, 126, 70); lblMsg.Text = "已保存 " + curAid;

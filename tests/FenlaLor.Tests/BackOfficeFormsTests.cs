@@ -124,6 +124,8 @@ namespace FenlaLor.Tests
                 Assert.False(F<bool>(p, "isNew"));
             }
             Assert.Equal(30m, Util.ParseDec(Db.Text("SELECT CONVERT(SUM(stock),CHAR) FROM stock WHERE ArticuloID='A100'"), 0));
+            Db.Exec("REPLACE INTO proveedor (EmpresaID, NombreES) VALUES (77, 'Prov A100')");
+            Db.Exec("UPDATE articulo SET EmpresaID=77, MiniStock=3 WHERE ArticuloID='A100'");
             using (var p = new PriceForm(Admin))
             {
                 Shown(p);
@@ -131,11 +133,21 @@ namespace FenlaLor.Tests
                 Assert.Equal("A100", F<TextBox>(p, "tbCodeNew").Text); 
                 foreach (var kv in ProductBoxes) Assert.Equal(kv, kv.Split('=')[0] + "=" + F<TextBox>(p, kv.Split('=')[0]).Text);
                 Assert.Equal("Pieza", F<ComboBox>(p, "cboUnit").Text);
+                // clearing the loaded supplier asks first, and No keeps it
+                var prov = F<ComboBox>(p, "cboProv");
+                Assert.Single(TestEnv.Modal(() => prov.SelectedIndex = 0, d => d.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "No").PerformClick()));
+                Assert.Equal("77", ((ComboItem)prov.SelectedItem).Val);
+                // a margin prices from the stored cost 5
+                Set(p, "tbMargenDet", "100");
+                Assert.Equal("10", F<TextBox>(p, "tbDetail").Text);
                 // editing keeps the columns where the SELECT reads them
                 Set(p, "tbDetail", "10.5"); Set(p, "tbMini", "28"); Call(p, "Save");
+                Call(p, "Save");   // again, with the stock unchanged
+                Assert.StartsWith("已保存", F<Label>(p, "lblMsg").Text);
             }
             var back = Db.Rows("SELECT CONVERT(PrecioDetalle,CHAR), CONVERT(CantidadPorUnidad2,CHAR), CONVERT(CantidadPorUnidad,CHAR), CONVERT(UnidadCantidad,CHAR), (SELECT CONVERT(SUM(stock),CHAR) FROM stock WHERE ArticuloID='A100') FROM articulo WHERE ArticuloID='A100'", 5)[0];
             Assert.Equal(new[] { 10.5m, 24m, 6m, 12m, 28m }, back.Select(v => Util.ParseDec(v, 0)));
+            Assert.Equal("3.0000", Db.Text("SELECT CONVERT(MiniStock,CHAR) FROM articulo WHERE ArticuloID='A100'"));   // the stock field is not the minimum
         }
 
         [Fact]
