@@ -318,6 +318,7 @@ internal class PrinterForm : Form
       for (int i = 0; i < c.Items.Count; i++)
       {
         string nm = Convert.ToString(c.Items[i]).ToUpper();
+        if (nm.Contains("XPS")) continue;   // the XPS document writer is no receipt printer
         bool hit = false;
         foreach (string p in pref)
         {

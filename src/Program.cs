@@ -205,7 +205,7 @@ namespace FenlaLor
             gDetail.ReadOnly = false;
             // 明细金额改价：单击/回车即编辑，改完直接写回 albaranproveedor.Total / proveedor_fin.Monto
             gDetail.CellBeginEdit += (s9, e9) => { if (e9.RowIndex >= 0) _oldAmt = Num(Convert.ToString(gDetail.Rows[e9.RowIndex].Cells[5].Value).Replace(",", "")); };
-            gDetail.CellEndEdit += (s9, e9) => { if (e9.RowIndex < 0 || e9.ColumnIndex != 5) return; EditDetailAmount(e9.RowIndex); };
+            gDetail.CellEndEdit += (s9, e9) => { if (e9.RowIndex < 0 || e9.ColumnIndex != 5) return; BeginInvoke(new Action(() => EditDetailAmount(e9.RowIndex))); };
             gDetail.CellDoubleClick += (s6, e6) => { if (e6.RowIndex < 0) return; if (e6.ColumnIndex == 4) EditDetailNote(e6.RowIndex); else if (e6.ColumnIndex == 5) gDetail.BeginEdit(true); };
             // Both double-click handlers run. Double-clicking a purchase row's note or amount
             // opens the bill dialog as well as starting the edit.
@@ -556,7 +556,7 @@ namespace FenlaLor
             string whereD = WhereDate();
             string whereP = WhereProv("EmpresaID");
             var sb = new StringBuilder();
-            sb.Append("SELECT x.Fecha, COALESCE(p.NombreCN,''), COALESCE(p.NombreES,''), x.Tipo, x.DocNo, x.Nota, x.Total, x.Desc1, x.Pagado, x.PayDate FROM ( ");
+            sb.Append("SELECT CONVERT(x.Fecha,CHAR), COALESCE(p.NombreCN,''), COALESCE(p.NombreES,''), x.Tipo, x.DocNo, x.Nota, x.Total, x.Desc1, x.Pagado, x.PayDate, CONVERT(x.EmpresaID,CHAR) FROM ( ");
             sb.Append("SELECT a.Fecha, a.EmpresaID, '进货' AS Tipo, CONVERT(a.DocumentoNo,CHAR) AS DocNo, COALESCE(a.Observacion,'') AS Nota, ");
             sb.Append("a.Total, a.DescuentoTotal AS Desc1, a.PagoTotal AS Pagado, ");
             // The payment date shown is the latest pago linked to the bill by number. Manual debts
@@ -593,10 +593,11 @@ namespace FenlaLor
             gDetail.Columns[9].Width = 104;
             for (int i = 5; i < hdr.Length; i++) gDetail.Columns[i].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
 
-            foreach (var r in Db.Rows(sb.ToString(), 10))
+            foreach (var r in Db.Rows(sb.ToString(), 11))
             {
-                if (r.Length < 10) continue;
-                // Only the date part of the DATETIME is kept, the first 10 characters.
+                if (r.Length < 11) continue;
+                // Only the date part of the DATETIME is kept, the first 10 characters (yyyy-MM-dd, as the
+                // manual rows are found by it).
                 string fecha = r[0].Length >= 10 ? r[0].Substring(0, 10) : r[0];
                 string tipo = r[3];
                 decimal tot = Num(r[6]), desc = Num(r[7]), paid = Num(r[8]);
@@ -605,6 +606,7 @@ namespace FenlaLor
                 int ri = gDetail.Rows.Add(fecha, NamePair(r[1], r[2]), tipo, r[4], r[5],
                     tot == 0 ? "" : Money(tot), desc == 0 ? "" : Money(desc), paid == 0 ? "" : Money(paid), payDate,
                     tipo == "退货" || tipo == "还款" ? "" : (owe == 0 ? "" : Money(owe)));
+                gDetail.Rows[ri].Tag = r[10];   // the row's supplier, also when all suppliers are shown
                 if (!string.IsNullOrEmpty(r[5])) gDetail.Rows[ri].Cells[4].ToolTipText = r[5];
                 if (tipo == "还款")
                 {
@@ -871,9 +873,8 @@ namespace FenlaLor
             string what = tipo + " " + (amt != 0 ? Money(Math.Abs(amt)) : "") + (nota.Length > 0 ? "（" + nota + "）" : "");
             if (MessageBox.Show("确定删除这笔 " + what + " 吗？\n删除后不可恢复。", "确认删除", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
-            // The supplier comes from the filter, not from the row. With "all suppliers" selected
-            // the id is 0.
-            string eid = CurProvId;
+            // The supplier comes from the row, so "all suppliers" finds it too.
+            string eid = Convert.ToString(gDetail.Rows[ctxRow].Tag);
             try
             {
                 if (tipo == "退货")
@@ -944,7 +945,7 @@ namespace FenlaLor
                     else
                     {
                         // 还款 / 欠款 / 手工单 → 改 proveedor_fin，按供应商+类型+金额+日期定位
-                        string eidN = CurProvId;
+                        string eidN = Convert.ToString(r.Tag);
                         string dt = Convert.ToString(r.Cells[0].Value).Trim();
                         // Return amounts are shown negated, so Abs restores the stored positive
                         // Monto before matching.
@@ -978,7 +979,7 @@ namespace FenlaLor
             // reloads, which puts back the stored value.
             if (tipo != "进货") { MessageBox.Show("只有进货行可以改金额。", "提示"); Reload(); return; }
 
-            string eid = CurProvId;
+            string eid = Convert.ToString(r.Tag);
 
             // A row with an empty or 0 number is a manual debt, and its compra row is changed in
             // place. A numbered row changes albaranproveedor.Total only, and discount and paid
@@ -1081,7 +1082,7 @@ namespace FenlaLor
                 tot = Num(Convert.ToString(gr.Cells[5].Value).Replace(",", ""));
                 curDisc = Num(Convert.ToString(gr.Cells[6].Value).Replace(",", ""));
                 paid = Num(Convert.ToString(gr.Cells[7].Value).Replace(",", ""));
-                eid = CurProvId;
+                eid = Convert.ToString(gr.Tag);
                 if (tot <= 0.005m) { MessageBox.Show("该行金额为 0，无法付款。", "提示"); return; }
             }
             else
@@ -1092,8 +1093,8 @@ namespace FenlaLor
             decimal myPaid = 0; int myCnt = 0;
             try
             {
-                // 真实单据按 DocumentoNo 匹配；手工欠款的付款 DocumentoNo=0，靠固定备注识别
-                string provWhere = isManual ? " AND DocumentoNo=0 AND Nota='手工欠款付款'" : " AND DocumentoNo=" + docKey;
+                // 真实单据按 DocumentoNo 匹配；手工欠款的付款 DocumentoNo=0，靠供应商+固定备注识别
+                string provWhere = isManual ? " AND EmpresaID=" + eid + " AND DocumentoNo=0 AND Nota='手工欠款付款'" : " AND DocumentoNo=" + docKey;
                 var pr = Db.Rows("SELECT CONVERT(COALESCE(SUM(Monto),0),CHAR), CONVERT(COUNT(*),CHAR) FROM proveedor_fin WHERE Tipo='pago'" + provWhere, 2);
                 if (pr.Count > 0) { myPaid = Num(pr[0][0]); int.TryParse(pr[0][1], out myCnt); }
             }
@@ -1139,7 +1140,7 @@ namespace FenlaLor
                         string eidN = eid;
                         decimal totN = tot;
                         // 先删付款记录（共 myCnt 条）
-                        Db.Exec("DELETE FROM proveedor_fin WHERE Tipo='pago' AND DocumentoNo=0 AND Nota='手工欠款付款' LIMIT " + myCnt);
+                        Db.Exec("DELETE FROM proveedor_fin WHERE EmpresaID=" + eidN + " AND Tipo='pago' AND DocumentoNo=0 AND Nota='手工欠款付款' LIMIT " + myCnt);
                         // 再改欠款行 Pagado（减回去）
                         decimal paidNewN = paid - myPaid;
                         if (paidNewN < 0) paidNewN = 0;

@@ -194,13 +194,18 @@ namespace FenlaLor.Tests
             Call(pf, "Save");
             Assert.Equal("", Db.IniGet("printer_menudeo"));
             Assert.Equal("PDF", Db.IniGet("printer"));
+            // auto-detect takes the receipt printer, not the XPS document writer listed before it
+            var g = F<ComboBox>(pf, "cboG");
+            g.Items.Clear(); g.Items.AddRange(new object[] { "Microsoft XPS Document Writer", "POS-80" });
+            Call(pf, "AutoPick");
+            Assert.Equal("POS-80", g.SelectedItem);
         }
 
         [Fact]
         public void SupplierFinance_BillPaymentAndReturnShow()
         {
             TestEnv.Installed(DB);
-            foreach (var t in new[] { "albaranproveedor", "devolucionproveedor", "proveedor_fin" }) Db.Exec("DELETE FROM " + t + " WHERE EmpresaID=880");
+            foreach (var t in new[] { "albaranproveedor", "devolucionproveedor", "proveedor_fin" }) Db.Exec("DELETE FROM " + t + " WHERE EmpresaID IN (0,880,881)");
             Db.Exec("REPLACE INTO proveedor (EmpresaID, NombreCN, NombreES) VALUES (880, '测试供应商', 'Prov i8')");
             Db.Exec("INSERT INTO albaranproveedor (DocumentoNo, EmpresaID, Fecha, Total, DescuentoTotal, PagoTotal, Anulado) VALUES (88001, 880, CURDATE(), 1000, 0, 0, 0)");
             var pf = new ProvFinanceForm();
@@ -226,6 +231,29 @@ namespace FenlaLor.Tests
             cell.Value = "450";
             Call(pf, "EditDetailAmount", cell.RowIndex);
             Assert.Equal("450.0000", Db.Text("SELECT CONVERT(Monto,CHAR) FROM proveedor_fin WHERE EmpresaID=880 AND Tipo='compra'"));
+
+            // with all suppliers shown, the manual debt is paid, its payment undone and the debt deleted under its own supplier
+            Db.Exec("INSERT INTO proveedor_fin (EmpresaID, Tipo, Fecha, Monto, Pagado, DocumentoNo, Nota) VALUES (881, 'pago', CURDATE(), 70, 70, 0, '手工欠款付款')");
+            F<ComboBox>(pf, "cbProv").SelectedIndex = 0;
+            Func<DataGridViewRow> debt = () => g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[5].Value) == "450.00");
+            Action<Form> yes = d => d.Controls.OfType<Button>().First(b => new[] { "Yes", "OK" }.Contains(b.Text.Replace("&", ""))).PerformClick();
+            string shown = "";
+            Action<string, string> bill = (pay, button) => TestEnv.Modal(() => Call(pf, "OpenBillDialog", debt().Index), d =>
+            {
+                if (d.Text != "进货单 0") { yes(d); return; }
+                shown = string.Join("|", d.Controls.OfType<Label>().Select(l => l.Text));
+                if (pay != null) d.Controls.OfType<TextBox>().First(t => t.Left == 400).Text = pay;
+                d.BeginInvoke(new Action(d.Controls.OfType<Button>().First(b => b.Text == button).PerformClick));   // its message box comes on a later tick
+            });
+            bill("100", "保存");
+            Assert.Equal("100.0000", Db.Text("SELECT CONVERT(Pagado,CHAR) FROM proveedor_fin WHERE EmpresaID=880 AND Tipo='compra'"));
+            bill(null, "撤销本单付款");
+            Assert.Contains("本模块已记 1 笔，共 100.00", shown);
+            Assert.Equal("0.0000", Db.Text("SELECT CONVERT(Pagado,CHAR) FROM proveedor_fin WHERE EmpresaID=880 AND Tipo='compra'"));
+            Assert.Equal("1", Db.Text("SELECT COUNT(*) FROM proveedor_fin WHERE EmpresaID=881"));   // another supplier's payment stays
+            pf.GetType().GetField("ctxRow", Any).SetValue(pf, debt().Index);
+            TestEnv.Modal(() => Call(pf, "DeleteManualRow"), yes);
+            Assert.Equal("0", Db.Text("SELECT COUNT(*) FROM proveedor_fin WHERE EmpresaID=880 AND Tipo='compra'"));
         }
 
         [Fact]
