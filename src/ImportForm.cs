@@ -1751,8 +1751,8 @@ namespace FenlaLor
             // Reads the nine fields in one row joined by '|', so every later index (0 retail … 6
             // box qty, 7 class, 8 supplier) follows this SELECT order. If the item is missing,
             // Scalar returns "" and Split yields one element, which trips the length check and
-            // rolls the row back.
-            string[] old = Scalar(c, tx, "SELECT CONCAT_WS('|', CONVERT(PrecioDetalle,CHAR), CONVERT(PrecioCoste,CHAR), CONVERT(PrecioMayor,CHAR), CONVERT(PrecioSocio,CHAR), CONVERT(PrecioInternet,CHAR), CONVERT(CantidadPorUnidad,CHAR), CONVERT(CantidadPorUnidad2,CHAR), CONVERT(ClaseID,CHAR), CONVERT(EmpresaID,CHAR)) FROM articulo WHERE ArticuloID=?", aid).Split('|');
+            // rolls the row back. CONCAT_WS skips NULLs, so a NULL field is read as 0.
+            string[] old = Scalar(c, tx, "SELECT CONCAT_WS('|', CONVERT(IFNULL(PrecioDetalle,0),CHAR), CONVERT(IFNULL(PrecioCoste,0),CHAR), CONVERT(IFNULL(PrecioMayor,0),CHAR), CONVERT(IFNULL(PrecioSocio,0),CHAR), CONVERT(IFNULL(PrecioInternet,0),CHAR), CONVERT(IFNULL(CantidadPorUnidad,0),CHAR), CONVERT(IFNULL(CantidadPorUnidad2,0),CHAR), CONVERT(IFNULL(ClaseID,0),CHAR), CONVERT(IFNULL(EmpresaID,0),CHAR)) FROM articulo WHERE ArticuloID=?", aid).Split('|');
             if (old.Length < 9) throw new Exception("读原值失败");
             string oldStock = Scalar(c, tx, "SELECT CONVERT(stock,CHAR) FROM stock WHERE ArticuloID=? AND AlmacenID=1 LIMIT 1", aid);
             // The undo record for one item is "aid|nine old fields|old stock;" and is appended

@@ -112,6 +112,25 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
+        public void ExistingItemWithANullPriceIsUpdated()
+        {
+            TestEnv.Installed(DB, true);
+            Supplier();
+            Db.Exec("INSERT INTO articulo (ArticuloID, CodigoBarra, NombreES, PrecioDetalle, PrecioSocio, EmpresaID) VALUES ('P009', '7509000000097', 'Vela', 4, NULL, 5)");
+            string xlsx = Path.Combine(TempDir(), "vela.xlsx");
+            MakeXlsx(xlsx, new[] { new[] { "条码", "货号", "西文名称", "中文名称", "进货数量", "进货价", "零售价" },
+                new[] { "7509000000097", "P009", "Vela", "蜡烛", "1", "3", "6" } }, Pic(Color.Red, ImageFormat.Png), 1, 9);
+            using (var f = new ImportForm(Admin))
+            {
+                SetF(f, "path", xlsx); Call(f, "LoadFile");
+                Get<ComboBox>(f, "cboProv").SelectedIndex = 1;
+                Call(f, "PreviewImport");
+                Confirm(f);
+            }
+            Assert.Equal("6", Q("SELECT CONVERT(CAST(PrecioDetalle AS DECIMAL(8,0)),CHAR) FROM articulo WHERE ArticuloID='P009'"));
+        }
+
+        [Fact]
         public void ImportLogOpensOnAFreshDatabaseBeforeAnyImport()
         {
             TestEnv.Installed(DB, true);
