@@ -671,14 +671,15 @@ namespace FenlaLor
                         // these steps would make the difference always zero, and no adjustment
                         // would ever be logged.
                         decimal oldMini = Util.ParseDec(Db.TxText(cn, tx, "SELECT CONVERT(COALESCE((SELECT SUM(stock) FROM stock WHERE ArticuloID='" + Esc(curAid) + "' AND AlmacenID=1),0),CHAR)"));
-                        // upsert: UPDATE first; if no row was changed, INSERT a new stock row. A row that
-                        // already holds this stock also reports 0, so then nothing is inserted.
-                        if (Db.Exec(cn, tx, "UPDATE stock SET stock=? WHERE ArticuloID=? AND AlmacenID=1", new object[] { newMini.ToString(CultureInfo.InvariantCulture), curAid }) == 0 && Math.Abs(newMini - oldMini) > 0.0005m)
-                            Db.Exec(cn, tx, "INSERT INTO stock (AlmacenID, ArticuloID, PropCount, PropID1, PropID2, stock) VALUES (1,?,0,'','',?)", new object[] { curAid, newMini.ToString(CultureInfo.InvariantCulture) });
                         // A change smaller than 0.0005 counts as no change, so re-saving a product
                         // whose stock field only differs by formatting writes no adjustment
                         // document.
-                        if (Math.Abs(newMini - oldMini) > 0.0005m)
+                        bool changed = Math.Abs(newMini - oldMini) > 0.0005m;
+                        // upsert: UPDATE first; if no row was changed, INSERT a new stock row. A row that
+                        // already holds this stock also reports 0, so then nothing is inserted.
+                        if (Db.Exec(cn, tx, "UPDATE stock SET stock=? WHERE ArticuloID=? AND AlmacenID=1", new object[] { newMini.ToString(CultureInfo.InvariantCulture), curAid }) == 0 && changed)
+                            Db.Exec(cn, tx, "INSERT INTO stock (AlmacenID, ArticuloID, PropCount, PropID1, PropID2, stock) VALUES (1,?,0,'','',?)", new object[] { curAid, newMini.ToString(CultureInfo.InvariantCulture) });
+                        if (changed)
                         {
                             decimal diff = newMini - oldMini;
                             long sdn = 0; var pfx = DateTime.Today.ToString("yyyyMM");
